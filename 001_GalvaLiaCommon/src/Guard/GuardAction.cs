@@ -1,0 +1,16 @@
+namespace GalvaLia.Common.Guard;
+
+/// <summary>
+/// The action the guardian takes when it detects a problem.
+/// </summary>
+public enum GuardAction
+{
+    /// <summary>No action.</summary>
+    None = 0,
+
+    /// <summary>Service is being started.</summary>
+    Start = 1,
+
+    /// <summary>Service is being restarted.</summary>
+    Restart = 2,
+}
