@@ -127,6 +127,62 @@ public static class ServiceManager
 		}
 	}
 
+	/// <summary>Asks a service to stop and waits up to <paramref name="wait"/> for it to reach Stopped. <paramref name="why"/> says how it went either way.</summary>
+	public static bool Stop(string name, TimeSpan wait, out string why)
+	{
+		var manager = OpenSCManagerW(null, null, ScManagerConnect);
+		if (manager == nint.Zero)
+		{
+			why = $"the Service Control Manager could not be opened ({new Win32Exception().Message})";
+			return false;
+		}
+		try
+		{
+			var service = OpenServiceW(manager, name, ServiceStop | ServiceQueryStatus);
+			if (service == nint.Zero)
+			{
+				why = $"{name} could not be opened to stop it ({new Win32Exception().Message})";
+				return false;
+			}
+			try
+			{
+				var status = new ServiceStatus();
+				if (!ControlService(service, ServiceControlStop, ref status))
+				{
+					var error = Marshal.GetLastWin32Error();
+					// 1062: the service was not running, which is what a stop wants.
+					why = error == 1062 ? $"{name} was not running" : $"{name} refused to stop ({new Win32Exception(error).Message})";
+					return error == 1062;
+				}
+				var started = DateTime.UtcNow;
+				while (true)
+				{
+					var process = new ServiceStatusProcess();
+					if (QueryServiceStatusEx(service, ScStatusProcessInfo, ref process, Marshal.SizeOf<ServiceStatusProcess>(), out _)
+						&& process.CurrentState == 0x01)
+					{
+						why = $"{name} stopped in {(DateTime.UtcNow - started).TotalSeconds:F1} s";
+						return true;
+					}
+					if (DateTime.UtcNow - started >= wait)
+					{
+						why = $"{name} did not stop within {wait.TotalSeconds:F0} s";
+						return false;
+					}
+					Thread.Sleep(250);
+				}
+			}
+			finally
+			{
+				CloseServiceHandle(service);
+			}
+		}
+		finally
+		{
+			CloseServiceHandle(manager);
+		}
+	}
+
 	static (ServiceStartKind start, string binary) Config(nint service)
 	{
 		// The first call passes no buffer only to learn the size; it is expected to fail. A size

@@ -13,4 +13,7 @@ public enum GuardAction
 
     /// <summary>Service is being restarted.</summary>
     Restart = 2,
+
+    /// <summary>A paused service is being brought back.</summary>
+    Repause = 3,
 }
