@@ -389,7 +389,7 @@ public sealed partial class MainWindow : Window
         // Reduced while restarting, Unprotected otherwise.
         var state = live.IsConnected
             ? (live.IsBuildingUp || live.AnyDegraded ? TrayState.Reduced : TrayState.Protected)
-            : live.IsRestarting ? TrayState.Reduced : TrayState.Unprotected;
+            : live.IsRestarting ? TrayState.Reduced : TrayState.NotProtected;
         var tooltip = !live.IsConnected
             ? (live.IsRestarting ? "GalvaLia - engine service restarting." : "GalvaLia - engine service not running. Detection is stopped.")
             : live.IsBuildingUp

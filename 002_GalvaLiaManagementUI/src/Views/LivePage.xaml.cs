@@ -510,7 +510,7 @@ public sealed partial class LivePage : Page
             var files = window.Where(r => r.Id.StartsWith("file-", StringComparison.Ordinal)).ToList();
             // Incidents and file-scan rows are split here so neither count includes the other.
             window = window.Where(r => !r.Id.StartsWith("file-", StringComparison.Ordinal)).ToList();
-            var actions = window.Count(r => r.ResponseTone == ResponseTone.Done);
+            var actions = window.Count(r => r.ResponseTone == ResponseTone.Positive);
             var triaged = window.Count(r => r.TriageState == "read");
             var explained = window.Count(r => r.Phase == ExplanationPhase.Explained);
 
@@ -556,7 +556,7 @@ public sealed partial class LivePage : Page
 
             _fileStages[0].Throughput = engine.FilesScanned.ToString("N0");
             _fileStages[1].Throughput = n(files.Count);
-            _fileStages[2].Throughput = n(files.Count(r => r.ResponseTone == ResponseTone.Done));
+            _fileStages[2].Throughput = n(files.Count(r => r.ResponseTone == ResponseTone.Positive));
 
             var uptime = TimeSpan.FromSeconds(engine.UptimeSeconds);
             Funnel.Text = engine.EventsSeen == 0
