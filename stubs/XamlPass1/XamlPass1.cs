@@ -4,6 +4,7 @@
 // each x:Name typed by its element, InitializeComponent loading the XAML through Application.LoadComponent, and for
 // the application definition the Main that starts it. Pass 2 (connecting the fields and events, x:Bind code, the
 // XAML type info) and XBF are not done here.
+#nullable enable
 using System;
 using System.Collections.Generic;
 using System.IO;

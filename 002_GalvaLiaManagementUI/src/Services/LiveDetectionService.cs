@@ -458,7 +458,7 @@ public sealed class LiveDetectionService : IDisposable, INotifyPropertyChanged
                 }
                 break;
 
-            case EngineMessageKind.Withdrawn:
+            case EngineMessageKind.Removed:
                 if (message.Detection is { } gone)
                 {
                     // Only the id of a withdrawn record is used. An unknown id still sweeps any

@@ -234,7 +234,7 @@ public sealed partial class ScanPage : Page
         try
         {
             var result = await new EngineCommandClient().SendAsync(
-                new EngineCommand { Kind = EngineCommandKind.Cancel }, TimeSpan.FromSeconds(15))
+                new EngineCommand { Kind = EngineCommandKind.ScanCancel }, TimeSpan.FromSeconds(15))
                 .ConfigureAwait(true);
             // not_running just means the service already finished between the click and this call.
             if (!result.Ok && result.Outcome != "not_running")
@@ -430,7 +430,7 @@ public sealed partial class ScanPage : Page
         {
             var result = await new EngineCommandClient().SendAsync(new EngineCommand
             {
-                Kind = EngineCommandKind.Rescan,
+                Kind = EngineCommandKind.RescanFile,
                 Path = row.Path,
                 Without = row.Without,
             }, TimeSpan.FromMinutes(10)).ConfigureAwait(true);
