@@ -210,11 +210,11 @@ public sealed class DetectionReasoningPipeline : IDisposable
         if (_foldNoise) window = _folder.FoldLoaderOpens(window, matchedSequences);
 
         // This counts after restore and folding, so restored ancestor starts count as well. For
-        // example, 2 EnrichmentFailed already pending plus 3 unenriched starts gives 5.
+        // example, 2 CollectionFault already pending plus 3 unenriched starts gives 5.
         var unenriched = CountUnenrichedProcesses(window);
         if (unenriched > 0)
-            losses[MissingEvidenceReason.EnrichmentFailed] =
-                losses.TryGetValue(MissingEvidenceReason.EnrichmentFailed, out var prior)
+            losses[MissingEvidenceReason.CollectionFault] =
+                losses.TryGetValue(MissingEvidenceReason.CollectionFault, out var prior)
                     ? prior + unenriched
                     : unenriched;
 

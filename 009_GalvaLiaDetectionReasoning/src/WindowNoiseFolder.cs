@@ -270,7 +270,7 @@ public sealed class WindowNoiseFolder
     /// <summary>Validly signed image in the Windows directory, or an image in
     /// the .NET assembly store there.</summary>
     private bool IsRoutine(ImageEventPayload image)
-        => IsRoutine(image.ImagePath, image.Enrichment?.Signing == SignatureState.Valid);
+        => IsRoutine(image.ImagePath, image.Enrichment?.Signing == SignatureState.ValidlySigned);
 
     /// <summary>Where routine loader activity lives: inside the Windows
     /// directory, either validly signed or in the .NET assembly store

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using GalvaLia.Common.Tooling;
 
 namespace GalvaLia.Reasoning.Schema;
 

@@ -175,8 +175,8 @@ public static class WindowAssembler
     /// </summary>
     private static string? Signing(SignatureState? s) => s switch
     {
-        SignatureState.Signed => "signed",
-        SignatureState.Unsigned => "unsigned",
+        SignatureState.ValidlySigned => "signed",
+        SignatureState.NotValidlySigned => "unsigned",
         _ => null
     };
 
@@ -228,10 +228,10 @@ public static class WindowAssembler
 
     private static string DecodeSource(EventSourceKind k) => k switch
     {
-        EventSourceKind.EtwProcess => "etw_process",
-        EventSourceKind.EtwFile => "etw_file",
-        EventSourceKind.EtwRegistry => "etw_registry",
-        EventSourceKind.EtwImage => "etw_image",
+        EventSourceKind.EtwKernelProcess => "etw_process",
+        EventSourceKind.EtwKernelFile => "etw_file",
+        EventSourceKind.EtwKernelRegistry => "etw_registry",
+        EventSourceKind.EtwKernelImage => "etw_image",
         EventSourceKind.EtwPowerShell => "etw_powershell",
         EventSourceKind.Sysmon => "sysmon",
         EventSourceKind.WfpCallout => "wfp_callout",

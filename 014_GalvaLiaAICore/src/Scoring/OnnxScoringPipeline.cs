@@ -89,7 +89,7 @@ public sealed class OnnxScoringPipeline : IScoringPipeline, IDisposable
     public bool ShouldBypass(SignedEvent signedEvent)
     {
         ArgumentNullException.ThrowIfNull(signedEvent);
-        if (signedEvent.Envelope.Source != EventSourceKind.Wfp)
+        if (signedEvent.Envelope.Source != EventSourceKind.WfpCallout)
             return false;
 
         // Only flow payloads with reason 1 or 2 are bypassed; other WFP events are scored.

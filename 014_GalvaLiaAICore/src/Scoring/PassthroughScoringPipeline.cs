@@ -19,7 +19,7 @@ public sealed class PassthroughScoringPipeline : IScoringPipeline
     public bool ShouldBypass(SignedEvent signedEvent)
     {
         ArgumentNullException.ThrowIfNull(signedEvent);
-        if (signedEvent.Envelope.Source != EventSourceKind.Wfp)
+        if (signedEvent.Envelope.Source != EventSourceKind.WfpCallout)
             return false;
 
         // Same bypass rule as OnnxScoringPipeline; the two must change together so switching
