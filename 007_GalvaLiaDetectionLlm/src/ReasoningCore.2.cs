@@ -47,7 +47,7 @@ public sealed class ReasoningCore : IDisposable
         public DetectionSeverity Severity =>
             Candidate.PresentedSeverity
             ?? (Candidate.Detections.Count == 0
-                ? DetectionSeverity.Info
+                ? DetectionSeverity.Informational
                 : Candidate.Detections.Max(d => d.Severity));
 
         /// <summary>
@@ -773,7 +773,7 @@ public sealed class ReasoningCore : IDisposable
     {
         var severity = candidate.PresentedSeverity
             ?? (candidate.Detections.Count == 0
-                ? DetectionSeverity.Info
+                ? DetectionSeverity.Informational
                 : candidate.Detections.Max(d => d.Severity));
 
         return severity >= _options.MinimumSeverity;

@@ -74,3 +74,23 @@ public interface ITriageReasoner : IDisposable
     System.Threading.Tasks.Task<TriageOutcome> TriageAsync(string windowId, string card, CancellationToken cancellationToken);
 }
 #endregion ITriageReasoner
+
+#region ReasoningProgress
+
+/// <summary>
+/// One progress report of an escalation pass: which tier and window, how far the prompt has been
+/// read, how many tokens have been generated and the text so far.
+/// </summary>
+/// <param name="PromptRead">Prompt tokens read so far while reading; null once reading is over.</param>
+/// <param name="ReadingTime">How long the prompt read took, once it is over.</param>
+public sealed record ReasoningProgress(
+    ReasoningTier Tier,
+    ReasoningPhase Phase,
+    string WindowId,
+    int PromptTokens,
+    int? PromptRead,
+    int GeneratedTokens,
+    TimeSpan Elapsed,
+    TimeSpan? ReadingTime,
+    string Text);
+#endregion ReasoningProgress
