@@ -91,7 +91,9 @@ internal static class LlamaGeneration
         Func<CancellationToken, Task<IDisposable>>? step, CancellationToken cancellationToken)
     {
         using var held = step is null ? null : await step(cancellationToken).ConfigureAwait(false);
-        ReasoningThreadTuner.ApplyThreads(context, threads());
+        var n = Math.Max(1, threads());
+        if (context.GenerationThreads != n || context.BatchThreads != n)
+            ReasoningThreadTuner.ApplyThreads(context, n);
         var result = await Task.Run(() => context.Decode(batch), cancellationToken).ConfigureAwait(false);
         if (result != DecodeResult.Ok)
             throw new InvalidOperationException($"llama_decode returned {result}.");
