@@ -189,8 +189,8 @@ public sealed class FileScanWatcher : IDisposable
         Coalesced: Interlocked.Read(ref _coalesced),
         Enqueued: Interlocked.Read(ref _enqueued),
         Scanned: Interlocked.Read(ref _scanned),
-        QueueDropped: _queue.Dropped,
-        QueueCollapsed: _queue.Collapsed,
+        DroppedQueueFull: _queue.Dropped,
+        CollapsedIntoBulk: _queue.Collapsed,
         WatcherOverflows: Interlocked.Read(ref _watcherOverflows));
 
     /// <summary>The scan queue's own accounting, for conservation checks.</summary>
@@ -297,7 +297,7 @@ public sealed class FileScanWatcher : IDisposable
         _logger = logger ?? NullLogger<FileScanWatcher>.Instance;
         // Owed files share this MaxQueueDepth bound, so the two queues together can hold up to
         // twice that many paths.
-        _queue = new ScanQueue(options.MaxQueueDepth, watchAge: options.CatchingUpAtDepth);
+        _queue = new ScanQueue(options.MaxQueueDepth, catchingUpAt: options.CatchingUpAtDepth);
     }
 
     public IReadOnlyList<string> WatchedDirectories => _watched;

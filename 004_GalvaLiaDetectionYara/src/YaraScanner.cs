@@ -214,7 +214,7 @@ public sealed class YaraScanner : IFileDetector, ITracksUnknownFiles, IDisposabl
         try
         {
             var (stream, outcome, error) = Abstractions.RetryingOpen.Open(path);
-            if (outcome == Abstractions.OpenOutcome.NotPresent)
+            if (outcome == Abstractions.OpenOutcome.Absent)
             {
                 // Absent between the walk and this open — a routine race on any
                 // live filesystem (installed apps updating, temp files cycling):
@@ -223,7 +223,7 @@ public sealed class YaraScanner : IFileDetector, ITracksUnknownFiles, IDisposabl
                 sink.Known(path);
                 return Verdict(YaraFileOutcome.Absent);
             }
-            if (outcome == Abstractions.OpenOutcome.NotAccessible || stream is null)
+            if (outcome == Abstractions.OpenOutcome.Unreadable || stream is null)
             {
                 // Locked, or an ACL denial: not examined, and named with whoever holds the file.
                 Interlocked.Increment(ref _unreadable);
@@ -308,7 +308,7 @@ public sealed class YaraScanner : IFileDetector, ITracksUnknownFiles, IDisposabl
             // result.
             if (result == YrxResultPublic.Ok)
             {
-                verdict = new YaraFileVerdict(matches.Count > 0 ? YaraFileOutcome.Match : YaraFileOutcome.Clean, matches);
+                verdict = new YaraFileVerdict(matches.Count > 0 ? YaraFileOutcome.Matched : YaraFileOutcome.Clean, matches);
             }
             else
             {
@@ -392,7 +392,7 @@ public sealed class YaraScanner : IFileDetector, ITracksUnknownFiles, IDisposabl
             var code = YaraXNative.yrx_scanner_scan(slot.Scanner, data, (nuint)length);
             switch (code)
             {
-                case YrxResult.Ok:
+                case YrxResult.Success:
                     {
                         if (slot.Matches.Count > 0)
                         {
@@ -550,11 +550,9 @@ public sealed class YaraScanner : IFileDetector, ITracksUnknownFiles, IDisposabl
             Description: info.Description.Length > 0
                 ? info.Description
                 : "YARA rule " + info.Identifier + " matched.",
-            MitreTechniques: Array.Empty<string>(),
+            TechniqueIds: Array.Empty<string>(),
             MatchedFields: matched,
-            References: info.References,
-            FromRemoteCatalog: false,
-            Recipe: "");
+            References: info.References);
     }
 
     private Slot Rent() =>
@@ -644,7 +642,7 @@ public sealed class YaraScanner : IFileDetector, ITracksUnknownFiles, IDisposabl
         {
             // On failure nothing has been allocated yet and the slot is never added to the full
             // list, so there is nothing to free.
-            if (YaraXNative.yrx_scanner_create(rules, out nint handle) != YrxResult.Ok)
+            if (YaraXNative.yrx_scanner_create(rules, out nint handle) != YrxResult.Success)
             {
                 throw new InvalidOperationException(
                     "YARA-X could not create a scanner: " + YaraXNative.LastError());

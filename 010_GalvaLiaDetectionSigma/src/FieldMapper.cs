@@ -169,8 +169,8 @@ public sealed class FieldMapper
         // neither matches nor fails on it.
         if (Is(field, "Signed")) return enrichment.Signing switch
         {
-            SignatureState.Signed => "true",
-            SignatureState.Unsigned => "false",
+            SignatureState.ValidlySigned => "true",
+            SignatureState.NotValidlySigned => "false",
             _ => null,
         };
         // The hash is upper-cased so 'ab12' is returned as 'SHA256=AB12'.
@@ -212,7 +212,7 @@ public sealed class FieldMapper
 
     // The verified on-disk image path when known, the image name otherwise.
     private static string? ImageOf(ProcessEventPayload process) =>
-        process.PathSource == ImagePathSource.VerifiedPath && !string.IsNullOrWhiteSpace(process.ImagePath)
+        process.PathSource == ImagePathSource.Kernel && !string.IsNullOrWhiteSpace(process.ImagePath)
             ? process.ImagePath
             : process.ImageName;
 

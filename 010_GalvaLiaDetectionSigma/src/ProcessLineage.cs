@@ -98,7 +98,7 @@ public sealed class ProcessLineage
             payload.CommandLine,
             payload.UserName,
             payload.ParentProcessId,
-            payload.PathSource == ImagePathSource.Path && !string.IsNullOrWhiteSpace(payload.ImagePath)
+            payload.PathSource == ImagePathSource.Kernel && !string.IsNullOrWhiteSpace(payload.ImagePath)
                 ? payload.ImagePath
                 : null);
 

@@ -281,7 +281,7 @@ public sealed class SigmaEvaluator : IEventDetector
 
         // An image path captured at process creation wins over lineage, since it needs no later
         // lookup.
-        if (envelope.Payload is ProcessEventPayload { PathSource: ImagePathSource.Creation } created
+        if (envelope.Payload is ProcessEventPayload { PathSource: ImagePathSource.Kernel } created
             && !string.IsNullOrWhiteSpace(created.ImagePath))
             return new DetectionSubject(created.ProcessId, created.ImagePath);
 

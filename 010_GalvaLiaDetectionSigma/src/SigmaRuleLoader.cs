@@ -505,7 +505,7 @@ public sealed class SigmaRuleLoader(TelemetryProfile telemetry)
             .ToList();
 
     /// <summary>
-    /// A missing or unrecognised level maps to Unset, not to an error.
+    /// A missing or unrecognised level maps to Informational, not to an error.
     /// </summary>
     static GalvaLia.Detection.Abstractions.DetectionSeverity ParseLevel(string? level) => level?.ToLowerInvariant() switch
     {
@@ -513,7 +513,7 @@ public sealed class SigmaRuleLoader(TelemetryProfile telemetry)
         "high" => GalvaLia.Detection.Abstractions.DetectionSeverity.High,
         "medium" => GalvaLia.Detection.Abstractions.DetectionSeverity.Medium,
         "low" => GalvaLia.Detection.Abstractions.DetectionSeverity.Low,
-        _ => GalvaLia.Detection.Abstractions.DetectionSeverity.Unset,
+        _ => GalvaLia.Detection.Abstractions.DetectionSeverity.Informational,
     };
 
     /// <summary>
