@@ -13,7 +13,7 @@ public readonly record struct FileIdentity(long Length, long LastWriteUtcTicks, 
     struct ByHandleFileInformation
     {
         public uint FileAttributes;
-        public long CreationTime, LastAccessTime, LastWriteTime;
+        public uint CreationLow, CreationHigh, LastAccessLow, LastAccessHigh, LastWriteLow, LastWriteHigh;
         public uint VolumeSerialNumber, FileSizeHigh, FileSizeLow, NumberOfLinks, FileIndexHigh, FileIndexLow;
     }
 
@@ -34,7 +34,7 @@ public readonly record struct FileIdentity(long Length, long LastWriteUtcTicks, 
             if (!GetFileInformationByHandle(handle, out var data)) return null;
             return new FileIdentity(
                 ((long)data.FileSizeHigh << 32) | data.FileSizeLow,
-                DateTime.FromFileTimeUtc(data.LastWriteTime).Ticks,
+                DateTime.FromFileTimeUtc(((long)data.LastWriteHigh << 32) | data.LastWriteLow).Ticks,
                 data.VolumeSerialNumber,
                 ((ulong)data.FileIndexHigh << 32) | data.FileIndexLow);
         }
