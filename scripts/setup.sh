@@ -19,4 +19,8 @@ if [ ! -f "$WINEPREFIX/.galvalia-ready" ]; then
   timeout 60 wineserver -w || true
   touch "$WINEPREFIX/.galvalia-ready"
 fi
+# Stand-ins built from source (output in stubs/*/build): the yara_x_capi DLL, clamd's database and config.
+mkdir -p "$ROOT/stubs/yara-x/build"
+x86_64-w64-mingw32-gcc -O2 -s -shared -static-libgcc -o "$ROOT/stubs/yara-x/build/yara_x_capi.dll" "$ROOT/stubs/yara-x/yara_x_capi.c"
+bash "$ROOT/stubs/clamd/clamd.sh" build
 echo "setup: Wine prefix ready at $WINEPREFIX"

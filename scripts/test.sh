@@ -8,6 +8,8 @@ dotnet build GalvaLia.slnx -nologo -v q -clp:ErrorsOnly || exit 1
 rm -rf "$PUBLISH/tests"
 dotnet publish tests/GalvaLia.Tests -nologo -v q -clp:ErrorsOnly -c Debug -r "$RID" --self-contained -o "$PUBLISH/tests" || exit 1
 source "$ROOT/scripts/wine-up.sh"
+bash "$ROOT/stubs/clamd/clamd.sh" start || exit 1
+trap 'bash "$ROOT/stubs/clamd/clamd.sh" stop; wineserver -k >/dev/null 2>&1 || true' EXIT
 results="$PUBLISH/tests/results.txt"
 rm -f "$results"
 ( cd "$PUBLISH/tests" && timeout 1200 wine GalvaLia.Tests.exe -noColor "$@" ) >"$results" 2>&1

@@ -1,0 +1,41 @@
+using GalvaLia.Common.Events;
+using GalvaLia.Detection.Sigma;
+using Xunit;
+
+namespace GalvaLia.Tests.Detection;
+
+public class SigmaTests
+{
+    static EventEnvelope ProcessStart(int pid, string path, string commandLine) =>
+        new(1, DateTimeOffset.UtcNow, EventSourceKind.EtwKernelProcess, EventCategory.Process, EventSeverity.Info, "host",
+            new ProcessEventPayload(pid, 4, "start", Path.GetFileName(path), commandLine, @"HOST\user", 1, path, ImagePathSource.Kernel));
+
+    [Fact]
+    public void RulesLoadPastABrokenFileAndAProcessEventMatches()
+    {
+        var dir = Directory.CreateTempSubdirectory("galvalia-sigma").FullName;
+        foreach (var rule in Directory.GetFiles(Path.Combine(ContentRoot.Path, "rules"), "*.yml"))
+            File.Copy(rule, Path.Combine(dir, Path.GetFileName(rule)));
+        File.WriteAllText(Path.Combine(dir, "broken.yml"), "title: [unclosed\ndetection: {");
+
+        var report = new SigmaRuleLoader(TelemetryProfile.KernelOnly).LoadDirectory(dir);
+        Assert.EndsWith("broken.yml", Assert.Single(report.Failures).Path);
+        Assert.Equal(3, report.Active.Count);
+        Assert.Contains("supplied only by Sysmon", Assert.Single(report.Unloadable).Warnings[0]);
+
+        var sigma = new SigmaEvaluator(report);
+        var hit = Assert.Single(sigma.Inspect(ProcessStart(4242,
+            @"C:\Windows\System32\WindowsPowerShell\v1.0\powershell.exe", "powershell.exe -NoP -enc SQBFAFgA")));
+        Assert.Equal("PowerShell Started With An Encoded Command", hit.RuleName);
+        Assert.Equal("sigma", hit.DetectorName);
+        Assert.Contains("T1059.001", hit.TechniqueIds);
+        Assert.Empty(sigma.Inspect(ProcessStart(4243, @"C:\Windows\System32\whoami.exe", "whoami.exe")));
+    }
+
+    [Fact]
+    public void OnlyTheSysmonRuleNeedsSysmon()
+    {
+        var rule = Assert.Single(SysmonDependency.RulesNeedingSysmon(Path.Combine(ContentRoot.Path, "rules")));
+        Assert.Equal("process_access", rule.LogsourceCategory);
+    }
+}
