@@ -27,6 +27,11 @@ public class YaraTests
         Assert.Equal(file, hit.MatchedFields["TargetFilename"]);
         Assert.Contains("https://attack.mitre.org/software/S0002/", hit.References);
 
+        var notes = Path.ChangeExtension(file, ".txt");
+        File.WriteAllText(notes, "analyst notes: the attacker ran sekurlsa::logonpasswords");
+        var quoted = Assert.Single(scanner.ScanFile(notes));
+        Assert.Equal((DetectionSeverity.Medium, true), (quoted.Severity, quoted.MatchedFields.ContainsKey("Quotation")));
+
         var buffer = Encoding.Unicode.GetBytes("memory " + ClamAvTests.Marker.ToLowerInvariant());
         Assert.Equal("GalvaLia_Test_Marker", Assert.Single(scanner.Scan(buffer, buffer.Length, "pid 42", "MemoryOf")).RuleName);
         Assert.Empty(scanner.Scan([1, 2, 3], 3, "pid 43", "MemoryOf"));
