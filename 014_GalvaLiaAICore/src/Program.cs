@@ -263,7 +263,7 @@ public static class Program
         Console.WriteLine($"  Key fingerprint : {fingerprint}");
         Console.WriteLine("  Pipe name       : \\\\.\\pipe\\GalvaLia.Collector.SignedEvents.v1");
         Console.WriteLine($"  Scoring JSONL   : {jsonlPath ?? "(disabled)"}");
-        Console.WriteLine("  ML pipeline     : passthrough stub (real ONNX models land next commit)");
+        Console.WriteLine("  ML pipeline     : ONNX behaviour and anomaly scorers over reasoning windows");
         Console.WriteLine();
         Console.WriteLine("  Press Ctrl+C to quit.");
         Console.WriteLine();

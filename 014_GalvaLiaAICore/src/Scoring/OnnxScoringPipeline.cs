@@ -172,8 +172,10 @@ public sealed class OnnxScoringPipeline : IScoringPipeline, IDisposable
         if (_disposed)
             return;
 
-        _disposed = true;
+        // The stream's Dispose flushes, scoring the windows still open, so it runs before the
+        // pipeline counts as disposed.
         _windows.Dispose();
+        _disposed = true;
         _scorer.Dispose();
     }
 }

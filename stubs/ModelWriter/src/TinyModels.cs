@@ -58,7 +58,7 @@ public static class TinyModels
             g.Msg(1, Node(["X", "W", "B"], ["logits"], "Gemm"));
             g.Msg(1, Node(["logits"], ["probabilities"], "Softmax"));
             g.Str(2, "aegis-behaviour-tiny");
-            g.Msg(5, Tensor("W", [5, 2], Randoms(rng, 10, 1.0f)));
+            g.Msg(5, Tensor("W", [5, 2], Randoms(rng, 10, 0.01f)));
             g.Msg(5, Tensor("B", [2], Randoms(rng, 2, 0.5f)));
             g.Msg(11, ValueInfo("X", [1, 5]));
             g.Msg(12, ValueInfo("probabilities", [1, 2]));
@@ -75,7 +75,7 @@ public static class TinyModels
             g.Msg(1, Node(["X", "W", "B"], ["z"], "Gemm"));
             g.Msg(1, Node(["z"], ["scores"], "Tanh"));
             g.Str(2, "aegis-anomaly-tiny");
-            g.Msg(5, Tensor("W", [5, 1], Randoms(rng, 5, 0.3f)));
+            g.Msg(5, Tensor("W", [5, 1], Randoms(rng, 5, 0.005f)));
             g.Msg(5, Tensor("B", [1], Randoms(rng, 1, 0.1f)));
             g.Msg(11, ValueInfo("X", [1, 5]));
             g.Msg(12, ValueInfo("scores", [1, 1]));

@@ -1,0 +1,15 @@
+#!/usr/bin/env bash
+# Starts GalvaLia.AICore under Wine: writes the stand-in models (stubs/ModelWriter) into content/models/,
+# publishes AICore for Windows and runs it. It waits for the Collector's tim.pub (C:\ProgramData\GalvaLia in the
+# Wine prefix), reads the Collector's pipe and prints and writes (JSONL) each verified, scored event.
+# Extra arguments go to AICore (e.g. --quiet, --pubkey <path>). AICORE_SECONDS bounds the run (default 3600);
+# at its end AICore gets Ctrl+C and prints its verified/failed counts.
+set -euo pipefail
+source "$(dirname "$0")/env.sh"
+cd "$ROOT"
+dotnet run --project stubs/ModelWriter -v q -- "$ROOT/content/models" >/dev/null
+dotnet publish 014_GalvaLiaAICore -nologo -v q -clp:ErrorsOnly -c Debug -r "$RID" --self-contained -o "$PUBLISH/aicore"
+models="$(winepath -w "$ROOT/content/models")"
+jsonl="$(winepath -w "$PUBLISH/aicore-jsonl")"
+exec timeout --signal=INT --kill-after=10 "${AICORE_SECONDS:-3600}" \
+  wine "$PUBLISH/aicore/GalvaLia.AICore.exe" --model-dir "$models" --jsonl-dir "$jsonl" "$@"
