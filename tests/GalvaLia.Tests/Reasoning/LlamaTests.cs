@@ -103,4 +103,17 @@ public class LlamaTests
         Assert.NotEmpty(triaged.Result!.Summary);
         Assert.True(triaged.Outcome!.PromptTokens > 0);
     }
+
+    [Fact]
+    public void ThreadCountIsChosenByTimingPromptReads()
+    {
+        using var models = new TinyModelFolder();
+        using var reasoner = Deep(models);
+
+        var tuning = ReasoningThreadTuner.Tune(reasoner, processors: 4, TestContext.Current.CancellationToken);
+
+        Assert.Contains(tuning.Threads, new[] { 2, 3 });
+        Assert.Equal(new[] { 2, 3 }, tuning.Measured.Select(m => m.Threads));
+        Assert.Contains(TinyModels.BaseFile, tuning.Text);
+    }
 }
