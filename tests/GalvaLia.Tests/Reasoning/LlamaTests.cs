@@ -116,4 +116,32 @@ public class LlamaTests
         Assert.Equal(new[] { 2, 3 }, tuning.Measured.Select(m => m.Threads));
         Assert.Contains(TinyModels.BaseFile, tuning.Text);
     }
+
+    [Fact]
+    public async Task ATriageReadGoesBeforeARunningDeepExplanation()
+    {
+        using var models = new TinyModelFolder();
+        var gate = new InferenceGate(2);
+        using var deep = new LlamaSharpReasoner(new LlmOptions { ModelDirectory = models.Path, ContextSize = 4096 }, gate);
+        deep.Load();
+        using var triager = new LlamaSharpTriager(models.File(TinyModels.TriageFile), gate, 2048u);
+        triager.Load();
+        var c = Candidate(DetectionSeverity.High);
+        Task<TriageOutcome>? triage = null;
+        var ct = TestContext.Current.CancellationToken;
+        // The first generated deep token starts a triage read, between two deep decode steps.
+        deep.Progress += p =>
+        {
+            if (p.Phase == ReasoningPhase.Generating && triage is null)
+                triage = triager.TriageAsync(c.Window.WindowId, "RULES\n- Encoded PowerShell (high)", ct);
+        };
+
+        var explanation = await deep.ExplainAsync(c.Window, c.MatchedSequences, ct).WaitAsync(Bound, ct);
+        var read = await triage!.WaitAsync(Bound, ct);
+
+        Assert.True(explanation.Result.Ok);
+        Assert.True(read.Result.Ok, read.Result.Failure);
+        Assert.Equal(1, gate.Yields);
+        Assert.False(gate.DeepPaused);
+    }
 }
