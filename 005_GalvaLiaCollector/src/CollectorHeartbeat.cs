@@ -60,7 +60,7 @@ public sealed class CollectorHeartbeat : IDisposable
             // The text counts from Sent + 1, so refused beats do not advance it: after 3 accepted
             // and 2 refused, the next one reads "heartbeat 4".
             var envelope = new EventEnvelope(0, DateTimeOffset.UtcNow,
-                EventSourceKind.Internal, EventCategory.Internal, EventSeverity.Informational, _hostName,
+                EventSourceKind.Internal, EventCategory.Unknown, EventSeverity.Info, _hostName,
                 new InternalEventPayload("heartbeat", $"alive; heartbeat {Sent + 1}"));
 
             try

@@ -46,6 +46,7 @@ public sealed class EventSink : IEventSink, IDisposable
     private readonly ManualResetEventSlim _largeFreed = new(false);
 
     private bool _started;
+    private int _disposed;
 
     private long _largeBytes;
     private long _largePeak;
@@ -322,6 +323,13 @@ public sealed class EventSink : IEventSink, IDisposable
         // Dispose is for after the pump has stopped: the lifecycle calls it on
         // every exit path, and disposing a queue the signer still holds turns a
         // fault into a crash -- whichever was installed when it went wrong.
+        // The container disposes the sink once per registration (EventSink and IEventSink), so
+        // only the first call does the work; a second Drain would touch the disposed queue.
+        if (Interlocked.Exchange(ref _disposed, 1) != 0)
+        {
+            return;
+        }
+
         if (Drain(TimeSpan.FromSeconds(5)))
         {
             // The queue and event are disposed only after a successful drain. Otherwise the signer

@@ -109,9 +109,9 @@ public static class Program
             // to unseal.
             var scope = opts.UseLocalMachineScope ? Scope.LocalMachine : Scope.CurrentUser;
             var keyStore = new DpapiKeyStore(
-                overrideDirectory: opts.KeyDirectory,
-                overrideBlobFileName: opts.SealedKeyFile,
-                overridePublicKeyFileName: opts.PublicKeyFile,
+                keyDirectory: opts.KeyDirectory,
+                sealedKeyFilename: opts.SealedKeyFile,
+                publicKeyFilename: opts.PublicKeyFile,
                 scope: scope);
 
             // Load or generate the Ed25519 keypair.  The private key is plaintext only
@@ -151,7 +151,7 @@ public static class Program
             var opts = sp.GetRequiredService<IOptions<CollectorOptions>>().Value.Filter;
             return new FrequencyFilter(
                 window:        TimeSpan.FromSeconds(opts.FrequencyWindowSeconds),
-                maxPerProcess: opts.FrequencyMaxPerProcess);
+                maxPerKey:     opts.FrequencyMaxPerProcess);
         });
         host.Services.AddSingleton(sp =>
         {

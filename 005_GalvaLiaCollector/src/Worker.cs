@@ -445,8 +445,8 @@ public sealed class Worker : BackgroundService
         // Every internal event uses category Unknown and severity Info. Consumers tell them apart
         // by the payload's Operation string.
         var envelope = new EventEnvelope(
-            SequenceNumber: 0,                                                // assigned by integrity
-            TimestampUtc: DateTimeOffset.UtcNow,
+            Sequence: 0,                                                // assigned by integrity
+            Timestamp: DateTimeOffset.UtcNow,
             Source: EventSourceKind.Internal,
             Category: EventCategory.Unknown,
             Severity: EventSeverity.Info,
@@ -470,8 +470,8 @@ public sealed class Worker : BackgroundService
     private void EmitInternal(string operation, string message)
     {
         var envelope = new EventEnvelope(
-            SequenceNumber: 0,
-            TimestampUtc: DateTimeOffset.UtcNow,
+            Sequence: 0,
+            Timestamp: DateTimeOffset.UtcNow,
             Source: EventSourceKind.Internal,
             Category: EventCategory.Unknown,
             Severity: EventSeverity.Info,
@@ -480,8 +480,15 @@ public sealed class Worker : BackgroundService
 
         try
         {
-            // Like the startup event, internal events are signed and published directly. At
-            // shutdown this is what lets one event follow the drained queue.
+            // Internal events go through the sink's single signer thread, so they take their
+            // sequence numbers in the order they reach the pipe. Only once the queue has been
+            // drained (at shutdown) does the sink refuse them; with its signer ended they are then
+            // signed and published directly, which is what lets one event follow the drained queue.
+            if (_sink.SubmitUnfiltered(envelope))
+            {
+                return;
+            }
+
             var signed = _integrity.SignEvent(envelope);
             _pipeServer.Publish(signed);
         }

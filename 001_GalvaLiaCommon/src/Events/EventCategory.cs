@@ -19,4 +19,7 @@ public enum EventCategory
     Pipe,
     Wmi,
     Driver,
+    Persistence,
+    AppDefense,
+    FileEvasion,
 }

@@ -16,4 +16,5 @@ public enum EventSourceKind
     Sysmon, // Event ID 1-30 via EvtSubscribe (AEGIS-007)
     WfpCallout,
     Internal = 99, // GalvaLia's own operational events (AEGIS-006b heartbeat, etc.)
+    Wmi,
 }

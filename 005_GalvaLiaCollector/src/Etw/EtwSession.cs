@@ -397,15 +397,15 @@ public sealed class EtwSession : IDisposable
             ProcessId: data.ProcessID,
             ParentProcessId: data.ParentID,
             Operation: "start",
-            ImagePath: data.ImageFileName ?? string.Empty,
+            ImageName: data.ImageFileName ?? string.Empty,
             CommandLine: data.CommandLine,
-            CurrentDirectory: null,
+            UserName: string.Empty,
             SessionId: data.SessionID,
-            ResolvedImagePath: resolved,
-            ImagePathSource: source);
+            ImagePath: resolved,
+            PathSource: source);
 
-        SubmitEnrichable(data, EventCategory.Process, EventSourceKind.Etw,
-            EventSeverity.Informational, payload, resolved, source);
+        SubmitEnrichable(data, EventCategory.Process, EventSourceKind.EtwKernelProcess,
+            EventSeverity.Info, payload, resolved, source);
     }
 
     private void OnProcessStop(ProcessTraceData data)
@@ -414,20 +414,20 @@ public sealed class EtwSession : IDisposable
             ProcessId: data.ProcessID,
             ParentProcessId: data.ParentID,
             Operation: "stop",
-            ImagePath: data.ImageFileName ?? string.Empty,
+            ImageName: data.ImageFileName ?? string.Empty,
             CommandLine: null,
-            CurrentDirectory: null,
+            UserName: string.Empty,
             SessionId: data.SessionID);
 
-        Submit(data, EventCategory.Process, EventSourceKind.Etw,
-            EventSeverity.Debug, payload);
+        Submit(data, EventCategory.Process, EventSourceKind.EtwKernelProcess,
+            EventSeverity.Info, payload);
     }
 
     private void OnImageLoad(ImageLoadTraceData data)
     {
         var payload = new ImageEventPayload(
             ProcessId: data.ProcessID,
-            ImageFileName: Path.GetFileName(data.FileName) ?? string.Empty,
+            ImageName: Path.GetFileName(data.FileName) ?? string.Empty,
             ImagePath: data.FileName ?? string.Empty,
             ImageBase: data.ImageBase,
             ImageSize: (ulong)data.ImageSize);
@@ -435,10 +435,10 @@ public sealed class EtwSession : IDisposable
         // An image load in the System process (pid 4) is a driver — worth flagging.
         var severity = data.ProcessID == 4
             ? EventSeverity.Warning
-            : EventSeverity.Debug;
+            : EventSeverity.Info;
 
-        SubmitEnrichable(data, EventCategory.Image, EventSourceKind.Driver,
-            severity, payload, data.FileName, ImagePathSource.Symbolic);
+        SubmitEnrichable(data, EventCategory.Image, EventSourceKind.EtwKernelImage,
+            severity, payload, data.FileName, ImagePathSource.Kernel);
     }
 
     private void OnRegistrySetValue(RegistryTraceData data)
@@ -461,16 +461,16 @@ public sealed class EtwSession : IDisposable
         var payload = new RegistryEventPayload(
             ProcessId: data.ProcessID,
             Operation: op,
-            TargetObject: data.KeyName ?? string.Empty,
+            KeyPath: data.KeyName ?? string.Empty,
             ValueName: data.ValueName,
-            Details: null);
+            ValueData: null);
 
         // Autorun persistence is worth flagging even without a rule match.
         var severity = IsAutorunKey(data.KeyName)
             ? EventSeverity.Warning
-            : EventSeverity.Debug;
+            : EventSeverity.Info;
 
-        Submit(data, EventCategory.Registry, EventSourceKind.EtwRegistry, severity, payload);
+        Submit(data, EventCategory.Registry, EventSourceKind.EtwKernelRegistry, severity, payload);
     }
 
     private static bool IsAutorunKey(string? keyName)
@@ -481,11 +481,11 @@ public sealed class EtwSession : IDisposable
         var payload = new FileEventPayload(
             ProcessId: data.ProcessID,
             Operation: "create",
-            TargetFilename: data.FileName ?? string.Empty,
+            Path: data.FileName ?? string.Empty,
             Disposition: FileDisposition.FromNt((int)data.CreateDisposition));
 
-        Submit(data, EventCategory.File, EventSourceKind.EtwFile,
-            EventSeverity.Debug, payload);
+        Submit(data, EventCategory.File, EventSourceKind.EtwKernelFile,
+            EventSeverity.Info, payload);
     }
 
     // ------------------------------------------------------------------
@@ -513,9 +513,9 @@ public sealed class EtwSession : IDisposable
         // assembler.
         var part = new ScriptBlockPart(
             ProcessId: data.ProcessID,
-            Id: PayloadString(data, "ScriptBlockId"),
-            Number: PayloadInt(data, "MessageNumber"),
-            Total: PayloadInt(data, "MessageTotal"),
+            ScriptBlockId: PayloadString(data, "ScriptBlockId"),
+            MessageNumber: PayloadInt(data, "MessageNumber"),
+            MessageTotal: PayloadInt(data, "MessageTotal"),
             Text: text,
             Written: Delivered(data));
 
@@ -554,20 +554,20 @@ public sealed class EtwSession : IDisposable
 
             var payload = new PowerShellEventPayload(
                 ProcessId: block.ProcessId,
-                EventKind: "scriptblock",
-                ScriptBlockText: block.Text);
+                Operation: "scriptblock",
+                ScriptBlockSummary: block.Text);
 
             // Id 0 is the value every envelope here is created with; no id is assigned in this
             // class.
             var envelope = new EventEnvelope(
-                Id: 0,
+                Sequence: 0,
                 // Taken from the event, not now: buffered and flushed at
                 // shutdown these blocks would otherwise carry misleading times.
                 Timestamp: block.Written,
-                Source: EventSourceKind.PowerShell,
+                Source: EventSourceKind.EtwPowerShell,
                 Category: EventCategory.PowerShell,
-                Severity: EventSeverity.Informational,
-                Host: _hostName,
+                Severity: EventSeverity.Info,
+                HostName: _hostName,
                 Payload: payload);
 
             _sink.Submit(envelope);
@@ -602,12 +602,12 @@ public sealed class EtwSession : IDisposable
         EventPayload payload)
     {
         var envelope = new EventEnvelope(
-            Id: 0,
+            Sequence: 0,
             Timestamp: Delivered(data),
             Source: source,
             Category: category,
             Severity: severity,
-            Host: _hostName,
+            HostName: _hostName,
             Payload: payload);
 
         _sink.Submit(envelope);
@@ -630,12 +630,12 @@ public sealed class EtwSession : IDisposable
         ImagePathSource pathSource)
     {
         var envelope = new EventEnvelope(
-            Id: 0,
+            Sequence: 0,
             Timestamp: Delivered(data),
             Source: source,
             Category: category,
             Severity: severity,
-            Host: _hostName,
+            HostName: _hostName,
             Payload: payload);
 
         if (_enrichment is null)
@@ -809,12 +809,12 @@ public sealed class EtwSession : IDisposable
                     // The gap is also emitted as an internal event, so detection consumers see
                     // that coverage was missing, not just the log.
                     _owner._sink.Submit(new EventEnvelope(
-                        Id: 0,
+                        Sequence: 0,
                         Timestamp: DateTimeOffset.UtcNow,
                         Source: EventSourceKind.Internal,
-                        Category: EventCategory.Internal,
+                        Category: EventCategory.Unknown,
                         Severity: EventSeverity.Warning,
-                        Host: _owner._hostName,
+                        HostName: _owner._hostName,
                         Payload: new InternalEventPayload(
                             "etw_session_restarted",
                             $"ETW session {Name} ended without a stop request at {lostAt:O} " +

@@ -62,7 +62,7 @@ public sealed class TwoStageFilter
         }
 
         // Driver-originated events always pass.
-        if (envelope.Source == EventSourceKind.Driver)
+        if (envelope.Source == EventSourceKind.WfpCallout)
         {
             _stats.IncrementSubmitted(envelope.Category);
             return true;
@@ -97,7 +97,7 @@ public sealed class TwoStageFilter
             return true;
         }
         // Elevated severity always passes.
-        if (envelope.Severity == EventSeverity.High)
+        if (envelope.Severity == EventSeverity.Warning)
         {
             _stats.IncrementSubmitted(envelope.Category);
             return true;
@@ -133,7 +133,7 @@ public sealed class TwoStageFilter
         }
         // Stage 3: PID-based sampling.
         // Medium severity is sampled at twice the current rate.
-        double samplingRate = envelope.Severity == EventSeverity.Medium
+        double samplingRate = envelope.Severity == EventSeverity.Notice
             ? Math.Min(1.0, _sampler.CurrentRate * 2.0)
             : _sampler.CurrentRate;
 
@@ -197,7 +197,7 @@ public sealed class TwoStageFilter
 
         // Without an original name, only a kernel-verified path is trusted. Any other path source
         // leaves the match untrusted, so the event is submitted.
-        if (payload.PathSource != ImagePathSource.KernelVerified || string.IsNullOrWhiteSpace(payload.ImagePath))
+        if (payload.PathSource != ImagePathSource.Kernel || string.IsNullOrWhiteSpace(payload.ImagePath))
         {
             return false;
         }

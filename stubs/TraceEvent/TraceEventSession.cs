@@ -1,0 +1,228 @@
+// Stand-in for the Microsoft.Diagnostics.Tracing.TraceEvent package's TraceEventSession and
+// ETWTraceEventSource, for builds where ETW cannot be consumed (Wine refuses OpenTrace). Only the
+// members the Collector's EtwSession calls. With the kernel Process keyword enabled, Process() polls
+// the real process list (Toolhelp32 snapshots) and raises ProcessStart for every process that
+// appears after the provider was enabled and ProcessStop for every one that goes away. Nothing is
+// raised for image loads, registry, file I/O or manifest providers: they cannot be seen without ETW.
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+using Microsoft.Diagnostics.Tracing.Parsers;
+using Microsoft.Diagnostics.Tracing.Parsers.Kernel;
+
+namespace Microsoft.Diagnostics.Tracing.Session
+{
+    [Flags]
+    public enum TraceEventSessionOptions
+    {
+        Create = 1,
+        Attach = 2,
+    }
+
+    public sealed class TraceEventSession : IDisposable
+    {
+        private static readonly ConcurrentDictionary<string, TraceEventSession> Active = new(StringComparer.OrdinalIgnoreCase);
+
+        public TraceEventSession(string sessionName, TraceEventSessionOptions options = TraceEventSessionOptions.Create)
+        {
+            SessionName = sessionName;
+            // Attach joins a live session of the same name in this process, as ETW would.
+            if ((options & TraceEventSessionOptions.Attach) != 0 && Active.TryGetValue(sessionName, out var live))
+                Source = live.Source;
+            else
+                Source = new ETWTraceEventSource();
+            Active[sessionName] = this;
+        }
+
+        public string SessionName { get; }
+        public ETWTraceEventSource Source { get; }
+        public int BufferSizeMB { get; set; } = 64;
+        public int BufferQuantumKB { get; set; } = 64;
+        public bool StopOnDispose { get; set; }
+
+        /// <summary>The poller loses nothing to buffers.</summary>
+        public int EventsLost => 0;
+
+        public static TraceEventSession? GetActiveSession(string sessionName)
+            => Active.TryGetValue(sessionName, out var session) ? session : null;
+
+        /// <summary>Manifest providers are not visible here; the call is accepted and nothing arrives.</summary>
+        public bool EnableProvider(string providerName, TraceEventLevel providerLevel = TraceEventLevel.Verbose,
+            ulong matchAnyKeywords = ulong.MaxValue) => true;
+
+        public bool EnableKernelProvider(KernelTraceEventParser.Keywords flags,
+            KernelTraceEventParser.Keywords stackCapture = KernelTraceEventParser.Keywords.None)
+        {
+            if ((flags & KernelTraceEventParser.Keywords.Process) != 0)
+                Source.WatchProcesses();
+            return true;
+        }
+
+        /// <summary>Events are raised as they are polled; there is nothing buffered to flush.</summary>
+        public void Flush() { }
+
+        public bool Stop(bool noThrow = false)
+        {
+            Active.TryRemove(new KeyValuePair<string, TraceEventSession>(SessionName, this));
+            Source.StopProcessing();
+            return true;
+        }
+
+        public void Dispose()
+        {
+            if (StopOnDispose) Stop();
+            else Active.TryRemove(new KeyValuePair<string, TraceEventSession>(SessionName, this));
+        }
+    }
+}
+
+namespace Microsoft.Diagnostics.Tracing
+{
+    public sealed class ETWTraceEventSource
+    {
+        private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(100);
+        private readonly ManualResetEventSlim _stopped = new(false);
+        private Dictionary<int, ProcessTraceData>? _known;
+
+        public KernelTraceEventParser Kernel { get; } = new();
+        public DynamicTraceEventParser Dynamic { get; } = new();
+
+        /// <summary>Takes the baseline: processes already running are not reported as started.</summary>
+        internal void WatchProcesses() => _known ??= ProcessList.Snapshot();
+
+        internal void StopProcessing() => _stopped.Set();
+
+        /// <summary>Delivers events on the calling thread until the session is stopped.</summary>
+        public bool Process()
+        {
+            while (!_stopped.Wait(PollInterval))
+            {
+                if (_known is null) continue;
+                var now = ProcessList.Snapshot();
+                foreach (var seen in now.Values.ToList())
+                {
+                    if (_known.TryGetValue(seen.ProcessID, out var old) && old.ImageFileName == seen.ImageFileName)
+                    {
+                        now[seen.ProcessID] = old;
+                        continue;
+                    }
+                    if (old is not null) Kernel.RaiseProcessStop(old);
+                    var started = ProcessList.WithDetails(seen);
+                    now[seen.ProcessID] = started;
+                    Kernel.RaiseProcessStart(started);
+                }
+                foreach (var (pid, gone) in _known)
+                    if (!now.ContainsKey(pid))
+                        Kernel.RaiseProcessStop(new ProcessTraceData
+                        {
+                            ProcessID = gone.ProcessID, ParentID = gone.ParentID, ImageFileName = gone.ImageFileName,
+                            SessionID = gone.SessionID, ProviderName = gone.ProviderName, TimeStamp = DateTime.Now,
+                        });
+                _known = now;
+            }
+            return true;
+        }
+    }
+
+    /// <summary>The process list through Toolhelp32, with command line and session read per process.</summary>
+    internal static class ProcessList
+    {
+        public static Dictionary<int, ProcessTraceData> Snapshot()
+        {
+            var result = new Dictionary<int, ProcessTraceData>();
+            nint snap = CreateToolhelp32Snapshot(SnapProcess, 0);
+            if (snap == -1) return result;
+            try
+            {
+                var entry = new ProcessEntry32 { Size = (uint)Marshal.SizeOf<ProcessEntry32>() };
+                for (bool ok = Process32FirstW(snap, ref entry); ok; ok = Process32NextW(snap, ref entry))
+                {
+                    var data = new ProcessTraceData
+                    {
+                        ProcessID = (int)entry.ProcessId,
+                        ParentID = (int)entry.ParentProcessId,
+                        ImageFileName = entry.ExeFile,
+                        ProviderName = "MSNT_SystemTrace",
+                        TimeStamp = DateTime.Now,
+                    };
+                    result[data.ProcessID] = data;
+                }
+            }
+            finally { CloseHandle(snap); }
+            return result;
+        }
+
+        public static ProcessTraceData WithDetails(ProcessTraceData data) => new()
+        {
+            ProcessID = data.ProcessID,
+            ParentID = data.ParentID,
+            ImageFileName = data.ImageFileName,
+            ProviderName = data.ProviderName,
+            TimeStamp = data.TimeStamp,
+            CommandLine = CommandLineOf(data.ProcessID),
+            SessionID = ProcessIdToSessionId((uint)data.ProcessID, out uint session) ? (int)session : 0,
+        };
+
+        private static string? CommandLineOf(int pid)
+        {
+            nint process = OpenProcess(QueryLimitedInformation, false, (uint)pid);
+            if (process == 0) return null;
+            try
+            {
+                var buffer = new byte[8192];
+                if (NtQueryInformationProcess(process, ProcessCommandLineInformation, buffer, buffer.Length, out _) != 0)
+                    return null;
+                // UNICODE_STRING { ushort Length; ushort MaximumLength; (pad) nint Buffer }, text after it.
+                int length = BitConverter.ToUInt16(buffer, 0);
+                unsafe
+                {
+                    fixed (byte* start = buffer)
+                    {
+                        nint text = *(nint*)(start + nint.Size);
+                        return length == 0 || text == 0 ? null : Marshal.PtrToStringUni(text, length / 2);
+                    }
+                }
+            }
+            finally { CloseHandle(process); }
+        }
+
+        private const uint SnapProcess = 0x2;
+        private const uint QueryLimitedInformation = 0x1000;
+        private const int ProcessCommandLineInformation = 60;
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct ProcessEntry32
+        {
+            public uint Size;
+            public uint Usage;
+            public uint ProcessId;
+            public nint DefaultHeapId;
+            public uint ModuleId;
+            public uint Threads;
+            public uint ParentProcessId;
+            public int PriorityClassBase;
+            public uint Flags;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string ExeFile;
+        }
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern nint CreateToolhelp32Snapshot(uint flags, uint processId);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool Process32FirstW(nint snapshot, ref ProcessEntry32 entry);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool Process32NextW(nint snapshot, ref ProcessEntry32 entry);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern nint OpenProcess(uint access, bool inherit, uint processId);
+
+        [DllImport("kernel32.dll")]
+        private static extern bool CloseHandle(nint handle);
+
+        [DllImport("kernel32.dll")]
+        private static extern bool ProcessIdToSessionId(uint processId, out uint sessionId);
+
+        [DllImport("ntdll.dll")]
+        private static extern int NtQueryInformationProcess(nint process, int infoClass, byte[] info, int length, out int returned);
+    }
+}
