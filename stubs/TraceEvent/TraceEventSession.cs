@@ -136,6 +136,8 @@ namespace Microsoft.Diagnostics.Tracing
                 var entry = new ProcessEntry32 { Size = (uint)Marshal.SizeOf<ProcessEntry32>() };
                 for (bool ok = Process32FirstW(snap, ref entry); ok; ok = Process32NextW(snap, ref entry))
                 {
+                    // A process still being created has no name yet; it is taken on the next poll.
+                    if (string.IsNullOrEmpty(entry.ExeFile)) continue;
                     var data = new ProcessTraceData
                     {
                         ProcessID = (int)entry.ProcessId,
