@@ -11,4 +11,4 @@ if [[ "${1:-}" =~ ^[0-9]+$ ]]; then seconds=$1; shift; fi
 dotnet publish 005_GalvaLiaCollector -nologo -v q -clp:ErrorsOnly -c Release -r "$RID" --self-contained \
   -o "$PUBLISH/collector" || exit 1
 source "$ROOT/scripts/wine-up.sh"
-timeout --foreground -s INT -k 15 "$seconds" wine "$PUBLISH/collector/GalvaLia.Collector.exe" "$@"
+timeout --foreground --preserve-status -s INT -k 15 "$seconds" wine "$PUBLISH/collector/GalvaLia.Collector.exe" "$@"

@@ -164,32 +164,37 @@ namespace Microsoft.Diagnostics.Tracing
             SessionID = ProcessIdToSessionId((uint)data.ProcessID, out uint session) ? (int)session : 0,
         };
 
+        /// <summary>The command line from the process's PEB (RTL_USER_PROCESS_PARAMETERS.CommandLine, x64 layout).</summary>
         private static string? CommandLineOf(int pid)
         {
-            nint process = OpenProcess(QueryLimitedInformation, false, (uint)pid);
+            nint process = OpenProcess(QueryInformation | VmRead, false, (uint)pid);
             if (process == 0) return null;
             try
             {
-                var buffer = new byte[8192];
-                if (NtQueryInformationProcess(process, ProcessCommandLineInformation, buffer, buffer.Length, out _) != 0)
+                var basic = new byte[48];
+                if (NtQueryInformationProcess(process, ProcessBasicInformation, basic, basic.Length, out _) != 0)
                     return null;
-                // UNICODE_STRING { ushort Length; ushort MaximumLength; (pad) nint Buffer }, text after it.
-                int length = BitConverter.ToUInt16(buffer, 0);
-                unsafe
-                {
-                    fixed (byte* start = buffer)
-                    {
-                        nint text = *(nint*)(start + nint.Size);
-                        return length == 0 || text == 0 ? null : Marshal.PtrToStringUni(text, length / 2);
-                    }
-                }
+                nint peb = (nint)BitConverter.ToInt64(basic, 8);
+                var parameters = Read(process, peb + 0x20, 8);
+                if (parameters is null) return null;
+                var commandLine = Read(process, (nint)BitConverter.ToInt64(parameters) + 0x70, 16);
+                if (commandLine is null) return null;
+                int length = BitConverter.ToUInt16(commandLine, 0);
+                var text = length == 0 ? null : Read(process, (nint)BitConverter.ToInt64(commandLine, 8), length);
+                return text is null ? null : System.Text.Encoding.Unicode.GetString(text);
             }
             finally { CloseHandle(process); }
         }
 
+        private static byte[]? Read(nint process, nint address, int length)
+        {
+            var buffer = new byte[length];
+            return ReadProcessMemory(process, address, buffer, length, out nint read) && read == length ? buffer : null;
+        }
+
         private const uint SnapProcess = 0x2;
-        private const uint QueryLimitedInformation = 0x1000;
-        private const int ProcessCommandLineInformation = 60;
+        private const uint QueryInformation = 0x400, VmRead = 0x10;
+        private const int ProcessBasicInformation = 0;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct ProcessEntry32
@@ -220,6 +225,9 @@ namespace Microsoft.Diagnostics.Tracing
 
         [DllImport("kernel32.dll")]
         private static extern bool CloseHandle(nint handle);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool ReadProcessMemory(nint process, nint address, byte[] buffer, nint size, out nint read);
 
         [DllImport("kernel32.dll")]
         private static extern bool ProcessIdToSessionId(uint processId, out uint sessionId);

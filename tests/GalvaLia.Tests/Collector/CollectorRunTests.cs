@@ -60,6 +60,8 @@ public class CollectorRunTests
             Assert.All(events, e => Assert.True(verifier.Verify(e.CanonicalEnvelopeBytes(), e.Signature)));
             Assert.Equal(-1, TelemetryIntegrityModule.VerifyChain(events, verifier));
             Assert.Contains(events, e => e.Envelope.Payload is InternalEventPayload { Operation: "startup" });
+            var start = events.Select(e => e.Envelope.Payload).OfType<ProcessEventPayload>().Single(p => p.ProcessId == child.Id);
+            Assert.EndsWith(@"\cmd.exe", start.ImagePath, StringComparison.OrdinalIgnoreCase);
         }
         finally
         {
