@@ -15,6 +15,6 @@ public enum EventSourceKind
     EtwPowerShell,
     Sysmon, // Event ID 1-30 via EvtSubscribe (AEGIS-007)
     WfpCallout,
-    Internal = 99, // GalvaLia's own operational events (AEGIS-006b heartbeat, etc.)
     Wmi,
+    Internal = 99, // GalvaLia's own operational events (AEGIS-006b heartbeat, etc.)
 }
