@@ -6,15 +6,11 @@ using System.Text.Json.Serialization;
 using GalvaLia.Common.Events;
 using GalvaLia.Detection.Abstractions;
 using GalvaLia.Detection.ClamAV;
-using GalvaLia.Detection.Llm.ReasoningCore;
 using GalvaLia.Detection.Reasoning;
 using GalvaLia.AICore.Scoring;
 using GalvaLia.Detection.Sigma;
 using GalvaLia.Detection.Yara;
 using GalvaLia.Engine.Contract;
-using GalvaLia.Response.Lifecycle;
-using GalvaLia.Response.Process;
-using GalvaLia.Response.Report;
 using Microsoft.Extensions.Logging;
 
 namespace GalvaLia.Engine;
@@ -282,7 +278,7 @@ public sealed partial class EngineHost : IDisposable
 
     private sealed record PendingResponse(ReasoningCandidate Candidate, DetectionRecord Record, DetectionSeverity Presented, DateTimeOffset Formed) : ResponseWork;
 
-    private sealed partial record EarlyContainment(
+    private sealed record EarlyContainment(
         Detection.Abstractions.DetectionResult Hit,
         DetectionSubject Subject,
         DateTimeOffset Activity,

@@ -31,11 +31,6 @@ public sealed partial class EngineHost : IDisposable
         public Timer? Ticker;
     }
 
-    private sealed partial record EarlyContainment(
-        DetectionHit Hit, DetectionSubject Subject, DateTimeOffset Activity,
-        long Sequence, DetectionSeverity Severity, ProvisionalIncident Tree,
-        bool AtStart) : ResponseWork;
-
     /// <summary>
     /// Result of containing an early threat. At and Activity are separate times, so neither stands
     /// in for the other.

@@ -20,7 +20,7 @@ public sealed partial class EngineHost : IDisposable
             var supplied = factory();
             // Only a supplied reasoner that also implements IPrefillProbe gets a probe; otherwise
             // null is passed to the tuner.
-            await TuneReasoningThreadsAsync(supplied as IPrefillProbe, cancellationToken).ConfigureAwait(false);
+            await MeasureReasoningThreadsAsync(supplied as IPrefillProbe, cancellationToken).ConfigureAwait(false);
             if (suppliedTriager is not null)
                 StartTriage(suppliedTriager, "supplied triager");
             else
@@ -56,7 +56,7 @@ public sealed partial class EngineHost : IDisposable
             // Triage loads after the deep model so a deep-model load failure skips it; a triage
             // failure returns null and never aborts the deep tier.
             var triager = await LoadTriageAsync(llm, cancellationToken).ConfigureAwait(false);
-            await TuneReasoningThreadsAsync(reasoner, cancellationToken).ConfigureAwait(false);
+            await MeasureReasoningThreadsAsync(reasoner, cancellationToken).ConfigureAwait(false);
             // When triage is null, LoadTriageAsync has already set its off state and reason.
             if (triager is not null)
                 StartTriage(triager, _triageModel);

@@ -39,7 +39,7 @@ public sealed partial class EngineHost : IDisposable
                 // The measurement runs on the thread pool so the startup caller is not blocked
                 // while timing.
                 ThreadTuning tuning = await Task.Run(
-                    () => ThreadTuner.Measure(probe, processors, cancellationToken),
+                    () => ReasoningThreadTuner.Tune(probe, processors, cancellationToken),
                     cancellationToken).ConfigureAwait(false);
                 // The gate may be absent; the measured text is still recorded either way.
                 _inferenceGate?.Retune(tuning.Threads);

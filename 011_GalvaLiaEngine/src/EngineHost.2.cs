@@ -15,9 +15,9 @@ public sealed partial class EngineHost : IDisposable
 
         // The incidents recorded against this path.
         var held = Journal.Snapshot()
-            .Where(r => NamesFile(r.ImagePath, path)
-                        || r.Hits.Any(h => NamesFile(h.Explanation, path))
-                        || NamesFile(r.Title, path))
+            .Where(r => NamesFile(r.SubjectPath, path)
+                        || r.Hits.Any(h => NamesFile(h.DegradationReason, path))
+                        || NamesFile(r.RenderedWindow, path))
             .ToList();
 
         // For a file, whether nothing floors it; for a path that is gone, whether anything recorded under it is
@@ -43,7 +43,7 @@ public sealed partial class EngineHost : IDisposable
                      .Where(r => r.QuarantineId.Length > 0 && !r.QuarantineReleased)
                      .Select(r => r.QuarantineId).Distinct(StringComparer.Ordinal))
         {
-            var result = ReleaseQuarantine(quarantineId, caller, releasedOnly: false, asCaller: asCaller);
+            var result = ReleaseQuarantine(quarantineId, caller, delete: false, asCaller: asCaller);
             // Stops at the first restore that fails, before anything is erased; quarantine entries
             // already restored in this loop stay restored.
             if (!result.Ok)

@@ -4,19 +4,13 @@ using System.Globalization;
 using System.Net.Sockets;
 using GalvaLia.AICore.Scoring;
 using GalvaLia.Common.Events;
-using GalvaLia.Common.Security;
 using GalvaLia.Detection.Abstractions;
 using GalvaLia.Detection.ClamAV;
 using GalvaLia.Detection.Llm;
-using GalvaLia.Detection.Llm.Completion;
 using GalvaLia.Detection.Reasoning;
 using GalvaLia.Detection.Sigma;
 using GalvaLia.Detection.Yara;
 using GalvaLia.Engine.Contract;
-using GalvaLia.Engine.Diagnostics;
-using GalvaLia.Reasoning.Contract;
-using GalvaLia.Reasoning.Grounding;
-using GalvaLia.Reasoning.Llm;
 using GalvaLia.Reasoning.Schema;
 using GalvaLia.Reasoning.Windowizing;
 using GalvaLia.Response;
@@ -685,7 +679,7 @@ private ValueTuple<double?, double?> TakeLatency(ReasoningWindow window, DateTim
         }
 
         // Every tick: an offered action is only meaningful while it still holds.
-        RefreshOfferedActions(reset: false);
+        RefreshOfferedActions(force: false);
     }
 
     /// <summary>
@@ -756,7 +750,7 @@ private ValueTuple<double?, double?> TakeLatency(ReasoningWindow window, DateTim
             return 0;
         }
         var subject = Journal.Snapshot()
-            .Where(r => r.SuspensionId is not null && r.SuspensionSubject != ResponsePoint.NotOffered)
+            .Where(r => r.SuspensionId is not null && !r.SuspensionReleased)
             .ToList();
         if (subject.Count == 0)
         {
@@ -777,7 +771,6 @@ private ValueTuple<double?, double?> TakeLatency(ReasoningWindow window, DateTim
             Journal.Revise(r.Id, rec => rec with
             {
                 SuspensionReleased = true,
-                SuspensionSubject = ended ? ResponsePoint.Gone : ResponsePoint.NotOffered,
                 ResponseOutcome = act,
                 ResponseDetail =
                     $"outside this console at {release.At:yyyy-MM-dd HH:mm:ss}. The detection still stands."

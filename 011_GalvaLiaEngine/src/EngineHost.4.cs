@@ -1,7 +1,6 @@
 using System.Runtime;
 using System.Text.RegularExpressions;
 using GalvaLia.Common.Events;
-using GalvaLia.Common.Paths;
 using GalvaLia.Detection.Abstractions;
 using GalvaLia.Detection.ClamAV;
 using GalvaLia.Detection.Llm;
@@ -112,7 +111,7 @@ public sealed partial class EngineHost : IDisposable
             QueueDepth = core is null ? 0 : (int)core.StillQueued,
             QueueRunning = core is null ? 0 : (int)core.Running,
             RuleCensus = census,
-            ScanQueueState = (_watcher?.QueueStatus.State ?? ScanQueueState.On).ToString().ToLowerInvariant(),
+            ScanQueueState = (_watcher?.QueueStatus.State ?? ScanQueueState.Healthy).ToString().ToLowerInvariant(),
             ScanQueueDetail = _watcher?.QueueStatus.Detail ?? "",
             ScanDropped = _watcher?.QueueStatus.Dropped ?? 0,
             FilesScanned = _watcher?.FilesScanned ?? 0,
@@ -459,7 +458,7 @@ public sealed partial class EngineHost : IDisposable
         // Only unloadable rules whose category has Missing telemetry are named. A rule off for
         // another reason is left out, so the operator is not sent looking for telemetry.
         var lost = rules.Unloadable
-            .Where(r => telemetry.StateFor(r.LogsourceCategory, out _) == SourceState.Missing)
+            .Where(r => telemetry.StateFor(r.LogsourceCategory, out _) == SourceState.Absent)
             .ToList();
         if (lost.Count == 0)
         {
@@ -690,7 +689,7 @@ public sealed partial class EngineHost : IDisposable
     {
         // With nothing needing Sysmon, or Sysmon missing, the flow has nothing to judge here. A
         // missing Sysmon is reported by SysmonScope.
-        if (requiredSysmonIds == 0 || sysmon == SourceState.Missing)
+        if (requiredSysmonIds == 0 || sysmon == SourceState.Absent)
         {
             return ("live", "");
         }
@@ -748,7 +747,7 @@ public sealed partial class EngineHost : IDisposable
         {
             return ("live", "no rule needs Sysmon");
         }
-        if (telemetry.Sysmon == SourceState.Missing)
+        if (telemetry.Sysmon == SourceState.Absent)
         {
             // Already reported as its own subsystem; this is the consequence.
             return ("degraded",
@@ -814,9 +813,9 @@ public sealed partial class EngineHost : IDisposable
     /// itself or by a signed application.
     /// </summary>
     internal static string DescribeHeldByWindows(UnknownFiles unknown)
-        => DescribeHeld(unknown, HolderVerdict.Windows, unknown.HeldByWindows,
+        => DescribeHeld(unknown, HolderVerdict.HeldByWindows, unknown.HeldByWindows,
                "held open by Windows itself and cannot be read")
-           + DescribeHeld(unknown, HolderVerdict.SignedApplication, unknown.HeldBySignedApplication,
+           + DescribeHeld(unknown, HolderVerdict.HeldBySignedApplication, unknown.HeldBySignedApplication,
                "held open by signed applications and cannot be read until they let go");
 
     private static string DescribeHeld(UnknownFiles unknown, HolderVerdict holder, long count, string what)

@@ -86,7 +86,7 @@ public sealed partial class EngineHost : IDisposable
             status.State switch
             {
                 GalvaLia.Detection.ClamAV.ScanQueueState.CatchingUp => "catching up",
-                GalvaLia.Detection.ClamAV.ScanQueueState.Degraded => "degraded",
+                GalvaLia.Detection.ClamAV.ScanQueueState.Dropped => "degraded",
                 _ => "live"
             },
             status.Detail);

@@ -384,10 +384,22 @@ public sealed partial class EngineHost : IDisposable
 
         var updated = Journal.Revise(windowId, r => r with
         {
-            State = result.Outcome == ExplanationOutcome.Explained ? ExplanationState.Explained : ExplanationState.Unavailable,
-            StateDetail = result.Detail,
+            State = result.Outcome switch
+            {
+                ExplanationOutcome.Explained => ExplanationState.Explained,
+                ExplanationOutcome.NotEscalated => ExplanationState.NotEscalated,
+                ExplanationOutcome.DroppedUnderLoad => ExplanationState.Dropped,
+                ExplanationOutcome.Failed or ExplanationOutcome.ContractBroken => ExplanationState.Failed,
+                _ => ExplanationState.Unavailable,
+            },
+            StateDetail = result.Detail ?? "",
             InferenceSeconds = result.InferenceSeconds,
             PromptTokens = result.PromptTokens,
+            // The model's answer itself: what the analyst reads on the record.
+            ModelVerdict = result.Verdict?.Verdict ?? r.ModelVerdict,
+            ModelTechnique = result.Verdict?.MitreTechnique ?? r.ModelTechnique,
+            ModelConfidence = result.Verdict?.Confidence ?? r.ModelConfidence,
+            Storyline = result.Verdict?.Storyline ?? r.Storyline,
         });
         // Null means the journal no longer holds this id; timing is not updated for it.
         if (updated is null)
@@ -458,7 +470,7 @@ public sealed partial class EngineHost : IDisposable
             progressSource.Progress += p => _live?.OnProgress(p);
         }
 
-        _live?.SetTier(ReasoningTier.FineTuned, description, "live", description + ", the fine-tuned Aegis model");
+        _live?.SetTier(ReasoningTier.Deep, description, "live", description + ", the fine-tuned Aegis model");
 
         _core = new ReasoningCore(
             reasoner,

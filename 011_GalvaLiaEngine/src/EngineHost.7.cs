@@ -111,7 +111,7 @@ public sealed partial class EngineHost : IDisposable
             SubjectPath = path,
         };
         // The record is stored before the response runs, because RespondToFile revises it by Id.
-        _ = Journal.Upsert(@record);
+        Journal.Upsert(@record);
         _logger.LogWarning("File threat: {Detector} {Signature} ({Count} rule(s)) in {Path}",
             detectorName, most.RuleName, total, path);
         RespondToFile(ordered, path, @record);
@@ -196,7 +196,7 @@ public sealed partial class EngineHost : IDisposable
         _modelDetail = detail;
         // Any state other than "live" marks the reasoning tier as unavailable. Going back to live
         // does not restore it here.
-        if (state != "live") _live?.SetTier(ReasoningTier.Unavailable, "", state, detail);
+        if (state != "live") _live?.SetTier(ReasoningTier.Deep, "", state, detail);
         Raise();
     }
 

@@ -84,7 +84,7 @@ public sealed partial class EngineHost : IDisposable
 
         // The journal takes the new SuspensionId only on a successful hold, and marks it
         // unreleased so that IsHeldByUs sees it.
-        if (result.Outcome == ContainmentOutcome.Contained)
+        if (result.Outcome == ContainmentOutcome.Suspended)
             Journal.Revise(record.Id, r => r with
             {
                 ContainmentOutcome = WireName.For(result.Outcome),
@@ -95,8 +95,8 @@ public sealed partial class EngineHost : IDisposable
 
         return new EngineCommandResult
         {
-            Ok = result.Outcome == ContainmentOutcome.Contained,
-            Outcome = result.Outcome == ContainmentOutcome.Contained ? "paused" : WireName.For(result.Outcome),
+            Ok = result.Outcome == ContainmentOutcome.Suspended,
+            Outcome = result.Outcome == ContainmentOutcome.Suspended ? "paused" : WireName.For(result.Outcome),
             Detail = result.Detail,
         };
     }
@@ -115,12 +115,12 @@ public sealed partial class EngineHost : IDisposable
         // window that would close it is the one waiting to be closed in.
         bool paused = IsHeldByUs(record);
         // A process that is not held by our own suspension is asked to close directly. Resume
-        // returning NotHeld is the only result that counts as "let run"; any other outcome leaves
+        // returning Resumed is the only result that counts as "let run"; any other outcome leaves
         // it frozen, and the method refuses.
         if (paused)
         {
             ContainmentResult resumed = _containment!.Resume(record.SuspensionId);
-            if (resumed.Outcome != ContainmentOutcome.NotHeld)
+            if (resumed.Outcome != ContainmentOutcome.Resumed)
                 return Refuse("failed", $"{name} ({pid}) is paused and could not be let run to answer: {resumed.Detail}. " +
                     "It is still paused; Force kill ends it without asking.");
         }
@@ -368,7 +368,7 @@ public sealed partial class EngineHost : IDisposable
         string subjectOutcome;
         if (quarantined)
         {
-            EngineCommandResult returned = ReleaseQuarantine(record.QuarantineId, caller, deleteFile: true, asCaller);
+            EngineCommandResult returned = ReleaseQuarantine(record.QuarantineId, caller, delete: true, asCaller);
             subjectOutcome = returned.Ok
                 ? "the quarantined copy of " + subject + " was deleted"
                 : "the quarantined copy of " + subject + " was NOT deleted: " + returned.Detail;
@@ -393,7 +393,7 @@ public sealed partial class EngineHost : IDisposable
         if (failed.Count == 0)
             Journal.Revise(record.Id, r => r with
             {
-                OpenIncident = r.OpenIncident && failed.Count > 0,
+                Dismissed = r.Dismissed || failed.Count == 0,
                 ContainmentDetail = r.ContainmentDetail + " Artefacts: " + detail,
             });
 

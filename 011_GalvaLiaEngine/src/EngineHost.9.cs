@@ -266,7 +266,7 @@ public sealed partial class EngineHost : IDisposable
         var interpretation = candidate.Prompt;          // the exact text the triage tier reads, kept in the journal
         var card = TriageCard.Build(new TriageCardInput(
             interpretation, CardDetections(candidate, record),
-            candidate.PresentedSeverity ?? Detection.Abstractions.DetectionSeverity.Info,
+            candidate.PresentedSeverity ?? Detection.Abstractions.DetectionSeverity.Informational,
             Renamed: record?.RenamedImage is { Length: > 0 } image ? image : null,
             RenamedAs: record?.RenamedAs is { Length: > 0 } name ? name : null,
             OwnFolder: OwnInstallFolder()));
@@ -299,7 +299,7 @@ public sealed partial class EngineHost : IDisposable
         record != null && !candidate.Detections.Any(d => d.DetectorName != "restored")
             ? record.Hits.Select(h => new GalvaLia.Detection.Abstractions.DetectionResult(
                 h.Detector, h.RuleName, h.RuleName, h.Author,
-                Enum.TryParse<GalvaLia.Detection.Abstractions.DetectionSeverity>(h.Severity, true, out var severity) ? severity : Detection.Abstractions.DetectionSeverity.Info,
+                Enum.TryParse<GalvaLia.Detection.Abstractions.DetectionSeverity>(h.Severity, true, out var severity) ? severity : Detection.Abstractions.DetectionSeverity.Informational,
                 "", h.Techniques, new Dictionary<string, string>(), Array.Empty<string>(), false)).ToList()
             : candidate.Detections;
 
@@ -322,7 +322,7 @@ public sealed partial class EngineHost : IDisposable
         var record = Find(windowId);
         var result = triaged.Result;
         var decision = ReasoningRouter.Route(new RouteInput(
-            candidate.PresentedSeverity ?? Detection.Abstractions.DetectionSeverity.Info,
+            candidate.PresentedSeverity ?? Detection.Abstractions.DetectionSeverity.Informational,
             CardDetections(candidate, record), record?.BehaviourScore, record?.NoveltyScore,
             result, ownFolderFault: triaged.Card.Facts.Any(f => f.StartsWith("These are GalvaLia's own processes", StringComparison.Ordinal)), aiCoreUnavailable: false));
         // "unusable" means the model ran but gave no usable result; "skipped" means it never ran.

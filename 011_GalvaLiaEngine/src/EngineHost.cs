@@ -137,7 +137,7 @@ public sealed partial class EngineHost : IDisposable
     /// What the machine says about itself where Sigma cannot know it. Absent fields
     /// read as "unknown", never as "nobody" or "nothing".
     /// </summary>
-    private MachineIncidentFacts _facts = MachineIncidentFacts.Unknown;
+    private MachineIncidentFacts? _facts;
     private readonly IIncidentFacts? _factsOverride;
 
     /// <summary>

@@ -284,3 +284,210 @@ public sealed class FolderScanReport
 
 /// <summary>A file a detector could not examine: where, which engine, why, and how long it tried.</summary>
 public sealed record UnexaminedFile(string Path, string Engine, string Reason, double Seconds);
+
+/// <summary>
+/// The walk behind an on-demand scan: lists the target, then has <see cref="FolderScanSetup.Workers"/>
+/// threads put every listed file through ClamAV and YARA, counting into a <see cref="FolderScanReport"/>
+/// and the live <see cref="FolderScanProgress"/>. A file no engine could read is listed as unexamined,
+/// never counted clean.
+/// </summary>
+public static class FolderScanner
+{
+    public static async Task<FolderScanReport> RunAsync(string target, bool singleFile, FolderScanSetup setup,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(setup);
+        var report = new FolderScanReport { Order = [.. new[] { "ClamAV", "YARA" }.Where((_, i) => i == 0 ? setup.ClamAv is not null : setup.Yara is not null)] };
+        var progress = setup.Progress;
+        var listing = Stopwatch.StartNew();
+        progress.StartListing();
+
+        var files = new List<(string Path, long Length)>();
+        long bytes = 0;
+        IEnumerable<string> candidates = singleFile
+            ? [target]
+            : Directory.EnumerateFiles(target, "*", new EnumerationOptions
+            {
+                RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint,
+            });
+        foreach (var file in candidates)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            progress.OneListed();
+            if (ExcludedBy(setup, file) is { } why)
+            {
+                report.Excluded.AddOrUpdate(why, 1, (_, n) => n + 1);
+                continue;
+            }
+            if (setup.DeclaredSafe(file) || setup.DeclaredUnreadable(file))
+            {
+                report.Excluded.AddOrUpdate("declared safe", 1, (_, n) => n + 1);
+                continue;
+            }
+            if (setup.Quick && EngineHost.IsUnderFolder(file, setup.WindowsRoot)
+                && (setup.SignatureCache?.IsSignedByMicrosoft(file, setup.IsSignedByMicrosoft) ?? setup.IsSignedByMicrosoft(file)))
+            {
+                Interlocked.Increment(ref report._quickSkipped);
+                continue;
+            }
+            long length;
+            try { length = new FileInfo(file).Length; }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { length = 0; }
+            files.Add((file, length));
+            bytes += length;
+        }
+        progress.Listing(files.Count, bytes);
+        report.EnumerateSeconds = listing.Elapsed.TotalSeconds;
+
+        var useCache = setup.Cache?.Begin(setup.CacheStamp) ?? false;
+        var queue = new System.Collections.Concurrent.ConcurrentQueue<(string Path, long Length)>(files);
+        var workers = Math.Max(1, Math.Min(setup.Workers, Math.Max(1, files.Count)));
+        report.Workers = workers;
+        var scanning = Stopwatch.StartNew();
+        var done = new List<Task>();
+        for (var i = 0; i < workers; i++)
+        {
+            var finished = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    report.SawPriority(Thread.CurrentThread.Priority);
+                    while (!cancellationToken.IsCancellationRequested && queue.TryDequeue(out var item))
+                        ScanOne(item.Path, item.Length, setup, report, useCache, cancellationToken);
+                    finished.TrySetResult();
+                }
+                catch (Exception e)
+                {
+                    finished.TrySetException(e);
+                }
+            })
+            { IsBackground = true, Priority = setup.WorkerPriority, Name = "GalvaLia folder scan" };
+            thread.Start();
+            done.Add(finished.Task);
+        }
+        try
+        {
+            await Task.WhenAll(done).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) { }
+        report.ScanSeconds = scanning.Elapsed.TotalSeconds;
+        cancellationToken.ThrowIfCancellationRequested();
+        return report;
+    }
+
+    private static string? ExcludedBy(FolderScanSetup setup, string file)
+    {
+        foreach (var (path, verdict) in setup.Exclusions)
+        {
+            if (string.Equals(file, path, StringComparison.OrdinalIgnoreCase) || EngineHost.IsUnderFolder(file, path))
+                return verdict;
+        }
+        return null;
+    }
+
+    private static void ScanOne(string file, long length, FolderScanSetup setup, FolderScanReport report,
+        bool useCache, CancellationToken cancellationToken)
+    {
+        var progress = setup.Progress;
+        progress.Starting(file);
+        try
+        {
+            if (!File.Exists(file))
+            {
+                Interlocked.Increment(ref report._absent);
+                return;
+            }
+            var identity = useCache ? FileIdentity.TryRead(file) : null;
+            if (identity is { } known && setup.Cache!.IsKnownClean(file, known))
+            {
+                Interlocked.Increment(ref report._cached);
+                return;
+            }
+            Interlocked.Increment(ref report._notCachedFull);
+
+            var hits = new List<DetectionResult>();
+            var examined = true;
+            if (setup.ClamAv is { } clam)
+            {
+                if (length > setup.ClamAvMaxBytes)
+                {
+                    Interlocked.Increment(ref report._clamTooLarge);
+                    examined = false;
+                }
+                else
+                {
+                    var clock = Stopwatch.StartNew();
+                    var verdict = clam(file, cancellationToken).GetAwaiter().GetResult();
+                    Interlocked.Add(ref report._clamTicks, clock.Elapsed.Ticks);
+                    if (verdict.Streamed) Interlocked.Increment(ref report._clamStreamed);
+                    switch (verdict.Outcome)
+                    {
+                        case ClamFileOutcome.Clean: Interlocked.Increment(ref report._clamClean); break;
+                        case ClamFileOutcome.Detected:
+                            Interlocked.Increment(ref report._clamDetected);
+                            hits.AddRange(verdict.Hits);
+                            break;
+                        case ClamFileOutcome.TooLarge: Interlocked.Increment(ref report._clamTooLarge); examined = false; break;
+                        case ClamFileOutcome.Absent: Interlocked.Increment(ref report._absent); return;
+                        case ClamFileOutcome.Excluded: report.Excluded.AddOrUpdate("excluded from ClamAV", 1, (_, n) => n + 1); examined = false; break;
+                        default:
+                            Interlocked.Increment(ref report._clamNoVerdict);
+                            report.UnexaminedFiles.Enqueue(new UnexaminedFile(file, "ClamAV",
+                                verdict.Why.Length > 0 ? verdict.Why : "clamd gave no verdict", clock.Elapsed.TotalSeconds));
+                            examined = false;
+                            break;
+                    }
+                }
+            }
+            if (setup.Yara is { } yara)
+            {
+                if (length > setup.YaraMaxBytes)
+                {
+                    Interlocked.Increment(ref report._yaraTooLarge);
+                    examined = false;
+                }
+                else
+                {
+                    var clock = Stopwatch.StartNew();
+                    var verdict = yara(file);
+                    Interlocked.Add(ref report._yaraTicks, clock.Elapsed.Ticks);
+                    switch (verdict.Outcome)
+                    {
+                        case YaraFileOutcome.Clean: Interlocked.Increment(ref report._yaraClean); break;
+                        case YaraFileOutcome.Matched:
+                            Interlocked.Increment(ref report._yaraMatched);
+                            hits.AddRange(verdict.Hits);
+                            break;
+                        case YaraFileOutcome.TooLarge: Interlocked.Increment(ref report._yaraTooLarge); examined = false; break;
+                        case YaraFileOutcome.NoVerdict:
+                            Interlocked.Increment(ref report._yaraNoVerdict);
+                            report.UnexaminedFiles.Enqueue(new UnexaminedFile(file, "YARA", "YARA could not read or finish it",
+                                clock.Elapsed.TotalSeconds));
+                            examined = false;
+                            break;
+                        default: Interlocked.Increment(ref report._yaraOther); break;
+                    }
+                }
+            }
+
+            if (hits.Count > 0)
+            {
+                Interlocked.Add(ref report._found, hits.Count);
+                progress.Found(hits.Count);
+                foreach (var hit in hits) report.Hits.Enqueue(hit);
+                var clock = Stopwatch.StartNew();
+                setup.OnHits(hits);
+                Interlocked.Add(ref report._responseTicks, clock.Elapsed.Ticks);
+            }
+            else if (examined && identity is { } read)
+            {
+                setup.Cache!.RememberClean(file, read);
+            }
+        }
+        finally
+        {
+            progress.Finished(length);
+        }
+    }
+}

@@ -84,11 +84,11 @@ public static class IncidentActions
             actions.Add(new OfferedAction("restore", "Restore",
                 $"Put {subjectName} back where it was, {subject}, exactly as it was taken. " +
                 "Restored, it is not quarantined again unless it changes.",
-                Works: true));
+                Enabled: true));
             actions.Add(new OfferedAction("delete", "Delete permanently",
                 $"Delete the quarantined copy of {subject} for good. " +
                 "It cannot be restored afterwards.",
-                Works: true));
+                Enabled: true));
             if (writtenExisting.Count > 0)
             {
                 // Restoring puts the file back; it does not unwrite anything. This is the way
@@ -96,7 +96,7 @@ public static class IncidentActions
                 actions.Add(new OfferedAction("delete_file_and_written", "Delete with the files it wrote",
                     $"Delete the quarantined copy of {subject} for good, and the " +
                     $"{Files(writtenExisting.Count)} it wrote: {string.Join(", ", writtenExisting)}.",
-                    Works: true));
+                    Enabled: true));
             }
         }
         else if (!quarantined && !string.IsNullOrWhiteSpace(subject)
@@ -107,7 +107,7 @@ public static class IncidentActions
                 actions.Add(new OfferedAction("quarantine", "Quarantine",
                     "Move " + subject + " into GalvaLia's quarantine folder, where it cannot run. " +
                     "Restore puts it back in the same place.",
-                    Works: true));
+                    Enabled: true));
             }
             var running_note = running
                 ? " Not now: " + subjectName + " is still running from this file, and Windows does not delete a " +
@@ -115,14 +115,14 @@ public static class IncidentActions
                 : "";
             actions.Add(new OfferedAction("delete_file", "Delete",
                 "Delete " + subject + " for good. It is not kept anywhere and cannot be restored." + running_note,
-                Works: !running));
+                Enabled: !running));
             if (writtenExisting.Count > 0)
             {
                 // One action for both, the same shape as the quarantined offer above.
                 actions.Add(new OfferedAction("delete_file_and_written", "Delete with the files it wrote",
                     $"Delete {subject} for good, and the {Files(writtenExisting.Count)} it wrote: " +
                     $"{string.Join(", ", writtenExisting)}.{running_note}",
-                    Works: !running));
+                    Enabled: !running));
             }
         }
 
@@ -147,12 +147,12 @@ public static class IncidentActions
                         ? pidLabel + " is already paused by GalvaLia."
                         : "Freeze " + pidLabel + " where it is. Nothing is lost: Resume lets it carry on from the " +
                           "same point.",
-                    Works: !containmentHeld));
+                    Enabled: !containmentHeld));
                 actions.Add(new OfferedAction("resume", "Resume",
                     containmentHeld
                         ? "Let " + pidLabel + " carry on from where it was paused."
                         : pidLabel + " is not paused, so there is nothing to resume.",
-                    Works: containmentHeld));
+                    Enabled: containmentHeld));
             }
             actions.Add(new OfferedAction("stop", "Stop",
                 containmentHeld
@@ -162,15 +162,15 @@ public static class IncidentActions
                       "will say so."
                     : "Ask " + pidLabel + " to close itself, as clicking its close button would, so it can " +
                       "save and tidy up. A program with no window cannot be asked; the result will say so.",
-                Works: true));
+                Enabled: true));
             actions.Add(new OfferedAction("force_kill", "Force kill",
                 "End " + pidLabel + " at once, without asking. Unsaved work in it is lost. The processes it " +
                 "started keep running.",
-                Works: true));
+                Enabled: true));
             actions.Add(new OfferedAction("force_kill_tree", "Force kill process tree",
                 "End " + pidLabel + " at once and every process it started, and theirs, without asking. " +
                 "Each is frozen first so none can start another.",
-                Works: true));
+                Enabled: true));
         }
         else if (namesProcess && record.SubjectStarted is null)
         {
@@ -200,7 +200,7 @@ public static class IncidentActions
                     $"{subjectName} has exited, but {Processes(started.Count)} it started {(started.Count == 1 ? "is" : "are")} " +
                     $"still running: {listed}. End them at once, and every process they started, without asking. " +
                     "Each is frozen first so none can start another.",
-                    Works: true));
+                    Enabled: true));
             }
             else
             {
@@ -211,10 +211,10 @@ public static class IncidentActions
         // The Id prefix and the detector check both exclude file detections; either alone keeps
         // Explain off a scan-only incident.
         var explainable = can.Explain
-                          && record.State is ExplanationState.NeedsEnrichment
-                                          or ExplanationState.Enriched
-                                          or ExplanationState.LlmProcessing
-                                          or ExplanationState.LlmBlockedByThermalLimit
+                          && record.State is ExplanationState.Pending
+                                          or ExplanationState.NotEscalated
+                                          or ExplanationState.Failed
+                                          or ExplanationState.Dropped
                           && !record.Id.StartsWith("file-", StringComparison.Ordinal)
                           && !IsFileDetection(record);
         if (explainable)
@@ -223,7 +223,7 @@ public static class IncidentActions
             actions.Add(new OfferedAction("explain", "Explain now",
                 "Ask the models to explain this incident now, ahead of the queue. It changes nothing " +
                 "on the machine.",
-                Works: true));
+                Enabled: true));
         }
 
         // Declare needs a subject path, because it acts on every incident about that file.
@@ -238,7 +238,7 @@ public static class IncidentActions
                     "its own -- puts the file back if it quarantined it, resumes a process it paused -- and " +
                     "removes every incident about this file from every page, record and log, as if it " +
                     "never happened. The file does not have to be readable.",
-                    Works: true));
+                    Enabled: true));
             }
         }
 
@@ -246,7 +246,7 @@ public static class IncidentActions
         {
             actions.Add(new OfferedAction("dismiss", "Dismiss",
                 "Take this incident off the active list. Nothing on the machine changes and the record is kept.",
-                Works: true));
+                Enabled: true));
         }
 
         return new IncidentDisplay(actions, process);
@@ -417,5 +417,16 @@ public sealed class MachineIncidentFacts : IIncidentFacts
         => _containment is not null
            && _containment.Active().Any(e => string.Equals(e.Id, suspensionId, StringComparison.OrdinalIgnoreCase)
                 && GalvaLia.Response.ProcessIdentity.StillIs(e.ProcessId, e.ImagePath, e.ProcessStarted, out _));
+
+    public RuleCondemnation? Condemns(string path, IReadOnlyList<RuleHit> hits)
+    {
+        if (hits.Count == 0) return null;
+        // A file engine's signature is about the file's bytes.
+        if (hits.All(h => h.Detector.Equals("clamav", StringComparison.OrdinalIgnoreCase)
+                          || h.Detector.Equals("yara", StringComparison.OrdinalIgnoreCase)))
+            return RuleCondemnation.NamesPath;
+        // A behaviour rule is answered by the declaration only for an ordinary file that is still there.
+        return FileExists(path) && FileFloor(path) is null ? RuleCondemnation.NamesPath : RuleCondemnation.Behaviour;
+    }
 
 }

@@ -87,7 +87,7 @@ public static class PackagedRename
 
         Func<string, SignatureState> check = signature ?? Authenticode.Check;
         // Only Valid passes; any other signature state is treated as a real mismatch.
-        return check(path) == SignatureState.Valid;
+        return check(path) == SignatureState.ValidlySigned;
     }
 
     /// <summary>

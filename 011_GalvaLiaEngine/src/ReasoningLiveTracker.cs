@@ -83,7 +83,7 @@ public sealed class ReasoningLiveTracker : IDisposable
         lock (_gate)
         {
             var t = Pick(progress.Tier);
-            if (progress.Phase == ReasoningPhase.Completed)
+            if (progress.Phase == ReasoningPhase.Done)
             {
                 // Only completions that generated tokens count toward Completed and the average,
                 // so empty runs don't drag it down.

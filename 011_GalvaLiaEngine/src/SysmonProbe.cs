@@ -57,7 +57,7 @@ public static class SysmonProbe
         {
             return new TelemetryProfile
             {
-                Sysmon = SourceState.Missing,
+                Sysmon = SourceState.Absent,
                 SysmonDetail =
                     $"Sysmon is not available: the {channel} log could not be read ({error}). " +
                     "Install Sysmon to enable registry, remote-thread and process-access detection.",
@@ -70,7 +70,7 @@ public static class SysmonProbe
         {
             return new TelemetryProfile
             {
-                Sysmon = SourceState.Missing,
+                Sysmon = SourceState.Absent,
                 SysmonDetail =
                     $"Sysmon is installed but NOT RUNNING: the {channel} log exists and holds " +
                     $"{eventIds.Count} distinct event id(s), but no Sysmon process is alive, so no " +
@@ -99,7 +99,7 @@ public static class SysmonProbe
 
         return new TelemetryProfile
         {
-            Sysmon = SourceState.Active,
+            Sysmon = SourceState.Present,
             SysmonDetail =
                 $"{processName} is running and the {channel} log is readable. Rule-relevant event ids " +
                 $"found in its retained history ({retained}): " +

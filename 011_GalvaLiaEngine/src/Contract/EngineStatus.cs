@@ -10,14 +10,14 @@ public sealed record EngineStatus
 {
     /// <summary>One row per subsystem, in the order <c>aegis status</c> shows them.</summary>
     [JsonPropertyName("subsystems")]
-    public required IReadOnlyList<SubsystemState> Subsystems { get; init; } = [];
+    public IReadOnlyList<SubsystemState> Subsystems { get; init; } = [];
 
     /// <summary>
     /// The protection the engine gave, named for the layer that makes it
     /// (<see cref="Protection"/>); empty while the engine gives none.
     /// </summary>
     [JsonPropertyName("protection")]
-    public required string Protection { get; init; } = "";
+    public string Protection { get; init; } = "";
 
     /// <summary>
     /// How the sensor covers what the protection is made of (<see cref="
@@ -28,47 +28,47 @@ public sealed record EngineStatus
     /// none.
     /// </summary>
     [JsonPropertyName("protection_detail")]
-    public required string ProtectionDetail { get; init; } = "";
+    public string ProtectionDetail { get; init; } = "";
 
     /// <summary>Events held because of arrival bursts (<see cref="BuildUp"/>).</summary>
     [JsonPropertyName("events_held_during_build_up")]
-    public required long EventsHeldDuringBuildUp { get; init; }
+    public long EventsHeldDuringBuildUp { get; init; }
 
     /// <summary>File hits held because of arrival bursts (<see cref="BuildUp"/>).</summary>
     [JsonPropertyName("file_hits_held_during_build_up")]
-    public required long FileHitsHeldDuringBuildUp { get; init; }
+    public long FileHitsHeldDuringBuildUp { get; init; }
 
     /// <summary>Whether an arrival burst has the sensor on a first look.</summary>
     [JsonPropertyName("auto_suspend")]
-    public required string AutoSuspend { get; init; } = "";
+    public string AutoSuspend { get; init; } = "";
 
     /// <summary>Telemetry events handed to the detection pipeline.</summary>
     [JsonPropertyName("events_seen")]
-    public required long EventsSeen { get; init; }
+    public long EventsSeen { get; init; }
 
     /// <summary>Detections produced (includes file-scan hits).</summary>
     [JsonPropertyName("events_matched")]
-    public required long EventsMatched { get; init; }
+    public long EventsMatched { get; init; }
 
     /// <summary>Events seen, by kind.</summary>
     [JsonPropertyName("events_by_kind")]
-    public required IReadOnlyDictionary<string, long> EventsByKind { get; init; } = new Dictionary<string, long>();
+    public IReadOnlyDictionary<string, long> EventsByKind { get; init; } = new Dictionary<string, long>();
 
     /// <summary>Events folded into one explanation, from a kind that was decided.</summary>
     [JsonPropertyName("events_folded")]
-    public required long EventsFolded { get; init; }
+    public long EventsFolded { get; init; }
 
     /// <summary>Detections waiting for the detection pipeline.</summary>
     [JsonPropertyName("queue_depth")]
-    public required int QueueDepth { get; init; }
+    public int QueueDepth { get; init; }
 
     /// <summary>Detections being worked on right now.</summary>
     [JsonPropertyName("queue_running")]
-    public required int QueueRunning { get; init; }
+    public int QueueRunning { get; init; }
 
     /// <summary>Files read since the engine started.</summary>
     [JsonPropertyName("files_scanned")]
-    public required long FilesScanned { get; init; }
+    public long FilesScanned { get; init; }
 
     /// <summary>
     /// Kept for the wire; the file scanner keeps no queue in front of its
@@ -77,11 +77,11 @@ public sealed record EngineStatus
     /// kind), there is nothing to explain afterwards.
     /// </summary>
     [JsonPropertyName("scan_queue_state")]
-    public required string ScanQueueState { get; init; } = "";
+    public string ScanQueueState { get; init; } = "";
 
     /// <summary>Always empty now (kept for the wire).</summary>
     [JsonPropertyName("scan_queue_detail")]
-    public required string ScanQueueDetail { get; init; } = "";
+    public string ScanQueueDetail { get; init; } = "";
 
     /// <summary>
     /// Files the OS handed over that no worker ran to the end, since the
@@ -89,7 +89,7 @@ public sealed record EngineStatus
     /// failure (both logged; the OS re-offers the file later).
     /// </summary>
     [JsonPropertyName("scan_dropped")]
-    public required long ScanDropped { get; init; }
+    public long ScanDropped { get; init; }
 
     /// <summary>
     /// Every rule the engine has, kept or not, by author
@@ -97,15 +97,15 @@ public sealed record EngineStatus
     /// own=author:count,…</c>.
     /// </summary>
     [JsonPropertyName("rule_census")]
-    public required string RuleCensus { get; init; } = "";
+    public string RuleCensus { get; init; } = "";
 
     /// <summary>Authors in the census.</summary>
     [JsonPropertyName("rule_authors")]
-    public required int RuleAuthors { get; init; }
+    public int RuleAuthors { get; init; }
 
     /// <summary>Rules the consoled have written (<see cref="RulePath"/>/local).</summary>
     [JsonPropertyName("local_rules")]
-    public required int LocalRules { get; init; }
+    public int LocalRules { get; init; }
 
     /// <summary>
     /// The YARA census (<see cref="Contract.YaraCensus"/>) — which author /
@@ -114,11 +114,11 @@ public sealed record EngineStatus
     /// it runs none.
     /// </summary>
     [JsonPropertyName("yara_census")]
-    public required string YaraCensus { get; init; } = "";
+    public string YaraCensus { get; init; } = "";
 
     /// <summary>YARA authors in the census.</summary>
     [JsonPropertyName("yara_authors")]
-    public required int YaraAuthors { get; init; }
+    public int YaraAuthors { get; init; }
 
     /// <summary>
     /// Whether the sensor holds what it took since it started (nothing
@@ -127,7 +127,7 @@ public sealed record EngineStatus
     /// so there is nothing to drop for space — kept for the wire.
     /// </summary>
     [JsonPropertyName("conserved")]
-    public required bool Conserved { get; init; } = true;
+    public bool Conserved { get; init; } = true;
 
     /// <summary>
     /// When the engine last probed that Sysmon is installed and producing
@@ -135,23 +135,23 @@ public sealed record EngineStatus
     /// cref="ProtectionDetail"/>). One probe, at start-up.
     /// </summary>
     [JsonPropertyName("sysmon_probed_at")]
-    public required DateTimeOffset? SysmonProbedAt { get; init; }
+    public DateTimeOffset? SysmonProbedAt { get; init; }
 
     /// <summary>Strictly monotone clock — unaffected by wall-clock adjustments.</summary>
     [JsonPropertyName("uptime_seconds")]
-    public required double UptimeSeconds { get; init; }
+    public double UptimeSeconds { get; init; }
 
     /// <summary>How long a detection named by a model usually waits for it.</summary>
     [JsonPropertyName("typical_inference_seconds")]
-    public required double TypicalInferenceSeconds { get; init; }
+    public double TypicalInferenceSeconds { get; init; }
 
     /// <summary>What a model is weighed against, on the sizes seen since the start.</summary>
     [JsonPropertyName("seconds_per_prompt_token")]
-    public required double SecondsPerPromptToken { get; init; }
+    public double SecondsPerPromptToken { get; init; }
 
     /// <summary>Bounded sample over which the two means above are computed.</summary>
     [JsonPropertyName("explanation_timings")]
-    public required IReadOnlyList<TimingSample> ExplanationTimings { get; init; } = [];
+    public IReadOnlyList<TimingSample> ExplanationTimings { get; init; } = [];
 
     /// <summary>
     /// Input size beyond which an explanation's model is given up on entirely;
@@ -159,18 +159,18 @@ public sealed record EngineStatus
     /// and which — rather than a summary.
     /// </summary>
     [JsonPropertyName("prompt_token_budget")]
-    public required int PromptTokenBudget { get; init; }
+    public int PromptTokenBudget { get; init; }
 
     /// <summary>
     /// The detection an explanation is asking for at this moment; empty while
     /// the explainer is idle or running without a model.
     /// </summary>
     [JsonPropertyName("explaining_id")]
-    public required string ExplainingId { get; init; } = "";
+    public string ExplainingId { get; init; } = "";
 
     /// <summary>Model explanations submitted since the engine started, each stopped before its model finished.</summary>
     [JsonPropertyName("explanations_interrupted")]
-    public required long ExplanationsInterrupted { get; init; }
+    public long ExplanationsInterrupted { get; init; }
 
     /// <summary>
     /// Which a detection must rate, as the engine enforces it and as
@@ -178,7 +178,7 @@ public sealed record EngineStatus
     /// enforces none.
     /// </summary>
     [JsonPropertyName("explanation_threshold")]
-    public required string ExplanationThreshold { get; init; } = "";
+    public string ExplanationThreshold { get; init; } = "";
 
     /// <summary>
     /// The file-relevant entries of what the engine would do right now on a
@@ -189,5 +189,5 @@ public sealed record EngineStatus
     /// DOES; what it would KILL is shown with process restraint, separately.
     /// </summary>
     [JsonPropertyName("response_policy")]
-    public required IReadOnlyList<string> ResponsePolicy { get; init; } = [];
+    public IReadOnlyList<string> ResponsePolicy { get; init; } = [];
 }

@@ -177,7 +177,7 @@ public sealed class EngineIpcServer : IAsyncDisposable
     /// The pipe is ACL'd rather than merely local: only SYSTEM, Administrators and interactive
     /// sessions may open it.
     /// </summary>
-    private static PipeSecurity PipeAccess()
+    internal static PipeSecurity PipeAccess()
     {
         var access = new PipeSecurity();
         access.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
