@@ -6,6 +6,7 @@ using System.Text.Json.Serialization;
 using GalvaLia.Common.Events;
 using GalvaLia.Detection.Abstractions;
 using GalvaLia.Detection.ClamAV;
+using static GalvaLia.Detection.Llm.ReasoningCore;
 using GalvaLia.Detection.Reasoning;
 using GalvaLia.AICore.Scoring;
 using GalvaLia.Detection.Sigma;

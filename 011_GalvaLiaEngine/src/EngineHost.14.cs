@@ -228,7 +228,7 @@ public sealed partial class EngineHost : IDisposable
         var released = _released;
         var setup = new FolderScanSetup
         {
-            ClamAv = clam is null ? null : clam.ScanPathAsync,
+            ClamAv = clam is null ? null : clam.ScanWithOutcomeAsync,
             ClamAvMaxBytes = ManualScanClamAvMaxBytes,
             Yara = yara is null ? null : yara.ScanFileWithOutcome,
             YaraMaxBytes = yara?.MaxFileBytes ?? 0,

@@ -141,7 +141,7 @@ public sealed partial class EngineHost : IDisposable
     _pipeline = new DetectionReasoningPipeline(
         ReasoningWindowizer.MakeProvenance("aegis-engine", "telemetry_live", "none"),
         WindowizerOptions.Default with { MinEvents = 1 },
-        useCore: true);
+        foldNoise: true);
     // Started only once, so a second StartAsync on the same host does not start a second response
     // worker.
     if (_responseWorker is null)

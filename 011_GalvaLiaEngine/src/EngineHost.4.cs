@@ -839,13 +839,13 @@ public sealed partial class EngineHost : IDisposable
         // never silently dropped from the report.
         string noun = reason switch
         {
-            MissingEvidenceReason.ScanQueueShed => "file(s) dropped from the scan queue before they were scanned",
+            MissingEvidenceReason.Sampled => "file(s) dropped from the scan queue before they were scanned",
             MissingEvidenceReason.FileUnavailable => "file(s) removed by another security product before they could be scanned",
             MissingEvidenceReason.ProcessContextExpired => "process(es) whose details had aged out, so their program and command line are unknown",
-            MissingEvidenceReason.KernelBufferLost => "kernel event buffer overflow(s): some system events were never delivered",
+            MissingEvidenceReason.CollectionFault => "kernel event buffer overflow(s): some system events were never delivered",
             MissingEvidenceReason.FileTooLarge => "file(s) too large to scan",
             MissingEvidenceReason.ExecutableUnreadable => "process(es) whose program file could not be identified when they started, so their signature and hash are unknown",
-            MissingEvidenceReason.EventSetTruncated => "event(s) collected but not shown to the model, because the incident was too large to fit",
+            MissingEvidenceReason.BudgetExceeded => "event(s) collected but not shown to the model, because the incident was too large to fit",
             _ => $"piece(s) of evidence missing ({reason})"
         };
         return $"{count} {noun}";

@@ -106,7 +106,7 @@ public sealed partial class EngineHost : IDisposable
         // window-wide pass below runs.
         if (matched.Count > 0)
         {
-            foreach (var candidate in window.Events.Where(e => matched.Contains(e.Process.ProcessId)))
+            foreach (var candidate in window.Events.Where(e => matched.Contains(e.Pid)))
             {
                 if (Credential(candidate.Process, out var image, out var method)) return (image, method);
             }
@@ -126,17 +126,17 @@ public sealed partial class EngineHost : IDisposable
         // Only a Windows binary may be handed back, because the caller acts on the file.
         bool Credential(ProcessView view, out string? windowsPath, out string method)
         {
-            if (string.IsNullOrWhiteSpace(view.ImagePath)) { windowsPath = null; method = ""; return false; }
+            if (string.IsNullOrWhiteSpace(view.Path)) { windowsPath = null; method = ""; return false; }
 
             // With no isWindowsBinary callback, every image is refused, so the method returns
             // empty strings.
-            if (isWindowsBinary is null || !isWindowsBinary(view.ImagePath))
+            if (isWindowsBinary is null || !isWindowsBinary(view.Path))
             {
                 windowsPath = null; method = "";
                 return false;
             }
 
-            windowsPath = view.ImagePath;
+            windowsPath = view.Path;
             method = "image is one of the operating system's own";
             return true;
         }

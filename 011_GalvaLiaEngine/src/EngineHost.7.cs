@@ -180,7 +180,7 @@ public sealed partial class EngineHost : IDisposable
             _logger.LogInformation("File threat {Signature} in {Path}: no action. {Reason}", chosen.RuleName, path, decision.Reason);
             return;
         }
-        var result = _response.Quarantine(new QuarantineRequest(path, @record.Id, chosen.RuleName, chosen.Author, @record.Severity, decision.Reason, default, null, chosen.IsDegraded, subjectPath: path));
+        var result = _response.Quarantine(new QuarantineRequest(path, @record.Id, chosen.RuleName, chosen.Author, @record.Severity, decision.Reason, default, null, chosen.IsDegraded, SubjectPath: path));
         _ = Journal.Revise(@record.Id, r => r with
         {
             ResponseOutcome = WireName.For(result.Outcome),

@@ -267,9 +267,9 @@ public sealed partial class EngineHost : IDisposable
         var card = TriageCard.Build(new TriageCardInput(
             interpretation, CardDetections(candidate, record),
             candidate.PresentedSeverity ?? Detection.Abstractions.DetectionSeverity.Informational,
-            Renamed: record?.RenamedImage is { Length: > 0 } image ? image : null,
+            RenamedImage: record?.RenamedImage is { Length: > 0 } image ? image : null,
             RenamedAs: record?.RenamedAs is { Length: > 0 } name ? name : null,
-            OwnFolder: OwnInstallFolder()));
+            OwnInstallFolder: OwnInstallFolder()));
         // Read once already: keep that read, and hand the window on as before. Unreadable stored text is read again.
         if (record is { TriageState: "read" } done
             && done.TriageSummary.Length > 0

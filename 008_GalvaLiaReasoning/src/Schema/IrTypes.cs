@@ -32,6 +32,18 @@ public enum MissingEvidenceReason
     /// partition policy) and Sampled (upstream discard).
     /// </summary>
     BudgetExceeded,
+
+    /// <summary>The file was removed (by another security product) before it could be scanned.</summary>
+    FileUnavailable,
+
+    /// <summary>The process's details had aged out of the lineage, so its program and command line are unknown.</summary>
+    ProcessContextExpired,
+
+    /// <summary>The file was too large to scan.</summary>
+    FileTooLarge,
+
+    /// <summary>The process's program file could not be identified when it started.</summary>
+    ExecutableUnreadable,
 }
 
 /// <summary>
