@@ -1,0 +1,138 @@
+using System.Text.Json;
+using GalvaLia.Common.Events;
+using GalvaLia.Detection.Sigma;
+using GalvaLia.Engine;
+using GalvaLia.Engine.Contract;
+using GalvaLia.Engine.Ipc;
+using Xunit;
+
+namespace GalvaLia.Tests.Engine;
+
+/// <summary>The engine as the service joins it: options with a content root of rules, telemetry given.</summary>
+public sealed class EngineHostTests : IDisposable
+{
+    const string RuleTitle = "Whoami Lists Every Privilege";
+    static readonly TimeSpan Bound = TimeSpan.FromSeconds(30);
+
+    readonly string _dir = Directory.CreateTempSubdirectory("galvalia-engine").FullName;
+    readonly string _pipe = "GalvaLia.Test." + Guid.NewGuid().ToString("N");
+
+    EngineHost NewEngine()
+    {
+        var rules = Directory.CreateDirectory(Path.Combine(_dir, "content", "rules")).FullName;
+        File.WriteAllText(Path.Combine(rules, "whoami.yml"), $$"""
+            title: {{RuleTitle}}
+            id: 0b7e3c51-2f7a-4d0e-9a51-6c3f2e8d1a40
+            status: test
+            author: GalvaLia tests
+            tags: [attack.discovery, attack.t1033]
+            logsource: {category: process_creation, product: windows}
+            detection:
+                selection:
+                    Image|endswith: '\whoami.exe'
+                    CommandLine|contains: '/all'
+                condition: selection
+            level: high
+            """);
+        return new EngineHost(new EngineOptions
+        {
+            ContentRoot = Path.Combine(_dir, "content"),
+            Telemetry = TelemetryProfile.KernelOnly,
+            JournalPath = Path.Combine(_dir, "state", "detections.jsonl"),
+            EnableReasoning = false,
+            EnableFileWatcher = false,
+            EnableYara = false,
+        });
+    }
+
+    static EventEnvelope WhoamiAll(long sequence) =>
+        new(sequence, DateTimeOffset.UtcNow, EventSourceKind.EtwKernelProcess, EventCategory.Process, EventSeverity.Info, "host",
+            new ProcessEventPayload(5150 + (int)sequence, 4, "start", "whoami.exe", "whoami.exe /all", @"HOST\user", 1,
+                @"C:\Windows\System32\whoami.exe", ImagePathSource.Kernel));
+
+    [Fact]
+    public async Task MatchingEventBecomesARecordAndReachesAClient()
+    {
+        using var engine = NewEngine();
+        await engine.StartAsync(CancellationToken.None);
+        await using var ipc = new EngineIpcServer(engine, pipeName: _pipe, heartbeat: TimeSpan.Zero);
+        ipc.Start();
+        using var stop = new CancellationTokenSource(Bound);
+        await using var messages = new EngineClient(_pipe, TimeSpan.FromMilliseconds(200)).ReadAsync(stop.Token).GetAsyncEnumerator();
+
+        Assert.True(await messages.MoveNextAsync());
+        Assert.Equal(EngineMessageKind.Snapshot, messages.Current.Kind);
+        Assert.Empty(messages.Current.Detections);
+
+        engine.Observe(WhoamiAll(1));
+        Assert.Equal(1, engine.FlushOpenWindows(Bound));
+
+        var record = Assert.Single(engine.Journal.Snapshot());
+        Assert.Equal(RuleTitle, Assert.Single(record.Hits).RuleName);
+        Assert.Equal("high", record.Severity);
+        Assert.Equal(@"C:\Windows\System32\whoami.exe", record.SubjectPath);
+        Assert.Equal(ExplanationState.Unavailable, record.State);
+
+        DetectionRecord? pushed = null;
+        while (pushed?.State != ExplanationState.Unavailable && await messages.MoveNextAsync())
+            if (messages.Current.Kind == EngineMessageKind.Detection) pushed = messages.Current.Detection;
+        Assert.Equal(record.Id, pushed!.Id);
+        Assert.Contains(pushed.Actions, a => a.Kind == IncidentActionKind.Dismiss);
+    }
+
+    [Fact]
+    public async Task CommandsAreAnsweredOnTheCommandPipe()
+    {
+        using var engine = NewEngine();
+        await engine.StartAsync(CancellationToken.None);
+        engine.Observe(WhoamiAll(1));
+        engine.FlushOpenWindows(Bound);
+        var id = Assert.Single(engine.Journal.Snapshot()).Id;
+        await using var server = new EngineCommandServer(engine, pipeName: _pipe);
+        server.Start();
+        var client = new EngineCommandClient(_pipe);
+
+        var pong = await client.SendAsync(new EngineCommand { Kind = EngineCommandKind.Ping }, Bound);
+        Assert.Equal("pong", pong.Outcome);
+
+        var dismissed = await client.SendAsync(new EngineCommand { Kind = EngineCommandKind.Dismiss, DetectionId = id }, Bound);
+        Assert.True(dismissed.Ok, dismissed.Detail);
+        Assert.Equal("dismissed", dismissed.Outcome);
+        Assert.True(Assert.Single(engine.Journal.Snapshot()).Dismissed);
+
+        var unknown = await client.SendAsync(new EngineCommand { Kind = EngineCommandKind.Dismiss, DetectionId = "no-such-id" }, Bound);
+        Assert.Equal("not_found", unknown.Outcome);
+    }
+
+    [Fact]
+    public async Task AnEngineNobodyServesIsReportedNotRunning()
+    {
+        var result = await new EngineCommandClient(_pipe).SendAsync(new EngineCommand { Kind = EngineCommandKind.Ping },
+            TimeSpan.FromSeconds(2));
+        Assert.False(result.Ok);
+        Assert.Equal("not_running", result.Outcome);
+    }
+
+    [Fact]
+    public async Task AReplayedCaptureGivesTheSameDetection()
+    {
+        var capture = Path.Combine(_dir, "capture.jsonl");
+        File.WriteAllLines(capture, [JsonSerializer.Serialize(WhoamiAll(7), SignedEvent.CanonicalJsonOptions), "not an event"]);
+        using var engine = NewEngine();
+        await engine.StartAsync(CancellationToken.None);
+
+        using var stop = new CancellationTokenSource(Bound);
+        await new ReplayTelemetry(engine, capture, TimeSpan.Zero, loop: false).RunAsync(stop.Token);
+        engine.FlushOpenWindows(Bound);
+
+        var record = Assert.Single(engine.Journal.Snapshot());
+        Assert.Equal(RuleTitle, Assert.Single(record.Hits).RuleName);
+        Assert.Equal(@"C:\Windows\System32\whoami.exe", record.SubjectPath);
+        Assert.Contains("REPLAY", engine.Status().Subsystems.Single(s => s.Name == SubsystemNames.Telemetry).Detail);
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_dir, recursive: true); } catch (IOException) { }
+    }
+}
