@@ -67,17 +67,25 @@ public sealed class ClamAvScanner : IFileDetector, ITracksUnknownFiles, IDisposa
 
     /// <summary>Scans one file; returns its detections, empty when clean or not examined.</summary>
     public async Task<IReadOnlyList<DetectionResult>> ScanAsync(string path, CancellationToken cancellationToken)
+        => (await ScanWithOutcomeAsync(path, cancellationToken).ConfigureAwait(false)).Hits;
+
+    /// <summary>clamd's version line, "ClamAV 1.2.3/27338/Mon May 11 08:14:02 2026".</summary>
+    public Task<string> VersionAsync(CancellationToken cancellationToken) => Command("zVERSION\0", cancellationToken);
+
+    /// <summary>Scans one file and says what came of it: clean, detected, or why there is no verdict.</summary>
+    public async Task<ClamFileVerdict> ScanWithOutcomeAsync(string path, CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
-        if (IsExcluded(path) || !File.Exists(path)) return [];
+        if (IsExcluded(path)) return ClamFileVerdict.Skipped(ClamFileOutcome.Excluded);
+        if (!File.Exists(path)) return ClamFileVerdict.Skipped(ClamFileOutcome.Absent);
         long length;
         try { length = new FileInfo(path).Length; }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return []; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return ClamFileVerdict.Skipped(ClamFileOutcome.Absent); }
         if (length > _options.MaxScanBytes)
         {
             Unknown.Unknown(path, $"larger than the {_options.MaxScanBytes} byte scan limit");
-            return [];
+            return ClamFileVerdict.Skipped(ClamFileOutcome.TooLarge);
         }
 
         await _slots.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -95,7 +103,7 @@ public sealed class ClamAvScanner : IFileDetector, ITracksUnknownFiles, IDisposa
             Interlocked.Exchange(ref _healthyUntilTicks, 0);
             Unknown.Unknown(path, $"clamd on {Endpoint} did not answer: {ex.Message}");
             _logger.LogWarning("clamd on {Endpoint} could not scan {Path}: {Error}", Endpoint, path, ex.Message);
-            return [];
+            return new ClamFileVerdict(ClamFileOutcome.NoVerdict, [], false, $"clamd on {Endpoint} did not answer: {ex.Message}");
         }
         finally
         {
@@ -107,13 +115,13 @@ public sealed class ClamAvScanner : IFileDetector, ITracksUnknownFiles, IDisposa
         {
             case ClamFileOutcome.Clean:
                 Unknown.Known(path);
-                return [];
+                return ClamFileVerdict.Skipped(ClamFileOutcome.Clean);
             case ClamFileOutcome.Detected:
                 Unknown.Known(path);
-                return [Result(path, why)];
+                return new ClamFileVerdict(ClamFileOutcome.Detected, [Result(path, why)], false, why);
             default:
                 Unknown.Unknown(path, "clamd gave no verdict: " + reply.Trim('\0', '\r', '\n', ' '));
-                return [];
+                return new ClamFileVerdict(ClamFileOutcome.NoVerdict, [], false, "clamd gave no verdict: " + reply.Trim('\0', '\r', '\n', ' '));
         }
     }
 
