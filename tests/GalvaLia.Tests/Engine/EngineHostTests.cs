@@ -17,7 +17,7 @@ public sealed class EngineHostTests : IDisposable
     readonly string _dir = Directory.CreateTempSubdirectory("galvalia-engine").FullName;
     readonly string _pipe = "GalvaLia.Test." + Guid.NewGuid().ToString("N");
 
-    EngineHost NewEngine()
+    EngineHost NewEngine(bool yara = false)
     {
         var rules = Directory.CreateDirectory(Path.Combine(_dir, "content", "rules")).FullName;
         File.WriteAllText(Path.Combine(rules, "whoami.yml"), $$"""
@@ -41,7 +41,8 @@ public sealed class EngineHostTests : IDisposable
             JournalPath = Path.Combine(_dir, "state", "detections.jsonl"),
             EnableReasoning = false,
             EnableFileWatcher = false,
-            EnableYara = false,
+            EnableYara = yara,
+            YaraRuleFile = Path.Combine(GalvaLia.Tests.Detection.ContentRoot.Path, "yara-rules", "aegis-yara-core.yar"),
         });
     }
 
@@ -129,6 +130,30 @@ public sealed class EngineHostTests : IDisposable
         Assert.Equal(RuleTitle, Assert.Single(record.Hits).RuleName);
         Assert.Equal(@"C:\Windows\System32\whoami.exe", record.SubjectPath);
         Assert.Contains("REPLAY", engine.Status().Subsystems.Single(s => s.Name == SubsystemNames.Telemetry).Detail);
+    }
+
+    [Fact]
+    public async Task AFolderScanFindsAFileAndListsItsDetection()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "scan", "sub")).FullName;
+        var tool = Path.Combine(folder, "tool.bin");
+        File.WriteAllBytes(tool, [0x4D, 0x5A, 0, 1, .. System.Text.Encoding.ASCII.GetBytes("Sekurlsa::LogonPasswords"), 0]);
+        File.WriteAllText(Path.Combine(folder, "..", "readme.txt"), "nothing here");
+        using var engine = NewEngine(yara: true);
+        await engine.StartAsync(CancellationToken.None);
+        for (var waited = 0; engine.Yara is null && waited < 300; waited++) await Task.Delay(100);
+
+        var result = await engine.ExecuteAsync(new EngineCommand { Kind = EngineCommandKind.Scan, Path = Path.Combine(_dir, "scan") },
+            "tests", CancellationToken.None);
+
+        Assert.Equal("found", result.Outcome);
+        Assert.Equal((2, 1), (result.Scanned, result.Detections));
+        var finding = Assert.Single(result.Findings);
+        Assert.Equal((tool, "HKTL_Mimikatz_Strings", "yara"), (finding.Path, finding.Signature, finding.Detector));
+        var record = Assert.Single(engine.Journal.Snapshot());
+        Assert.Equal(tool, record.SubjectPath);
+        Assert.Equal("idle", engine.ScanSnapshot().State);
+        Assert.Equal("found", engine.ScanSnapshot().Last!.Outcome);
     }
 
     public void Dispose()
