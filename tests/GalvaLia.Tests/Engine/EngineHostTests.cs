@@ -17,7 +17,7 @@ public sealed class EngineHostTests : IDisposable
     readonly string _dir = Directory.CreateTempSubdirectory("galvalia-engine").FullName;
     readonly string _pipe = "GalvaLia.Test." + Guid.NewGuid().ToString("N");
 
-    EngineHost NewEngine(bool yara = false)
+    EngineHost NewEngine(bool yara = false, string? watch = null)
     {
         var rules = Directory.CreateDirectory(Path.Combine(_dir, "content", "rules")).FullName;
         File.WriteAllText(Path.Combine(rules, "whoami.yml"), $$"""
@@ -40,7 +40,8 @@ public sealed class EngineHostTests : IDisposable
             Telemetry = TelemetryProfile.KernelOnly,
             JournalPath = Path.Combine(_dir, "state", "detections.jsonl"),
             EnableReasoning = false,
-            EnableFileWatcher = false,
+            EnableFileWatcher = watch is not null,
+            ExtraWatchedDirectories = watch is null ? [] : [watch],
             EnableYara = yara,
             YaraRuleFile = Path.Combine(GalvaLia.Tests.Detection.ContentRoot.Path, "yara-rules", "aegis-yara-core.yar"),
         });
@@ -154,6 +155,25 @@ public sealed class EngineHostTests : IDisposable
         Assert.Equal(tool, record.SubjectPath);
         Assert.Equal("idle", engine.ScanSnapshot().State);
         Assert.Equal("found", engine.ScanSnapshot().Last!.Outcome);
+    }
+
+    [Fact]
+    public async Task AFileWrittenToAWatchedFolderIsDetectedByClamAv()
+    {
+        var watched = Directory.CreateDirectory(Path.Combine(_dir, "watched")).FullName;
+        using var engine = NewEngine(watch: watched);
+        await engine.StartAsync(CancellationToken.None);
+        SubsystemState RealTime() => engine.Status().Subsystems.Single(s => s.Name == SubsystemNames.RealTimeScanning);
+        for (var waited = 0; RealTime().State != "live" && waited < 300; waited++) await Task.Delay(100);
+        Assert.Equal("live", RealTime().State);
+
+        var dropped = Path.Combine(watched, "dropper.bin");
+        File.WriteAllText(dropped, "header " + GalvaLia.Tests.Detection.ClamAvTests.Marker + " trailer");
+        for (var waited = 0; engine.Journal.Count == 0 && waited < 300; waited++) await Task.Delay(100);
+
+        var record = Assert.Single(engine.Journal.Snapshot());
+        Assert.Equal(dropped, record.SubjectPath);
+        Assert.Equal("clamav", Assert.Single(record.Hits).Detector);
     }
 
     public void Dispose()
