@@ -17,7 +17,7 @@ public sealed class EngineHostTests : IDisposable
     readonly string _dir = Directory.CreateTempSubdirectory("galvalia-engine").FullName;
     readonly string _pipe = "GalvaLia.Test." + Guid.NewGuid().ToString("N");
 
-    EngineHost NewEngine(bool yara = false, string? watch = null)
+    EngineHost NewEngine(bool yara = false, string? watch = null, Func<GalvaLia.Detection.Llm.ILlmReasoner>? reasoner = null)
     {
         var rules = Directory.CreateDirectory(Path.Combine(_dir, "content", "rules")).FullName;
         File.WriteAllText(Path.Combine(rules, "whoami.yml"), $$"""
@@ -39,7 +39,9 @@ public sealed class EngineHostTests : IDisposable
             ContentRoot = Path.Combine(_dir, "content"),
             Telemetry = TelemetryProfile.KernelOnly,
             JournalPath = Path.Combine(_dir, "state", "detections.jsonl"),
-            EnableReasoning = false,
+            EnableReasoning = reasoner is not null,
+            ReasonerFactory = reasoner,
+            WindowStorePath = Path.Combine(_dir, "state", "windows"),
             EnableFileWatcher = watch is not null,
             ExtraWatchedDirectories = watch is null ? [] : [watch],
             EnableYara = yara,
@@ -174,6 +176,37 @@ public sealed class EngineHostTests : IDisposable
         var record = Assert.Single(engine.Journal.Snapshot());
         Assert.Equal(dropped, record.SubjectPath);
         Assert.Equal("clamav", Assert.Single(record.Hits).Detector);
+    }
+
+    /// <summary>A model stand-in that reads every window the same way.</summary>
+    sealed class FixedReasoner : GalvaLia.Detection.Llm.ILlmReasoner
+    {
+        public bool IsAvailable => true;
+        public int PromptTokenBudget => 0;
+        public int ExpectedPromptTokens(GalvaLia.Reasoning.Schema.ReasoningWindow window) => 0;
+        public Task<GalvaLia.Detection.Llm.Explanation> ExplainAsync(GalvaLia.Reasoning.Schema.ReasoningWindow window,
+            IReadOnlySet<long> matchedSequences, CancellationToken cancellationToken) =>
+            Task.FromResult(new GalvaLia.Detection.Llm.Explanation(
+                new GalvaLia.Detection.Llm.VerdictParseResult(
+                    new GalvaLia.Detection.Llm.ReasoningVerdict("malicious", "T1033", 0.9, "whoami listed every privilege.", true),
+                    GalvaLia.Detection.Llm.VerdictParseFailure.None, ""),
+                "{}", TimeSpan.FromSeconds(1), 120, 1, 1, 1, 1));
+    }
+
+    [Fact]
+    public async Task TheModelsExplanationReachesTheRecord()
+    {
+        using var engine = NewEngine(reasoner: () => new FixedReasoner());
+        await engine.StartAsync(CancellationToken.None);
+        engine.Observe(WhoamiAll(1));
+        engine.FlushOpenWindows(Bound);
+        for (var waited = 0; Assert.Single(engine.Journal.Snapshot()).State == ExplanationState.Pending && waited < 300; waited++)
+            await Task.Delay(100);
+
+        var record = Assert.Single(engine.Journal.Snapshot());
+        Assert.Equal(ExplanationState.Explained, record.State);
+        Assert.Equal(("malicious", "T1033", 0.9), (record.ModelVerdict, record.ModelTechnique, record.ModelConfidence));
+        Assert.Equal("whoami listed every privilege.", record.Storyline);
     }
 
     public void Dispose()
