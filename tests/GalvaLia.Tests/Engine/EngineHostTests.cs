@@ -17,7 +17,8 @@ public sealed class EngineHostTests : IDisposable
     readonly string _dir = Directory.CreateTempSubdirectory("galvalia-engine").FullName;
     readonly string _pipe = "GalvaLia.Test." + Guid.NewGuid().ToString("N");
 
-    EngineHost NewEngine(bool yara = false, string? watch = null, Func<GalvaLia.Detection.Llm.ILlmReasoner>? reasoner = null)
+    EngineHost NewEngine(bool yara = false, string? watch = null, Func<GalvaLia.Detection.Llm.ILlmReasoner>? reasoner = null,
+        bool respond = false)
     {
         var rules = Directory.CreateDirectory(Path.Combine(_dir, "content", "rules")).FullName;
         File.WriteAllText(Path.Combine(rules, "whoami.yml"), $$"""
@@ -34,6 +35,18 @@ public sealed class EngineHostTests : IDisposable
                 condition: selection
             level: high
             """);
+        File.WriteAllText(Path.Combine(rules, "hold.yml"), """
+            title: Test Process To Hold
+            id: 6d1f0a27-8c3e-4b95-a2d7-1e9c5b3f7a08
+            status: test
+            author: GalvaLia tests
+            logsource: {category: process_creation, product: windows}
+            detection:
+                selection:
+                    CommandLine|contains: 'galvalia-test-hold'
+                condition: selection
+            level: medium
+            """);
         return new EngineHost(new EngineOptions
         {
             ContentRoot = Path.Combine(_dir, "content"),
@@ -42,6 +55,10 @@ public sealed class EngineHostTests : IDisposable
             EnableReasoning = reasoner is not null,
             ReasonerFactory = reasoner,
             WindowStorePath = Path.Combine(_dir, "state", "windows"),
+            EnableResponse = respond,
+            AuditPath = Path.Combine(_dir, "state", "actions.jsonl"),
+            SuspensionRegisterPath = Path.Combine(_dir, "state", "suspended.jsonl"),
+            QuarantineRoot = Path.Combine(_dir, "state", "quarantine"),
             EnableFileWatcher = watch is not null,
             ExtraWatchedDirectories = watch is null ? [] : [watch],
             EnableYara = yara,
@@ -207,6 +224,37 @@ public sealed class EngineHostTests : IDisposable
         Assert.Equal(ExplanationState.Explained, record.State);
         Assert.Equal(("malicious", "T1033", 0.9), (record.ModelVerdict, record.ModelTechnique, record.ModelConfidence));
         Assert.Equal("whoami listed every privilege.", record.Storyline);
+    }
+
+    [Fact]
+    public async Task StopOnAPausedProcessLetsItRunToAnswerAndPausesItAgain()
+    {
+        using var engine = NewEngine(respond: true);
+        await engine.StartAsync(CancellationToken.None);
+        using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe",
+            "/c ping -n 60 127.0.0.1 >nul & rem galvalia-test-hold") { UseShellExecute = false })!;
+        try
+        {
+            engine.Observe(new EventEnvelope(1, DateTimeOffset.UtcNow, EventSourceKind.EtwKernelProcess, EventCategory.Process,
+                EventSeverity.Info, "host", new ProcessEventPayload(process.Id, Environment.ProcessId, "start", "cmd.exe",
+                    "cmd.exe /c rem galvalia-test-hold", @"HOST\user", 1, process.MainModule!.FileName, ImagePathSource.Kernel)));
+            engine.FlushOpenWindows(Bound);
+            var id = Assert.Single(engine.Journal.Snapshot()).Id;
+
+            var paused = await engine.ExecuteAsync(new EngineCommand { Kind = EngineCommandKind.Pause, DetectionId = id }, "tests", CancellationToken.None);
+            Assert.Equal("paused", paused.Outcome);
+            var stop = await engine.ExecuteAsync(new EngineCommand { Kind = EngineCommandKind.Stop, DetectionId = id }, "tests", CancellationToken.None);
+
+            // A console program has no window to ask: it is let run for the question, and held again after.
+            Assert.Equal("no_window", stop.Outcome);
+            Assert.Contains("paused again", stop.Detail);
+            var record = Assert.Single(engine.Journal.Snapshot());
+            Assert.False(record.SuspensionReleased);
+        }
+        finally
+        {
+            process.Kill();
+        }
     }
 
     public void Dispose()
