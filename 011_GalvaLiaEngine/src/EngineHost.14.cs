@@ -226,6 +226,17 @@ public sealed partial class EngineHost : IDisposable
             return Refuse("unavailable", "neither ClamAV nor YARA is ready in this engine, so nothing can be scanned now.");
 
         var released = _released;
+        // The signature set behind a remembered clean verdict: clamd's database version and the YARA rules.
+        // Unknown (clamd not answering) means no verdict is remembered or reused.
+        string stamp;
+        try
+        {
+            stamp = (clam is null ? "" : await clam.VersionAsync(cancellationToken).ConfigureAwait(false)) + "|" + (yara?.Rules.SourceSha256 ?? "");
+        }
+        catch (Exception e) when (e is IOException or System.Net.Sockets.SocketException)
+        {
+            stamp = "";
+        }
         var setup = new FolderScanSetup
         {
             ClamAv = clam is null ? null : clam.ScanWithOutcomeAsync,
@@ -239,7 +250,7 @@ public sealed partial class EngineHost : IDisposable
             DeclaredSafe = released is null ? _ => false : released.IsDeclaredSafe,
             DeclaredUnreadable = released is null ? _ => false : released.IsDeclaredUnreadable,
             Cache = scope.File ? null : _scanCache,
-            CacheStamp = (clam is null ? "" : _watcherDetail) + "|" + (yara?.Rules.SourceSha256 ?? ""),
+            CacheStamp = stamp,
             OnHits = OnFileThreats,
             Progress = progress,
         };
