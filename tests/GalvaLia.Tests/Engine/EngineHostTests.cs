@@ -231,8 +231,9 @@ public sealed class EngineHostTests : IDisposable
     {
         using var engine = NewEngine(respond: true);
         await engine.StartAsync(CancellationToken.None);
+        // A console with nothing to run waits on its input: one process, no children.
         using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe",
-            "/c ping -n 60 127.0.0.1 >nul & rem galvalia-test-hold") { UseShellExecute = false })!;
+            "/k rem galvalia-test-hold") { UseShellExecute = false, RedirectStandardInput = true })!;
         try
         {
             engine.Observe(new EventEnvelope(1, DateTimeOffset.UtcNow, EventSourceKind.EtwKernelProcess, EventCategory.Process,
