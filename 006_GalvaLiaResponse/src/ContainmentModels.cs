@@ -1,5 +1,3 @@
-using GalvaLia.Detection.Contracts;
-
 namespace GalvaLia.Response;
 
 /// <summary>

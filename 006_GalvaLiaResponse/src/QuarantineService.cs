@@ -109,7 +109,7 @@ public sealed class QuarantineService
         }
         // One row per action, whatever it did -- refusals included: an action that
         // did NOT happen is no less a statement about the file than one that did.
-        _audit.Record("quarantine", request.Actor, request.Path, result.Outcome.ToString(),
+        _audit.Record("quarantine", request.Actor, request.Path, WireName.For(result.Outcome),
             result.Detail, request.DetectionId, result.Entry?.Id ?? "");
         return result;
     }
