@@ -459,7 +459,7 @@ public sealed partial class EngineHost : IDisposable
             work.Hit.Author,
             severity,
             reason,
-            ResponseActor.Rule,
+            ResponseActor.Product,
             work.Hit.IsDegraded,
             work.Subject.ImagePath));
         var contained = DateTimeOffset.UtcNow;

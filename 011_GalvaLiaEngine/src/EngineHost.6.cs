@@ -223,7 +223,7 @@ public sealed partial class EngineHost : IDisposable
         var result = _response.Quarantine(
             new QuarantineRequest(
                 target.Value.ImagePath, record.Id, top.RuleName, top.Author, record.Severity, decision.Reason,
-                ResponseActor.Engine, target.Value.ProcessId, top.IsDegraded, target.Value.ImagePath),
+                ResponseActor.Product, target.Value.ProcessId, top.IsDegraded, target.Value.ImagePath),
             false);
         Journal.Revise(record.Id, r => r with
         {
@@ -245,7 +245,7 @@ public sealed partial class EngineHost : IDisposable
     {
         var contained = _containment?.Suspend(new ContainmentRequest(
             target.ProcessId, target.ImagePath, record.Id, top.RuleName, top.Author, record.Severity, decision.Reason,
-            ResponseActor.Engine, top.IsDegraded, target.ImagePath));
+            ResponseActor.Product, top.IsDegraded, target.ImagePath));
         if (contained is not null)
         {
             Journal.Revise(record.Id, r => r with

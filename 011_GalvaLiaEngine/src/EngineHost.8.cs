@@ -80,11 +80,11 @@ public sealed partial class EngineHost : IDisposable
             record.SubjectPid!.Value, record.SubjectPath, record.Id,
             hit?.RuleName ?? "", hit?.Author ?? "", record.Severity,
             "paused by " + caller + " from the GUI",
-            ResponseActor.Manual, AllowSystem: false, record.SubjectPath));
+            ResponseActor.Operator, IsDegraded: false, record.SubjectPath));
 
         // The journal takes the new SuspensionId only on a successful hold, and marks it
         // unreleased so that IsHeldByUs sees it.
-        if (result.Outcome == ContainmentOutcome.Contained)
+        if (result.Outcome == ContainmentOutcome.Suspended)
             Journal.Revise(record.Id, r => r with
             {
                 ContainmentOutcome = WireName.For(result.Outcome),
@@ -95,8 +95,8 @@ public sealed partial class EngineHost : IDisposable
 
         return new EngineCommandResult
         {
-            Ok = result.Outcome == ContainmentOutcome.Contained,
-            Outcome = result.Outcome == ContainmentOutcome.Contained ? "paused" : WireName.For(result.Outcome),
+            Ok = result.Outcome == ContainmentOutcome.Suspended,
+            Outcome = result.Outcome == ContainmentOutcome.Suspended ? "paused" : WireName.For(result.Outcome),
             Detail = result.Detail,
         };
     }
@@ -115,12 +115,12 @@ public sealed partial class EngineHost : IDisposable
         // window that would close it is the one waiting to be closed in.
         bool paused = IsHeldByUs(record);
         // A process that is not held by our own suspension is asked to close directly. Resume
-        // returning NotHeld is the only result that counts as "let run"; any other outcome leaves
+        // returning Resumed is the only result that counts as "let run"; any other outcome leaves
         // it frozen, and the method refuses.
         if (paused)
         {
             ContainmentResult resumed = _containment!.Resume(record.SuspensionId);
-            if (resumed.Outcome != ContainmentOutcome.NotHeld)
+            if (resumed.Outcome != ContainmentOutcome.Resumed)
                 return Refuse("failed", $"{name} ({pid}) is paused and could not be let run to answer: {resumed.Detail}. " +
                     "It is still paused; Force kill ends it without asking.");
         }
@@ -240,14 +240,14 @@ public sealed partial class EngineHost : IDisposable
         IReadOnlyList<int> participating = tree ? ProcessControl.TreeOf(pid) : [pid];
         string? why = null;
         foreach (int member in participating)
-            if (ProcessIdentity.IsProtectedProcess(member, ProcessIdentity.ImagePath(member), ref why))
+            if (ProcessIdentity.IsProtectedProcess(member, ProcessIdentity.ImagePath(member), out why))
                 return Refuse("refused", $"refused: process {member} in {name}'s tree is not one to end from here ({why}). Nothing was ended.");
 
         // Suspend everything just sampled, parents included, before terminating any of it.
         string? suspendError = null;
         if (tree)
             foreach (int member in participating)
-                responder.Suspend(member, ref suspendError);
+                responder.Suspend(member, out suspendError);
 
         List<int> ended = [];
         List<string> failed = [];
@@ -256,7 +256,7 @@ public sealed partial class EngineHost : IDisposable
         // tree was suspended. A parent that is still running can therefore not start replacements
         // while its children are being ended.
         foreach (int member in participating.Reverse())
-            if (responder.Terminate(member, ref stopped)) ended.Add(member);
+            if (responder.Terminate(member, out stopped)) ended.Add(member);
             else failed.Add($"{member}: {stopped}");
 
         // A containment hold on a subject that was just killed is ended so that it does not
@@ -292,18 +292,18 @@ public sealed partial class EngineHost : IDisposable
 
         string? why = null;
         foreach (int child in children)
-            if (ProcessIdentity.IsProtectedProcess(child, ProcessIdentity.ImagePath(child), ref why))
+            if (ProcessIdentity.IsProtectedProcess(child, ProcessIdentity.ImagePath(child), out why))
                 return Refuse("refused", $"refused: process {child}, started by {name}, is not one to end from here ({why}). Nothing was ended.");
 
         var responder = new WindowsProcessResponder();
         string? suspendError = null;
         foreach (int child in children)
-            responder.Suspend(child, ref suspendError);
+            responder.Suspend(child, out suspendError);
         List<int> ended = [];
         List<string> failed = [];
         string? stopped = null;
         foreach (int child in children.Reverse())
-            if (responder.Terminate(child, ref stopped)) ended.Add(child);
+            if (responder.Terminate(child, out stopped)) ended.Add(child);
             else failed.Add($"{child}: {stopped}");
 
         string sentence = $"ended {ended.Count} process(es) that {name} ({pid}) started before it exited ({string.Join(", ", ended)}), at {caller}'s request." +

@@ -167,8 +167,8 @@ public sealed partial class EngineHost : IDisposable
         // cancelled; other exceptions propagate.
         try
         {
-            _audit?.Record("scan_abandoned", ResponseActor.User, run.Path, "abandoned",
-                $"{why}. Requested by {run.Caller}. {report.Detail}");
+            _audit?.Record("scan_abandoned", ResponseActor.Operator, run.Path, "abandoned",
+                $"{why}. Requested by {run.Caller}. {report.Detail}", "", "");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -342,7 +342,7 @@ public sealed partial class EngineHost : IDisposable
             };
             audit.Record(
                 AuditAction(command.Kind),
-                ResponseActor.User,
+                ResponseActor.Operator,
                 target,
                 result.Outcome,
                 $"by {caller}: {result.Detail}{(result.AuditNote.Length > 0 ? " " + result.AuditNote : "")}",
@@ -437,9 +437,9 @@ public sealed partial class EngineHost : IDisposable
         // hits, both are empty strings.
         var hit = detection.Hits.FirstOrDefault();
         var result = _response.Quarantine(
-            new QuarantineRequest(path, detection.Id, hit?.RuleName ?? "", hit?.Author ?? "", detection.Severity, "requested by " + caller + " from the GUI", ResponseActor.User, detection.SubjectPid, false, path),
+            new QuarantineRequest(path, detection.Id, hit?.RuleName ?? "", hit?.Author ?? "", detection.Severity, "requested by " + caller + " from the GUI", ResponseActor.Operator, detection.SubjectPid, false, path),
             false);
-        var done = result.Outcome == QuarantineOutcome.Done;
+        var done = result.Outcome == QuarantineOutcome.Quarantined;
         // The journal is revised even when quarantine fails, so the record shows the refusal.
         // QuarantineReleased is cleared only when this quarantine succeeded. An earlier
         // QuarantineId is kept if no new entry was made.
@@ -471,9 +471,9 @@ public sealed partial class EngineHost : IDisposable
         // needed for the release record afterwards.
         var entry = _response.Store.Get(quarantineId);
         var result = delete
-            ? _response.Delete(quarantineId, ResponseActor.User, true)
-            : _response.Restore(quarantineId, ResponseActor.User, asCaller, null);
-        var ok = result.Outcome == QuarantineOutcome.Done;
+            ? _response.Delete(quarantineId, ResponseActor.Operator, true)
+            : _response.Restore(quarantineId, ResponseActor.Operator, asCaller, null);
+        var ok = result.Outcome == QuarantineOutcome.Quarantined;
         var word = ok ? (delete ? "deleted" : "restored") : WireName.For(result.Outcome);
 
         var releaseNote = "";

@@ -284,7 +284,7 @@ public sealed record EngineOptions
 
     /// <summary>How a high-confidence verdict acts. Immediate lets a ransomware verdict beat the
     /// encryption it describes; see <see cref="AutoSuspend"/> for what that costs.</summary>
-    public AutoSuspend AutoSuspend { get; init; } = AutoSuspend.Immediate;
+    public AutoSuspend AutoSuspend { get; init; } = AutoSuspendPolicy.Default;
 
     /// <summary>Called with the new value when it is changed from the console. A no-op when unset, so a
     /// test never writes to the real configuration file.</summary>

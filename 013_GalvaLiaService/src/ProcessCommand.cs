@@ -129,7 +129,7 @@ public static class ProcessCommand
         Console.WriteLine($"{result.Outcome}: {result.Detail}");
         // A process that has already exited counts as success, because there is nothing left to
         // resume.
-        return result.Outcome is ContainmentOutcome.Resumed or ContainmentOutcome.AlreadyTerminated ? 0 : 1;
+        return result.Outcome is ContainmentOutcome.Resumed or ContainmentOutcome.AlreadyGone ? 0 : 1;
     }
 
     private static int ResumeAll(ProcessContainmentService containment)
@@ -160,8 +160,8 @@ public static class ProcessCommand
             // The outcome that counts as success depends on the action, but an already-exited
             // process is success for both.
             var acceptable = end
-                ? result.Outcome is ContainmentOutcome.Terminated or ContainmentOutcome.AlreadyTerminated
-                : result.Outcome is ContainmentOutcome.Resumed or ContainmentOutcome.AlreadyTerminated;
+                ? result.Outcome is ContainmentOutcome.Ended or ContainmentOutcome.AlreadyGone
+                : result.Outcome is ContainmentOutcome.Resumed or ContainmentOutcome.AlreadyGone;
             if (!acceptable) failed++;
         }
         Console.WriteLine();
@@ -198,7 +198,7 @@ public static class ProcessCommand
             pid, image, "",
             "operator request", "n/a", "",
             $"suspended by hand from the console by {Environment.UserName}",
-            ResponseActor.Service, false, image));
+            ResponseActor.Operator, false, image));
         Console.WriteLine($"{result.Outcome}: {result.Detail}");
         return result.Outcome == ContainmentOutcome.Suspended ? 0 : 1;
     }

@@ -22,7 +22,7 @@ public static class QuarantineCommand
         // No terminator: there is no process to protect here. Restore writes
         // bytes back; Delete discards them. Neither resumes, kills or starts
         // anything that triggered the detection.
-        var service = new QuarantineService(store, audit, responder: null, null, null);
+        var service = new QuarantineService(store, audit, processes: null, null, null);
         // With no sub-command the default is "list". Sub-commands are matched without regard to
         // case.
         var action = args.Length > 1 ? args[1].ToLowerInvariant() : "list";
@@ -139,7 +139,7 @@ public static class QuarantineCommand
         var entry = QuarantineStore.IsValidId(id) ? store.Get(id) : null;
         var result = verb == "restore"
             ? service.Restore(id, ResponseActor.Operator, destination: destination)
-            : service.Delete(id, ResponseActor.Operator, confirmed: true);
+            : service.Delete(id, ResponseActor.Operator, keepRecord: true);
 
         Console.WriteLine(result.Detail);
 
@@ -147,12 +147,12 @@ public static class QuarantineCommand
         // to the same file so a restore here is remembered exactly as a
         // restore in the dashboard is, and real-time scanning does not take
         // the same file straight back.
-        if (verb == "restore" && result.Outcome == QuarantineOutcome.Released && entry is not null && entry.Sha256?.Length == 64)
+        if (verb == "restore" && result.Outcome == QuarantineOutcome.Quarantined && entry is not null && entry.Sha256?.Length == 64)
         {
             Console.WriteLine(RecordRelease(store, entry, destination ?? entry.OriginalPath));
         }
 
-        // Only Refused and Failed give exit code 1. Every other outcome, Released included, gives
+        // Only Refused and Failed give exit code 1. Every other outcome, Quarantined (success) included, gives
         // 0.
         return result.Outcome is QuarantineOutcome.Refused or QuarantineOutcome.Failed ? 1 : 0;
     }

@@ -151,8 +151,8 @@ public static class UninstallQuarantineCommand
         foreach (var entry in held)
         {
             // The result's outcome is read per entry, and one failed entry does not stop the rest.
-            var result = service.Restore(entry.Id, ResponseActor.Builtin);
-            if (result.Outcome == QuarantineOutcome.Restored)
+            var result = service.Restore(entry.Id, ResponseActor.Product);
+            if (result.Outcome == QuarantineOutcome.Quarantined)
             {
                 restored++;
                 Console.WriteLine($"  restored  {entry.OriginalPath}");
@@ -200,7 +200,7 @@ public static class UninstallQuarantineCommand
         {
             // Only a Failed outcome counts as a failure here; any other outcome is reported as
             // deleted.
-            var result = service.Delete(entry.Id, ResponseActor.Builtin, deleteRecord: false);
+            var result = service.Delete(entry.Id, ResponseActor.Product, keepRecord: false);
             if (result.Outcome == QuarantineOutcome.Failed)
             {
                 // Said rather than swallowed: a sample left behind on disc is the one outcome this command exists
