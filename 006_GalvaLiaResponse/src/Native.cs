@@ -25,8 +25,11 @@ internal static class Native
     [DllImport("kernel32.dll", SetLastError = true)]
     public static extern bool GetExitCodeProcess(SafeProcessHandle process, out uint code);
 
-    [DllImport("kernel32.dll", SetLastError = true)]
-    public static extern bool IsProcessCritical(SafeProcessHandle process, out bool critical);
+    /// <summary>ProcessBreakOnTermination: nonzero for a process whose end stops the machine.</summary>
+    public const int ProcessBreakOnTermination = 29;
+
+    [DllImport("ntdll.dll")]
+    public static extern int NtQueryInformationProcess(SafeProcessHandle process, int infoClass, out uint info, int size, out int returned);
 
     [DllImport("kernel32.dll", SetLastError = true)]
     public static extern bool TerminateProcess(SafeProcessHandle process, uint exitCode);

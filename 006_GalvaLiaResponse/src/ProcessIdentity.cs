@@ -85,7 +85,9 @@ public static class ProcessIdentity
         if (IsProtectedPid(pid, out why)) return true;
         using (var handle = Native.OpenProcess(Native.ProcessQueryLimited, false, pid))
         {
-            if (!handle.IsInvalid && Native.IsProcessCritical(handle, out var critical) && critical)
+            if (!handle.IsInvalid
+                && Native.NtQueryInformationProcess(handle, Native.ProcessBreakOnTermination, out var critical, sizeof(uint), out _) == 0
+                && critical != 0)
             {
                 why = "Windows marks it critical: ending it stops the machine";
                 return true;
