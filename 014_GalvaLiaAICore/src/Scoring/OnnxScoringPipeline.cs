@@ -89,7 +89,7 @@ public sealed class OnnxScoringPipeline : IScoringPipeline, IDisposable
     public bool ShouldBypass(SignedEvent signedEvent)
     {
         ArgumentNullException.ThrowIfNull(signedEvent);
-        if (signedEvent.Envelope.Source != EventSourceKind.Wfp)
+        if (signedEvent.Envelope.Source != EventSourceKind.WfpCallout)
             return false;
 
         // Only flow payloads with reason 1 or 2 are bypassed; other WFP events are scored.
@@ -172,8 +172,10 @@ public sealed class OnnxScoringPipeline : IScoringPipeline, IDisposable
         if (_disposed)
             return;
 
-        _disposed = true;
+        // The stream's Dispose flushes, scoring the windows still open, so it runs before the
+        // pipeline counts as disposed.
         _windows.Dispose();
+        _disposed = true;
         _scorer.Dispose();
     }
 }
