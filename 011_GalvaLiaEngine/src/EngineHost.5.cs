@@ -86,7 +86,7 @@ public sealed partial class EngineHost : IDisposable
             status.State switch
             {
                 GalvaLia.Detection.ClamAV.ScanQueueState.CatchingUp => "catching up",
-                GalvaLia.Detection.ClamAV.ScanQueueState.Degraded => "degraded",
+                GalvaLia.Detection.ClamAV.ScanQueueState.Dropped => "degraded",
                 _ => "live"
             },
             status.Detail);
@@ -459,7 +459,7 @@ public sealed partial class EngineHost : IDisposable
             work.Hit.Author,
             severity,
             reason,
-            ResponseActor.Rule,
+            ResponseActor.Product,
             work.Hit.IsDegraded,
             work.Subject.ImagePath));
         var contained = DateTimeOffset.UtcNow;

@@ -111,7 +111,7 @@ public sealed partial class EngineHost : IDisposable
             SubjectPath = path,
         };
         // The record is stored before the response runs, because RespondToFile revises it by Id.
-        _ = Journal.Upsert(@record);
+        Journal.Upsert(@record);
         _logger.LogWarning("File threat: {Detector} {Signature} ({Count} rule(s)) in {Path}",
             detectorName, most.RuleName, total, path);
         RespondToFile(ordered, path, @record);
@@ -180,7 +180,7 @@ public sealed partial class EngineHost : IDisposable
             _logger.LogInformation("File threat {Signature} in {Path}: no action. {Reason}", chosen.RuleName, path, decision.Reason);
             return;
         }
-        var result = _response.Quarantine(new QuarantineRequest(path, @record.Id, chosen.RuleName, chosen.Author, @record.Severity, decision.Reason, default, null, chosen.IsDegraded, subjectPath: path));
+        var result = _response.Quarantine(new QuarantineRequest(path, @record.Id, chosen.RuleName, chosen.Author, @record.Severity, decision.Reason, default, null, chosen.IsDegraded, SubjectPath: path));
         _ = Journal.Revise(@record.Id, r => r with
         {
             ResponseOutcome = WireName.For(result.Outcome),
@@ -196,7 +196,7 @@ public sealed partial class EngineHost : IDisposable
         _modelDetail = detail;
         // Any state other than "live" marks the reasoning tier as unavailable. Going back to live
         // does not restore it here.
-        if (state != "live") _live?.SetTier(ReasoningTier.Unavailable, "", state, detail);
+        if (state != "live") _live?.SetTier(ReasoningTier.Deep, "", state, detail);
         Raise();
     }
 
