@@ -53,11 +53,11 @@ public static class BinaryGuard
     private static bool ReportOne(TextWriter output, string name, string stampPath, string? expected)
     {
         var state = RunningBinary.Check(stampPath, expected, out var reason);
-        if (state != BinaryFreshness.Fresh)
+        if (state != BinaryFreshness.Current)
         {
-            // Only these two states print and return false. Every other non-Fresh state returns
+            // Only these two states print and return false. Every other non-Current state returns
             // true without output.
-            if (state is BinaryFreshness.StaleOnDisk or BinaryFreshness.StampMismatch)
+            if (state is BinaryFreshness.Stale or BinaryFreshness.DifferentBinary)
             {
                 // A hard warning, because these two mean we are measuring the
                 // wrong build.

@@ -424,9 +424,9 @@ public static class SelfTestCommand
     /// <summary>One status exchange with the engine, or <c>null</c> if it went away mid-reply.</summary>
     internal static async Task<EngineStatus?> ReadStatusAsync(CancellationToken cancellationToken)
     {
-        EngineClient client = new(connectTimeout: TimeSpan.FromSeconds(2));
-        // The first message that carries a status ends the exchange. The two-second connect
-        // timeout is separate from the cancellation token.
+        EngineClient client = new(retryDelay: TimeSpan.FromSeconds(2));
+        // The first message that carries a status ends the exchange. An engine not there yet is
+        // retried every two seconds until the cancellation token ends the wait.
         await foreach (EngineMessage message in client.ReadAsync(cancellationToken).ConfigureAwait(false))
         {
             if (message.Status is { } status)
