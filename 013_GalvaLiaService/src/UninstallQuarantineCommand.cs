@@ -205,11 +205,11 @@ public static class UninstallQuarantineCommand
             {
                 // Said rather than swallowed: a sample left behind on disc is the one outcome this command exists
                 // to make sure does not happen silently.
-                Console.WriteLine($"  FAILED    {entry.OriginalPath} ({entry.Sha256.Substring(0, 12)}): {result.Detail}");
+                Console.WriteLine($"  FAILED    {entry.OriginalPath} ({entry.Sha256[..Math.Min(12, entry.Sha256.Length)]}): {result.Detail}");
                 continue;
             }
             deleted++;
-            Console.WriteLine($"  deleted   {entry.OriginalPath} ({entry.Sha256.Substring(0, 12)}), and its record");
+            Console.WriteLine($"  deleted   {entry.OriginalPath} ({entry.Sha256[..Math.Min(12, entry.Sha256.Length)]}), and its record");
         }
 
         Console.WriteLine();
