@@ -91,8 +91,15 @@ public static class SysmonVerifyCommand
             Console.WriteLine("Sysmon's configuration hash could not be read, so nothing was recorded for the engine to count.");
         else
         {
-            SysmonVerification.RecordVerified(SysmonVerification.VerifiedPath, hash, arrived, DateTimeOffset.UtcNow);
-            Console.WriteLine($"Recorded {arrived.Count} verified id(s) for configuration {hash} in {SysmonVerification.VerifiedPath}.");
+            try
+            {
+                SysmonVerification.RecordVerified(SysmonVerification.VerifiedPath, hash, arrived, DateTimeOffset.UtcNow);
+                Console.WriteLine($"Recorded {arrived.Count} verified id(s) for configuration {hash} in {SysmonVerification.VerifiedPath}.");
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                Console.WriteLine($"The proof could not be recorded in {SysmonVerification.VerifiedPath} ({ex.Message}); it needs an elevated prompt.");
+            }
         }
 
         var failed = caused.Count - arrived.Count + (strict ? notCaused : 0);
