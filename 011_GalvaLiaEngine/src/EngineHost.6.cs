@@ -106,7 +106,7 @@ public sealed partial class EngineHost : IDisposable
         // window-wide pass below runs.
         if (matched.Count > 0)
         {
-            foreach (var candidate in window.Events.Where(e => matched.Contains(e.Process.ProcessId)))
+            foreach (var candidate in window.Events.Where(e => matched.Contains(e.Pid)))
             {
                 if (Credential(candidate.Process, out var image, out var method)) return (image, method);
             }
@@ -126,17 +126,17 @@ public sealed partial class EngineHost : IDisposable
         // Only a Windows binary may be handed back, because the caller acts on the file.
         bool Credential(ProcessView view, out string? windowsPath, out string method)
         {
-            if (string.IsNullOrWhiteSpace(view.ImagePath)) { windowsPath = null; method = ""; return false; }
+            if (string.IsNullOrWhiteSpace(view.Path)) { windowsPath = null; method = ""; return false; }
 
             // With no isWindowsBinary callback, every image is refused, so the method returns
             // empty strings.
-            if (isWindowsBinary is null || !isWindowsBinary(view.ImagePath))
+            if (isWindowsBinary is null || !isWindowsBinary(view.Path))
             {
                 windowsPath = null; method = "";
                 return false;
             }
 
-            windowsPath = view.ImagePath;
+            windowsPath = view.Path;
             method = "image is one of the operating system's own";
             return true;
         }
@@ -384,10 +384,22 @@ public sealed partial class EngineHost : IDisposable
 
         var updated = Journal.Revise(windowId, r => r with
         {
-            State = result.Outcome == ExplanationOutcome.Explained ? ExplanationState.Explained : ExplanationState.Unavailable,
-            StateDetail = result.Detail,
+            State = result.Outcome switch
+            {
+                ExplanationOutcome.Explained => ExplanationState.Explained,
+                ExplanationOutcome.NotEscalated => ExplanationState.NotEscalated,
+                ExplanationOutcome.DroppedUnderLoad => ExplanationState.Dropped,
+                ExplanationOutcome.Failed or ExplanationOutcome.ContractBroken => ExplanationState.Failed,
+                _ => ExplanationState.Unavailable,
+            },
+            StateDetail = result.Detail ?? "",
             InferenceSeconds = result.InferenceSeconds,
             PromptTokens = result.PromptTokens,
+            // The model's answer itself: what the analyst reads on the record.
+            ModelVerdict = result.Verdict?.Verdict ?? r.ModelVerdict,
+            ModelTechnique = result.Verdict?.MitreTechnique ?? r.ModelTechnique,
+            ModelConfidence = result.Verdict?.Confidence ?? r.ModelConfidence,
+            Storyline = result.Verdict?.Storyline ?? r.Storyline,
         });
         // Null means the journal no longer holds this id; timing is not updated for it.
         if (updated is null)
@@ -458,7 +470,7 @@ public sealed partial class EngineHost : IDisposable
             progressSource.Progress += p => _live?.OnProgress(p);
         }
 
-        _live?.SetTier(ReasoningTier.FineTuned, description, "live", description + ", the fine-tuned Aegis model");
+        _live?.SetTier(ReasoningTier.Deep, description, "live", description + ", the fine-tuned Aegis model");
 
         _core = new ReasoningCore(
             reasoner,

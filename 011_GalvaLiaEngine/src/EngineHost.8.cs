@@ -368,7 +368,7 @@ public sealed partial class EngineHost : IDisposable
         string subjectOutcome;
         if (quarantined)
         {
-            EngineCommandResult returned = ReleaseQuarantine(record.QuarantineId, caller, deleteFile: true, asCaller);
+            EngineCommandResult returned = ReleaseQuarantine(record.QuarantineId, caller, delete: true, asCaller);
             subjectOutcome = returned.Ok
                 ? "the quarantined copy of " + subject + " was deleted"
                 : "the quarantined copy of " + subject + " was NOT deleted: " + returned.Detail;
@@ -393,7 +393,7 @@ public sealed partial class EngineHost : IDisposable
         if (failed.Count == 0)
             Journal.Revise(record.Id, r => r with
             {
-                OpenIncident = r.OpenIncident && failed.Count > 0,
+                Dismissed = r.Dismissed || failed.Count == 0,
                 ContainmentDetail = r.ContainmentDetail + " Artefacts: " + detail,
             });
 
