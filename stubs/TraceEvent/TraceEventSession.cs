@@ -79,7 +79,7 @@ namespace Microsoft.Diagnostics.Tracing
 {
     public sealed class ETWTraceEventSource
     {
-        private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(100);
+        private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(10);
         private readonly ManualResetEventSlim _stopped = new(false);
         private Dictionary<int, ProcessTraceData>? _known;
 
@@ -98,6 +98,10 @@ namespace Microsoft.Diagnostics.Tracing
             {
                 if (_known is null) continue;
                 var now = ProcessList.Snapshot();
+                // A handle on each new process, taken at once, keeps a short-lived one's process object
+                // (and so its image path) there until its start has been delivered, as ETW's would be.
+                var held = now.Keys.Where(pid => !_known.ContainsKey(pid))
+                    .Select(pid => ProcessList.Hold(pid)).ToList();
                 foreach (var seen in now.Values.ToList())
                 {
                     if (_known.TryGetValue(seen.ProcessID, out var old) && old.ImageFileName == seen.ImageFileName)
@@ -118,6 +122,7 @@ namespace Microsoft.Diagnostics.Tracing
                             SessionID = gone.SessionID, ProviderName = gone.ProviderName, TimeStamp = DateTime.Now,
                         });
                 _known = now;
+                foreach (var handle in held) ProcessList.Release(handle);
             }
             return true;
         }
@@ -151,6 +156,13 @@ namespace Microsoft.Diagnostics.Tracing
             }
             finally { CloseHandle(snap); }
             return result;
+        }
+
+        public static nint Hold(int pid) => OpenProcess(QueryLimitedInformation, false, (uint)pid);
+
+        public static void Release(nint handle)
+        {
+            if (handle != 0) CloseHandle(handle);
         }
 
         public static ProcessTraceData WithDetails(ProcessTraceData data) => new()
@@ -193,7 +205,7 @@ namespace Microsoft.Diagnostics.Tracing
         }
 
         private const uint SnapProcess = 0x2;
-        private const uint QueryInformation = 0x400, VmRead = 0x10;
+        private const uint QueryInformation = 0x400, VmRead = 0x10, QueryLimitedInformation = 0x1000;
         private const int ProcessBasicInformation = 0;
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
