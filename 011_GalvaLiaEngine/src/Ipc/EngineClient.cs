@@ -122,7 +122,7 @@ public sealed class EngineClient(string? pipeName = null, TimeSpan? retryDelay =
 
     /// <summary>Fills <paramref name="buffer"/>. Returns false if the stream ends before
     /// the buffer is full.</summary>
-    private static async Task<bool> ReadExactlyAsync(Stream stream, byte[] buffer, CancellationToken cancellationToken)
+    internal static async Task<bool> ReadExactlyAsync(Stream stream, byte[] buffer, CancellationToken cancellationToken)
     {
         var read = 0;
         while (read < buffer.Length)
