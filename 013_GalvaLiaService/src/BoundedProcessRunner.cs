@@ -141,7 +141,7 @@ public static class BoundedProcessRunner
         return quoted.Append('\\', slashes * 2).Append('"').ToString();
     }
 
-    private static class Native
+    internal static class Native
     {
         public const uint KillOnJobClose = 0x2000, CreateSuspended = 0x4;
         public const int JobObjectBasicAccountingInformation = 1, JobObjectExtendedLimitInformation = 9, StartfUseStdHandles = 0x100;

@@ -67,16 +67,16 @@ public static class StandardUserRun
         output.DisposeLocalCopyOfClientHandle();
 
         using var process = new SafeProcessHandle(info.hProcess, ownsHandle: true);
-        CloseHandle(info.hThread);
+        BoundedProcessRunner.Native.CloseHandle(info.hThread);
         using var reader = new StreamReader(output, Encoding.UTF8);
         var text = reader.ReadToEndAsync();
-        var waited = await Task.Run(() => WaitForSingleObject(process, (uint)Math.Clamp(timeout.TotalMilliseconds, 0, uint.MaxValue - 1))).ConfigureAwait(false);
+        var waited = await Task.Run(() => BoundedProcessRunner.Native.WaitForSingleObject(process, (uint)Math.Clamp(timeout.TotalMilliseconds, 0, uint.MaxValue - 1))).ConfigureAwait(false);
         if (waited != 0)
         {
-            TerminateProcess(process, 1);
+            BoundedProcessRunner.Native.TerminateProcess(process, 1);
             return new Result(false, $"it did not finish within {timeout.TotalSeconds:F0} s", await Captured(text).ConfigureAwait(false));
         }
-        GetExitCodeProcess(process, out var exitCode);
+        BoundedProcessRunner.Native.GetExitCodeProcess(process, out var exitCode);
         return new Result(true, "", await Captured(text).ConfigureAwait(false), unchecked((int)exitCode));
     }
 
@@ -180,16 +180,4 @@ public static class StandardUserRun
     private static extern bool CreateProcessAsUserW(SafeAccessTokenHandle token, string? application, StringBuilder commandLine,
         nint processAttributes, nint threadAttributes, bool inheritHandles, uint flags, nint environment, string? directory,
         ref StartupInfo startup, out ProcessInformation information);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern uint WaitForSingleObject(SafeProcessHandle handle, uint milliseconds);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetExitCodeProcess(SafeProcessHandle handle, out uint exitCode);
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool TerminateProcess(SafeProcessHandle handle, uint exitCode);
-
-    [DllImport("kernel32.dll")]
-    private static extern bool CloseHandle(nint handle);
 }
