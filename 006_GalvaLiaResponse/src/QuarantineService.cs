@@ -493,7 +493,9 @@ public sealed class QuarantineService
         // still in the store. The written copy is not removed on this path.
         if (!string.Equals(written, entry.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new IOException("the restored copy did not match the quarantined file's hash");
-        // The payload is removed only once the file is back where it was taken from.
+        // The payload is removed only once the file is back where it was taken from, and the
+        // stream reading it is closed (it does not share delete access).
+        source.Dispose();
         File.Delete(payload);
     }
 

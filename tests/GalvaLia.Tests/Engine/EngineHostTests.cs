@@ -126,6 +126,37 @@ public sealed class EngineHostTests : IDisposable
     }
 
     [Fact]
+    public async Task AFileQuarantinedAndRestoredOnTheCommandPipeIsBackAndReleased()
+    {
+        var tool = Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, "tools")).FullName, "tool.exe");
+        File.WriteAllText(tool, "galvalia test tool");
+        using var engine = NewEngine(respond: true);
+        await engine.StartAsync(CancellationToken.None);
+        engine.Observe(new EventEnvelope(1, DateTimeOffset.UtcNow, EventSourceKind.EtwKernelProcess, EventCategory.Process,
+            EventSeverity.Info, "host", new ProcessEventPayload(5153, 4, "start", "tool.exe", "tool.exe galvalia-test-hold",
+                @"HOST\user", 1, tool, ImagePathSource.Kernel)));
+        engine.FlushOpenWindows(Bound);
+        var id = Assert.Single(engine.Journal.Snapshot()).Id;
+        await using var server = new EngineCommandServer(engine, pipeName: _pipe);
+        server.Start();
+        var client = new EngineCommandClient(_pipe);
+
+        var taken = await client.SendAsync(new EngineCommand { Kind = EngineCommandKind.Quarantine, DetectionId = id }, Bound);
+        Assert.True(taken.Ok, taken.Detail);
+        Assert.False(File.Exists(tool));
+        var quarantineId = Assert.Single(engine.Journal.Snapshot()).QuarantineId;
+
+        var restored = await client.SendAsync(new EngineCommand { Kind = EngineCommandKind.Restore, QuarantineId = quarantineId }, Bound);
+        Assert.True(restored.Ok, restored.Detail);
+        Assert.Equal("restored", restored.Outcome);
+        Assert.Equal("galvalia test tool", File.ReadAllText(tool));
+        Assert.True(Assert.Single(engine.Journal.Snapshot()).QuarantineReleased);
+        var store = new GalvaLia.Response.QuarantineStore(Path.Combine(_dir, "state", "quarantine"));
+        Assert.False(File.Exists(store.PayloadPath(quarantineId)));
+        Assert.True(store.Get(quarantineId)!.Released);
+    }
+
+    [Fact]
     public async Task AnEngineNobodyServesIsReportedNotRunning()
     {
         var result = await new EngineCommandClient(_pipe).SendAsync(new EngineCommand { Kind = EngineCommandKind.Ping },
