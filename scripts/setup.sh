@@ -3,8 +3,8 @@
 set -euo pipefail
 source "$(dirname "$0")/env.sh"
 need=()
-for cmd in wine:wine wine64:wine64 x86_64-w64-mingw32-gcc:gcc-mingw-w64-x86-64 clamd:clamav-daemon sigtool:clamav; do
-  command -v "${cmd%%:*}" >/dev/null 2>&1 || need+=("${cmd#*:}")
+for pkg in wine wine64 gcc-mingw-w64-x86-64 clamav-daemon clamav; do
+  dpkg-query -W -f='${Status}' "$pkg" 2>/dev/null | grep -q 'install ok installed' || need+=("$pkg")
 done
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq

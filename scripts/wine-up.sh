@@ -1,4 +1,3 @@
-# Sourced: starts a persistent wineserver for the prefix (so services live between processes) and
-# arranges for it to be ended when the sourcing script exits.
+# Sourced: starts a persistent wineserver for the prefix (so services live between processes). It stays when
+# the sourcing script exits; only scripts/test.sh ends the whole prefix at its end.
 wineserver -p >>"$ROOT/.wineserver.log" 2>&1 || true
-trap 'wineserver -k >/dev/null 2>&1 || true' EXIT

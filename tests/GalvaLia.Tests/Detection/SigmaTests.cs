@@ -16,6 +16,7 @@ public class SigmaTests
         var dir = Directory.CreateTempSubdirectory("galvalia-sigma").FullName;
         foreach (var rule in Directory.GetFiles(Path.Combine(ContentRoot.Path, "rules"), "*.yml"))
             File.Copy(rule, Path.Combine(dir, Path.GetFileName(rule)));
+        ContentRoot.WriteSysmonOnlyRule(dir);
         File.WriteAllText(Path.Combine(dir, "broken.yml"), "title: [unclosed\ndetection: {");
 
         var report = new SigmaRuleLoader(TelemetryProfile.KernelOnly).LoadDirectory(dir);
@@ -33,9 +34,6 @@ public class SigmaTests
     }
 
     [Fact]
-    public void OnlyTheSysmonRuleNeedsSysmon()
-    {
-        var rule = Assert.Single(SysmonDependency.RulesNeedingSysmon(Path.Combine(ContentRoot.Path, "rules")));
-        Assert.Equal("process_access", rule.LogsourceCategory);
-    }
+    public void TheShippedRulesNeedNoSysmon() =>
+        Assert.Empty(SysmonDependency.RulesNeedingSysmon(Path.Combine(ContentRoot.Path, "rules")));
 }

@@ -191,8 +191,8 @@ public sealed class CommandTests
     [Fact]
     public async Task ProcessSuspendListAndResume()
     {
-        using var child = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c ping -n 30 127.0.0.1 >nul")
-            { UseShellExecute = false, CreateNoWindow = true })!;
+        using var child = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ping.exe", "-n 30 127.0.0.1")
+            { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true })!;
         try
         {
             var pid = child.Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -205,7 +205,7 @@ public sealed class CommandTests
         }
         finally
         {
-            child.Kill(entireProcessTree: true);
+            child.Kill();
         }
     }
 
