@@ -35,19 +35,19 @@ stop() {
   fi
   [ -z "$clamd" ] || bash stubs/clamd/clamd.sh stop >/dev/null 2>&1
 }
-# clamd is started unless one already answers; started says whether this script started it.
+# Starts clamd unless one already answers; true only when this script started it.
 start_clamd() {
   local said
   said=$(bash stubs/clamd/clamd.sh start) || return 1
   echo "$said"
-  [[ "$said" == *"using it" ]] || started=1
+  [[ "$said" != *"using it" ]]
 }
 case "$1" in
 run)
   source "$ROOT/scripts/wine-up.sh"
   trap stop EXIT
   models "$ROOT/content/models" || echo "run-service: the stand-in models could not be written." >&2
-  started=""; start_clamd; clamd=$started
+  start_clamd && clamd=1
   if [ -n "${AEGIS_REPLAY:-}" ]; then
     [ -f "$AEGIS_REPLAY" ] && export AEGIS_REPLAY="$(winepath -w "$AEGIS_REPLAY")"
   elif dotnet publish 005_GalvaLiaCollector -nologo -v q -clp:ErrorsOnly -c Release -r "$RID" --self-contained \
@@ -68,7 +68,7 @@ install)
   fi
   source "$ROOT/scripts/wine-up.sh"
   # The installed service outlives this script: the clamd started for it is left running until uninstall.
-  started=""; start_clamd; [ -z "$started" ] || touch "$installed/clamd-started"
+  ! start_clamd || touch "$installed/clamd-started"
   ;;
 uninstall)
   source "$ROOT/scripts/wine-up.sh"
