@@ -6,6 +6,7 @@ using Xunit;
 
 namespace GalvaLia.Tests.AICore;
 
+[Collection(NativeModelsCollection.Name)]
 public class ScoringTests
 {
     [Fact]

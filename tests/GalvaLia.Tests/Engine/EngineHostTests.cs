@@ -263,13 +263,14 @@ public sealed class EngineHostTests : IDisposable
         using var engine = NewEngine(respond: true);
         await engine.StartAsync(CancellationToken.None);
         // A console with nothing to run waits on its input: one process, no children.
-        using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe",
+        var image = Path.Combine(Environment.SystemDirectory, "cmd.exe");
+        using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(image,
             "/k rem galvalia-test-hold") { UseShellExecute = false, RedirectStandardInput = true })!;
         try
         {
             engine.Observe(new EventEnvelope(1, DateTimeOffset.UtcNow, EventSourceKind.EtwKernelProcess, EventCategory.Process,
                 EventSeverity.Info, "host", new ProcessEventPayload(process.Id, Environment.ProcessId, "start", "cmd.exe",
-                    "cmd.exe /c rem galvalia-test-hold", @"HOST\user", 1, process.MainModule!.FileName, ImagePathSource.Kernel)));
+                    "cmd.exe /c rem galvalia-test-hold", @"HOST\user", 1, image, ImagePathSource.Kernel)));
             engine.FlushOpenWindows(Bound);
             var id = Assert.Single(engine.Journal.Snapshot()).Id;
 

@@ -9,6 +9,7 @@ using Xunit;
 namespace GalvaLia.Tests.Reasoning;
 
 /// <summary>Both tiers through LLamaSharp on the stub writer's tiny random-weight models.</summary>
+[Collection(NativeModelsCollection.Name)]
 public class LlamaTests
 {
     private static readonly TimeSpan Bound = TimeSpan.FromSeconds(120);

@@ -1,4 +1,5 @@
 using GalvaLia.Stubs.ModelWriter;
+using Xunit;
 
 namespace GalvaLia.Tests.Reasoning;
 
@@ -15,4 +16,15 @@ public sealed class TinyModelFolder : IDisposable
     {
         try { Directory.Delete(Path, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
+}
+
+/// <summary>
+/// The tests that load LLamaSharp's or ONNX Runtime's native code run one after another: under Wine, loading both at
+/// once deadlocks (onnxruntime.dll's dxgi import registers a window class under the loader lock, while LLamaSharp's
+/// Vulkan probe holds the display driver's first start and waits for that lock).
+/// </summary>
+[CollectionDefinition(Name)]
+public sealed class NativeModelsCollection
+{
+    public const string Name = "native models";
 }
