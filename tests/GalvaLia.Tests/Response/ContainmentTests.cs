@@ -21,7 +21,7 @@ public sealed class ContainmentTests : IDisposable
     public void Dispose()
     {
         foreach (var p in _started)
-            try { p.Kill(true); p.WaitForExit(5000); } catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception) { }
+            try { p.Kill(); p.WaitForExit(5000); } catch (Exception e) when (e is InvalidOperationException or System.ComponentModel.Win32Exception) { }
         try { Directory.Delete(_dir, true); } catch (IOException) { }
     }
 
