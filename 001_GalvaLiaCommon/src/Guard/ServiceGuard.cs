@@ -426,9 +426,11 @@ public sealed class ServiceGuard : IDisposable
     public void Dispose()
     {
         _stop.Cancel();
-        // Waits at most 5 s; a pass stuck in a probe or a 30 s stop wait may still be running when
-        // the token source is disposed.
-        _thread?.Join(TimeSpan.FromSeconds(5));
-        _stop.Dispose();
+        // Waits at most 5 s; a pass stuck in a probe or a 30 s stop wait may still be running, and
+        // then the token source is left undisposed for that thread to finish with.
+        if (_thread is null || _thread.Join(TimeSpan.FromSeconds(5)))
+        {
+            _stop.Dispose();
+        }
     }
 }
