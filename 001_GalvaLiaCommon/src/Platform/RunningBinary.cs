@@ -43,7 +43,7 @@ public static class RunningBinary
                 AssemblySha256 = string.IsNullOrEmpty(assembly) ? "" : (HashFile(assembly) ?? ""),
                 Version = VersionOf(executable),
                 ProcessId = Environment.ProcessId,
-                Started = DateTimeOffset.UtcNow
+                Started = new DateTimeOffset(Process.GetCurrentProcess().StartTime.ToUniversalTime())
             };
             // The stamp path must include a directory; a bare file name gives null here and the
             // call fails into the catch below.
@@ -152,9 +152,8 @@ public static class RunningBinary
         {
             using var process = Process.GetProcessById(processId);
             var startedAt = process.StartTime;   // local time
-            // The recorded start is UtcNow taken after hashing, so it trails the real process
-            // start by the hashing time; a hash longer than five seconds would make a live service
-            // read as gone.
+            // The recorded start is the process's own start time read at stamp time, so only
+            // small differences between readings of it are expected here.
             return Math.Abs((startedAt.ToUniversalTime() - started.UtcDateTime).TotalSeconds) < 5;
         }
         catch (Exception)
