@@ -370,9 +370,9 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        // Only a page that was actually unloaded is rebuilt. At startup no tag is recorded, so the
-        // initial selection stays as it is and is not navigated twice.
-        if (_hiddenTag is string tag && _pages.TryGetValue(tag, out var pageType))
+        // The selected page is rebuilt only after a page was actually unloaded. At startup no tag is
+        // recorded, so the initial selection stays as it is and is not navigated twice.
+        if (_hiddenTag is not null && (Nav.SelectedItem as NavigationViewItem)?.Tag is string tag && _pages.TryGetValue(tag, out var pageType))
         {
             _hiddenTag = null;
             ContentFrame.Navigate(pageType);
