@@ -149,7 +149,7 @@ namespace GalvaLia.ManagementUI.Views
 
             // _pulsing guards against restarting the storyboard and timer on every Update, which
             // would reset the pulse and caret phase on each refresh.
-            if (_active && !_pulsing)
+            if (_active && !_pulsing && !paused)
             {
                 // With motion off, the caret timer still runs but the pulse dot stays at its
                 // resting opacity.
@@ -166,7 +166,7 @@ namespace GalvaLia.ManagementUI.Views
                 _pulsing = false;
                 PulseDot.Opacity = 0.35;
             }
-            Spinner.IsActive = _active && Motion.Enabled;
+            Spinner.IsActive = _active && Motion.Enabled && !paused;
             Spinner.Visibility = _active ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
             Frame.BorderBrush = _active ? _accent : _frameIdle;
             RenderText();
