@@ -86,7 +86,7 @@ public sealed class CollectorHeartbeat : IDisposable
         _stop.Cancel();
         // The join is bounded, so Dispose returns after at most two seconds even if a submission
         // is still blocked.
-        _thread?.Join(TimeSpan.FromSeconds(2));
-        _stop.Dispose();
+        // The source is disposed only once the loop has ended; a thread still blocked keeps using it.
+        if (_thread?.Join(TimeSpan.FromSeconds(2)) != false) _stop.Dispose();
     }
 }
