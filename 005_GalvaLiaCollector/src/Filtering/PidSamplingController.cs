@@ -168,9 +168,9 @@ public sealed class PidSamplingController : IDisposable
         _previousError = error;
 
         double correction = (Kp * error) + (Ki * _integralAccumulator) + (Kd * derivative);
-        // The correction is added to the previous rate, so the output accumulates change across
-        // ticks rather than being set from the terms directly.
-        _currentRate = Math.Clamp(_currentRate + correction, _minRate, _maxRate);
+        // The output is set from the terms directly each tick; only the integral term carries
+        // accumulated change across ticks.
+        _currentRate = Math.Clamp(correction, _minRate, _maxRate);
         return _currentRate;
     }
 
