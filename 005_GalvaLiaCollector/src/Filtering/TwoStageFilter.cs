@@ -185,17 +185,16 @@ public sealed class TwoStageFilter
     private static bool IsTrustedAllowListMatch(ProcessEventPayload payload)
     {
         // A name match is trusted only if the binary is not renamed from its embedded
-        // original name or, lacking that name, if its kernel-verified path lies under
+        // original name and its kernel-verified path lies under
         // the Windows directory.
-        if (!string.IsNullOrWhiteSpace(payload.Enrichment?.OriginalFileName))
+        if (!string.IsNullOrWhiteSpace(payload.Enrichment?.OriginalFileName) && IsRenamed(payload))
         {
-            // When an embedded original name exists, it alone decides. The path check below is not
-            // consulted, so a binary that has not been renamed counts as trusted wherever it
-            // lives.
-            return !IsRenamed(payload);
+            // A binary renamed from its embedded original name is never trusted. One that has not
+            // been renamed must still pass the path check below.
+            return false;
         }
 
-        // Without an original name, only a kernel-verified path is trusted. Any other path source
+        // Only a kernel-verified path is trusted. Any other path source
         // leaves the match untrusted, so the event is submitted.
         if (payload.PathSource != ImagePathSource.Kernel || string.IsNullOrWhiteSpace(payload.ImagePath))
         {
@@ -203,9 +202,9 @@ public sealed class TwoStageFilter
         }
 
         var windowsDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-        // A prefix match that ignores case, against the Windows directory as returned. An empty
+        // A prefix match that ignores case, against the Windows directory followed by a separator. An empty
         // result from GetFolderPath trusts nothing rather than matching every path.
-        return !string.IsNullOrEmpty(windowsDirectory) && payload.ImagePath.StartsWith(windowsDirectory, StringComparison.OrdinalIgnoreCase);
+        return !string.IsNullOrEmpty(windowsDirectory) && payload.ImagePath.StartsWith(Path.TrimEndingDirectorySeparator(windowsDirectory) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool IsRenamed(ProcessEventPayload payload)
