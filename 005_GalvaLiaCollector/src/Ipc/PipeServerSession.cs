@@ -34,6 +34,8 @@ internal sealed class PipeServerSession : IDisposable
     // out ahead of anything a live producer has queued ~ see
     // SetPreamble.
     private SignedEvent[] _preamble = [];
+    // How many preamble events the write loop has written so far.
+    private int _preambleSent;
 
     public PipeServerSession(int id, NamedPipeServerStream pipe, int queueDepth, long largeBudgetBytes,
         ILogger logger, Action<PipeServerSession> onClosed)
@@ -121,13 +123,18 @@ internal sealed class PipeServerSession : IDisposable
 
     /// <summary>
     /// Cancels the session and returns the events still waiting in its
-    /// queue. An event the write loop had already written to the agent is
+    /// preamble and queue. An event the write loop had already written to the agent is
     /// not among them.
     /// </summary>
     public List<SignedEvent> CancelAndDrain()
     {
         Cancel();
         List<SignedEvent> drained = [];
+        SignedEvent[] held = _preamble;
+        for (int i = Volatile.Read(ref _preambleSent); i < held.Length; i++)
+        {
+            drained.Add(held[i]);
+        }
         // The write loop may still be taking items concurrently, so an event is drained here or
         // written there, never both.
         while (_queue.Reader.TryRead(out SignedEvent? ev))
@@ -165,6 +172,7 @@ internal sealed class PipeServerSession : IDisposable
             foreach (SignedEvent held in _preamble)
             {
                 await FrameWriter.WriteFrameAsync(_pipe, held, _cts.Token).ConfigureAwait(false);
+                Interlocked.Increment(ref _preambleSent);
             }
             if (_preamble.Length > 0)
             {
