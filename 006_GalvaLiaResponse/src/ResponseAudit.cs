@@ -85,8 +85,8 @@ public sealed class ResponseAudit
             if (IsForgotten(detectionId, entryId))
                 return;
 
-            // Only IOException is caught. Any other exception from serialising or writing leaves
-            // the method before the log line and the event.
+            // Only IOException and UnauthorizedAccessException are caught. Any other exception
+            // from serialising or writing leaves the method before the log line and the event.
             try
             {
                 // Entered through the same path as every other writer to this file, so an append
@@ -94,7 +94,7 @@ public sealed class ResponseAudit
                 using (FileWriteQueue.Enter(_path))
                     File.AppendAllText(_path, JsonSerializer.Serialize(record, Json) + Environment.NewLine);
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 // The action has already happened; only its record is missing. That is exactly
                 // the gap worth hearing about, and it is not hidden by being logged.
