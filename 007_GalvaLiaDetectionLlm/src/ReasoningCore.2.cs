@@ -407,6 +407,7 @@ public sealed class ReasoningCore : IDisposable
         }
 
         ExplainedWindow? dropped = null;
+        var shed = false;
 
         lock (_gate)
         {
@@ -442,13 +443,19 @@ public sealed class ReasoningCore : IDisposable
             // <see cref="ExplanationOutcome.DroppedUnderLoad"/>.
             if (_pending.Count >= _options.QueueCapacity)
             {
-                // The arrival itself is never a candidate: a low-severity window evicts an older
-                // one of equal or higher severity only if none lower is queued.
+                // The arrival is a candidate too: an automatic arrival of lower severity than
+                // every automatic window already queued is itself the one dropped.
                 var evict = _pending
                     .Where(p => !p.Requested)
                     .OrderBy(p => p.Severity)
                     .ThenBy(p => p.Sequence)
                     .FirstOrDefault();
+                var arrival = new Pending(candidate, requested, 0, DateTimeOffset.UtcNow);
+                if (!requested && evict is not null && arrival.Severity < evict.Severity)
+                {
+                    evict = arrival;
+                    shed = true;
+                }
 
                 if (evict is not null)
                 {
@@ -471,7 +478,8 @@ public sealed class ReasoningCore : IDisposable
             // Rank is clamped to 0..100, so SubmitFirst's 100 is the highest rank an automatic
             // submission can also hold; requests still sort first by the Requested key.
             var pending = new Pending(candidate, requested, ++_sequence, DateTimeOffset.UtcNow, Math.Clamp(rank, 0, 100));
-            _pending.Add(pending);
+            if (!shed)
+                _pending.Add(pending);
 
             // Preemption. A higher-severity arrival cancels an automatic
             // generation in flight; the interrupted window goes back to the
@@ -480,7 +488,7 @@ public sealed class ReasoningCore : IDisposable
             // Strictly greater: an equal-severity arrival waits, so a stream of same-severity
             // windows cannot cancel one another in turn. Rank and request status of the arrival
             // play no part here.
-            if (running is not null && !running.Requested && pending.Severity > running.Severity)
+            if (!shed && running is not null && !running.Requested && pending.Severity > running.Severity)
             {
                 var cts = _runningCts;
                 if (cts is not null && !cts.IsCancellationRequested)
@@ -493,7 +501,8 @@ public sealed class ReasoningCore : IDisposable
 
         // One release per entry added; an eviction does not release, because a slot was freed and
         // refilled.
-        _signal.Release();
+        if (!shed)
+            _signal.Release();
     }
 
     /// <summary>
@@ -565,7 +574,18 @@ public sealed class ReasoningCore : IDisposable
 
             // A window whose host closed while it waited is dropped rather
             // than generated.
-            if (!_stillWanted(candidate))
+            bool wanted;
+            try
+            {
+                wanted = _stillWanted(candidate);
+            }
+            catch (Exception)
+            {
+                // A failing host check must not stop the core draining its queue.
+                wanted = true;
+            }
+
+            if (!wanted)
             {
                 // Settle also sets _runSettled, so the finally block in the caller is not reached
                 // here; continue skips it, and the latch is cleared at the next take.
@@ -577,7 +597,14 @@ public sealed class ReasoningCore : IDisposable
 
             // Raised where the window turns into a model call, not where it
             // merely leaves the queue.
-            Started?.Invoke(candidate);
+            try
+            {
+                Started?.Invoke(candidate);
+            }
+            catch (Exception)
+            {
+                // A subscriber's failure must not stop the core draining its queue.
+            }
 
             lock (_gate)
             {
@@ -750,7 +777,14 @@ public sealed class ReasoningCore : IDisposable
         // flag, so it keeps its place in line and its aging clock.
         ReturnToQueue(running);
         Interlocked.Increment(ref _preempted);
-        Preempted?.Invoke(running.Candidate);
+        try
+        {
+            Preempted?.Invoke(running.Candidate);
+        }
+        catch (Exception)
+        {
+            // A subscriber's failure must not stop the core draining its queue.
+        }
         // The worker consumes one signal per take; the requeued entry needs its own release or it
         // waits for the next arrival.
         _signal.Release();
