@@ -80,7 +80,7 @@ public static partial class TriageCard
 
         // Inserted after the rename fact, so the self-check notice always ends up first and the
         // rename second.
-        if (IsOwn(rootPathText, input.OwnInstallFolder) || SysmonVerify().IsMatch(cmd))
+        if (IsOwn(rootPathText, input.OwnInstallFolder))
             facts.Insert(0, "These are GalvaLia's own processes (its installation self-check); the rule fired on the security product itself.");
 
         // Counts raw start lines whose text mentions a Run key, not parsed registry events.
@@ -112,7 +112,7 @@ public static partial class TriageCard
     /// folder when one is given.</summary>
     private static bool IsOwn(string rootPath, string? ownFolder) =>
         rootPath.Length > 0 &&
-        (rootPath.Contains(@"\Program Files\GalvaLia\", StringComparison.OrdinalIgnoreCase) ||
+        (rootPath.IndexOf(@"\Program Files\GalvaLia\", StringComparison.OrdinalIgnoreCase) == 2 ||
          (!string.IsNullOrEmpty(ownFolder) &&
           rootPath.StartsWith(ownFolder.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase)));
 
@@ -123,7 +123,7 @@ public static partial class TriageCard
     private static string? WhereRan(string path)
     {
         if (path.Length == 0) return null;
-        if (path.Contains(@"\Program Files\GalvaLia\", StringComparison.OrdinalIgnoreCase)) return "GalvaLia's own install folder";
+        if (path.IndexOf(@"\Program Files\GalvaLia\", StringComparison.OrdinalIgnoreCase) == 2) return "GalvaLia's own install folder";
         if (path.Contains(@"\AegisDemo\", StringComparison.OrdinalIgnoreCase)) return @"a non-standard folder (C:\AegisDemo)";
         if (TempFolder().IsMatch(path)) return "a temporary folder";
         if (path.Contains(@"\Downloads\", StringComparison.OrdinalIgnoreCase)) return "a Downloads folder";
