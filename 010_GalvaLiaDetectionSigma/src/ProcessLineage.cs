@@ -137,6 +137,27 @@ public sealed class ProcessLineage
                     _evictedByCapacity++;
                 }
             }
+
+            // Exits leave stale queue entries behind; compact the queue to one entry
+            // per resident pid so it stays bounded while the map is below capacity.
+            if (_insertionOrder.Count > 2 * Capacity)
+            {
+                var seen = new HashSet<int>();
+                var live = new List<int>(_processes.Count);
+                foreach (var pid in _insertionOrder)
+                {
+                    if (_processes.ContainsKey(pid) && seen.Add(pid))
+                    {
+                        live.Add(pid);
+                    }
+                }
+
+                _insertionOrder.Clear();
+                foreach (var pid in live)
+                {
+                    _insertionOrder.Enqueue(pid);
+                }
+            }
         }
     }
 
