@@ -162,14 +162,14 @@ public static class SigmaModifiers
             {
                 // When TryContains returns null, the ordinary case-insensitive Contains decides.
                 pass = wild
-                    ? WildcardMatch(actual, "*" + ruleValue + "*")
+                    ? WildcardMatch(actual, "*" + CloseTrailingBackslash(ruleValue) + "*")
                     : FoldedContains.TryContains(actual, literal) ?? actual.Contains(literal, Cmp);
             }
             else if (modifier.Equals("startswith", StringComparison.OrdinalIgnoreCase))
             {
-                // Appending an unescaped * turns the glob into a prefix match; a trailing
-                // backslash in the value would pair with that * and make it literal.
-                pass = wild ? WildcardMatch(actual, ruleValue + "*") : actual.StartsWith(literal, Cmp);
+                // Appending an unescaped * turns the glob into a prefix match; a lone trailing
+                // backslash in the value is doubled first so it cannot pair with that *.
+                pass = wild ? WildcardMatch(actual, CloseTrailingBackslash(ruleValue) + "*") : actual.StartsWith(literal, Cmp);
             }
             else if (modifier.Equals("endswith", StringComparison.OrdinalIgnoreCase))
             {
@@ -316,6 +316,25 @@ public static class SigmaModifiers
     }
 
     private static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c == '_';
+
+    private static string CloseTrailingBackslash(string p)
+    {
+        for (int i = 0; i < p.Length; i++)
+        {
+            if (p[i] == '\\' && i + 1 < p.Length && p[i + 1] is '*' or '?' or '\\')
+            {
+                i++;
+                continue;
+            }
+
+            if (p[i] == '\\' && i == p.Length - 1)
+            {
+                return p + "\\";
+            }
+        }
+
+        return p;
+    }
 
     /// <summary>
     /// Tests an IP address against a Sigma <c>|cidr</c> block: an IPv4 or IPv6 network address

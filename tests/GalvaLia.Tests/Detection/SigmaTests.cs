@@ -34,6 +34,15 @@ public class SigmaTests
     }
 
     [Fact]
+    public void AWildcardValueEndingInABackslashStillMatchesAsPrefixOrPart()
+    {
+        const string image = @"C:\Users\op\AppData\Local\x.exe";
+        Assert.True(SigmaModifiers.Matches(image, @"C:\Users\o?\AppData\", ["startswith"]));
+        Assert.True(SigmaModifiers.Matches(image, @"AppData\Loc?l\", ["contains"]));
+        Assert.False(SigmaModifiers.Matches(image, @"C:\Users\o?\Temp\", ["startswith"]));
+    }
+
+    [Fact]
     public void TheShippedRulesNeedNoSysmon() =>
         Assert.Empty(SysmonDependency.RulesNeedingSysmon(Path.Combine(ContentRoot.Path, "rules")));
 }
