@@ -363,7 +363,7 @@ public sealed partial class EngineHost : IDisposable
         List<string> failed = [];
         if (withWritten)
             foreach (string path in record.WrittenFiles.Where(p => p.IndexOf(".windows-registry-address-", StringComparison.OrdinalIgnoreCase) < 0))
-                DeleteOne(path);
+                if (File.Exists(path)) DeleteOne(path);
 
         string subjectOutcome;
         if (quarantined)
