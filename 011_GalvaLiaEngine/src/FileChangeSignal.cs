@@ -46,7 +46,9 @@ public sealed class FileChangeSignal : IDisposable
 
         try
         {
-            var directory = Path.GetDirectoryName(Path.GetFullPath(path));
+            var fullPath = Path.GetFullPath(path);
+            var isDirectory = Directory.Exists(fullPath);
+            var directory = isDirectory ? fullPath : Path.GetDirectoryName(fullPath);
 
             // A missing folder returns null instead of throwing, leaving the caller to fall back
             // to polling.
@@ -57,8 +59,8 @@ public sealed class FileChangeSignal : IDisposable
             }
 
             // The filter is the file name when a file path is given, so only that file wakes the
-            // waiter; a bare name watches just that entry in its parent.
-            var watcher = new FileSystemWatcher(directory!, Path.GetFileName(path))
+            // waiter; a directory path watches every file inside that directory.
+            var watcher = new FileSystemWatcher(directory!, isDirectory ? "*" : Path.GetFileName(path))
             {
                 NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite,
             };
