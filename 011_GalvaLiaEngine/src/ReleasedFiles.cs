@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using GalvaLia.Response;
 using Microsoft.Extensions.Logging;
@@ -277,6 +278,7 @@ public sealed class ReleasedFiles
             {
                 _byKey.Remove(key);
             }
+            _version++;
             var written = new FileInfo(_path);
             // Recorded after the rename so the next RefreshIfChanged does not reload a file this
             // instance wrote itself.
@@ -322,13 +324,20 @@ public sealed class ReleasedFiles
             // Indexed before the append, so if the write throws this instance honours an entry the
             // file lacks until a reload.
             Index(entry);
+            var before = _loadedLength;
+            var text = JsonSerializer.Serialize(entry, Json) + Environment.NewLine;
             using (FileWriteQueue.Enter(_path))
             {
-                File.AppendAllText(_path, JsonSerializer.Serialize(entry, Json) + Environment.NewLine);
+                File.AppendAllText(_path, text);
             }
             var written = new FileInfo(_path);
-            _loadedLength = written.Length;
-            _loadedWriteUtc = written.LastWriteTimeUtc;
+            // Recorded only when the file grew by exactly this line, so a line another process
+            // appended meanwhile is loaded on the next refresh.
+            if (written.Length == Math.Max(before, 0) + Encoding.UTF8.GetByteCount(text))
+            {
+                _loadedLength = written.Length;
+                _loadedWriteUtc = written.LastWriteTimeUtc;
+            }
         }
     }
 
