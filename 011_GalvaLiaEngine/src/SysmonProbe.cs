@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Versioning;
 using GalvaLia.Detection.Sigma;
@@ -234,7 +235,7 @@ public static class SysmonProbe
                 : "the log holds no records";
             // The floor uses the UTC value with a literal Z, matching the SystemTime attribute the
             // query compares against.
-            var floor = measuredFrom is { } m ? $" and TimeCreated[@SystemTime>='{m:yyyy-MM-ddTHH:mm:ss.fff}Z']" : "";
+            var floor = measuredFrom is { } m ? $" and TimeCreated[@SystemTime>='{m.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture)}Z']" : "";
 
             // One reverse query per id stops at the first match, so cost follows the number of
             // consumed ids rather than the size of the log.
