@@ -157,7 +157,9 @@ public static class IncidentScorer
         // outvoting the other is exactly what weighting them equally would do.
         var corroboration =
             clean.Where(h => h.Severity >= MinimumCorroborating).Select(h => EvidenceOf(h.RuleId)).Distinct(System.StringComparer.OrdinalIgnoreCase).Count()
-            + (degraded.Where(h => h.Severity >= MinimumCorroborating).Select(h => EvidenceOf(h.RuleId)).Distinct(System.StringComparer.OrdinalIgnoreCase).Count() * DegradedWeight);
+            + (degraded.Where(h => h.Severity >= MinimumCorroborating).Select(h => EvidenceOf(h.RuleId))
+                .Except(clean.Where(h => h.Severity >= MinimumCorroborating).Select(h => EvidenceOf(h.RuleId)), System.StringComparer.OrdinalIgnoreCase)
+                .Count() * DegradedWeight);
 
         // The behavioural model adds corroboration, never severity: it can move a case across
         // the escalation threshold and no further, and contributes nothing below the bar

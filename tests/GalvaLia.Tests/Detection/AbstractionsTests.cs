@@ -20,6 +20,8 @@ public class AbstractionsTests
         Assert.Equal(1.5, halfDegraded.Corroboration);
         var lifted = IncidentScorer.Score([Hit("a", DetectionSeverity.Medium), Hit("b", DetectionSeverity.Medium, degraded: true)], 0.9);
         Assert.Equal(DetectionSeverity.High, lifted.Severity);
+        var oneRuleTwice = IncidentScorer.Score([Hit("a", DetectionSeverity.Medium), Hit("a", DetectionSeverity.Medium, degraded: true)], 0.9);
+        Assert.False(oneRuleTwice.WasEscalated);
 
         var critical = IncidentScorer.Score([Hit("a", DetectionSeverity.Critical), Hit("b", DetectionSeverity.Critical)]);
         Assert.Equal(DetectionSeverity.Critical, critical.Severity);
