@@ -214,7 +214,7 @@ public static class RegistryHiveFiles
                 return Environment.ExpandEnvironmentVariables(profiles);
             }
         }
-        catch (Exception e) when (e is SecurityException or UnauthorizedAccessException or IOException)
+        catch (Exception e) when (e is SecurityException or UnauthorizedAccessException or IOException or PlatformNotSupportedException)
         {
         }
 
