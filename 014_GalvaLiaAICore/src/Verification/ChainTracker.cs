@@ -74,8 +74,11 @@ public sealed class ChainTracker
         // 2. Chain hash must extend the previous signature's SHA-256 chain.
         if (_expectedSeq < 0)
         {
-            // First event of the connection — anchor the chain on whatever it says.
+            // First event of the connection — anchor on whatever it says, except that the
+            // Collector's very first event (sequence 0) must link to the genesis seed.
             _expectedSeq = signedEvent.Envelope.Sequence;
+            if (_expectedSeq == 0 && !signedEvent.ChainHash.AsSpan().SequenceEqual(SHA256.HashData(_previousSignature)))
+                status |= VerificationStatus.ChainBreak;
         }
         else
         {

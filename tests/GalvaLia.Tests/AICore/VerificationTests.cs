@@ -25,5 +25,12 @@ public class VerificationTests
         reorder.Verify(frames[0]);
         Assert.Equal(VerificationStatus.ChainBreak | VerificationStatus.SequenceBreak, reorder.Verify(frames[2]));
         Assert.Equal(1, reorder.FailCount);
+
+        // A connection may join the chain mid-way, but the Collector's first event must link to
+        // the genesis seed.
+        Assert.Equal(VerificationStatus.Ok, new ChainTracker(signing.Verifier).Verify(frames[2]));
+        var genesis = new Signing();
+        var first = genesis.Sign(Telemetry.Chain()[0] with { Sequence = 0 });
+        Assert.Equal(VerificationStatus.ChainBreak, new ChainTracker(genesis.Verifier).Verify(first with { ChainHash = frames[1].ChainHash }));
     }
 }
