@@ -159,8 +159,7 @@ public sealed class MemoryWatch : IDisposable
     {
         _stop.Cancel();
         // Join waits for at most two seconds; a summary that is still running does not hold up
-        // disposal longer than that.
-        _thread?.Join(TimeSpan.FromSeconds(2));
-        _stop.Dispose();
+        // disposal longer than that, and keeps the source, which its loop reads next.
+        if (_thread?.Join(TimeSpan.FromSeconds(2)) != false) _stop.Dispose();
     }
 }
