@@ -9,7 +9,7 @@ set -euo pipefail
 source "$(dirname "$0")/env.sh"
 cd "$ROOT"
 dotnet run --project stubs/ModelWriter -v q -- "$ROOT/content/models" >/dev/null
-dotnet publish 014_GalvaLiaAICore -nologo -v q -clp:ErrorsOnly -c Debug -r "$RID" --self-contained -o "$PUBLISH/aicore"
+dotnet publish GalvaLia.AICore -nologo -v q -clp:ErrorsOnly -c Debug -r "$RID" --self-contained -o "$PUBLISH/aicore"
 models="$(winepath -w "$ROOT/content/models")"
 jsonl="$(winepath -w "$PUBLISH/aicore-jsonl")"
 exec timeout --preserve-status --signal=INT --kill-after=10 "${AICORE_SECONDS:-3600}" \

@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
-# Publishes aegis-service (013) for Windows, self-contained, and runs it under Wine in the foreground.
+# Publishes aegis-service (GalvaLia.Service) for Windows, self-contained, and runs it under Wine in the foreground.
 # Usage: scripts/run-service.sh [SECONDS] [verb ...]   SECONDS (default 600) bounds the run; the verb
 # defaults to `run`, which hosts the engine on content/ (AEGIS_CONTENT_ROOT) with clamd (stubs/clamd), the stand-in
-# models (stubs/ModelWriter) in content/models/ and the Collector (005) started beside it, or fed by a recorded capture
+# models (stubs/ModelWriter) in content/models/ and the Collector (GalvaLia.Collector) started beside it, or fed by a recorded capture
 # instead when AEGIS_REPLAY names one. Ctrl+C stops it. Logs of what starts beside it: .publish/collector.log.
 # `install` lays out the installed copy in .publish/GalvaLia/ (the binary in x64/, rules/, yara-rules/ and models/
 # beside it), starts clamd for it and registers that copy as the GalvaLia.Engine service; `uninstall` removes the
@@ -18,7 +18,7 @@ installed="$PUBLISH/GalvaLia"
 # `run` and a first `install` publish afresh; other verbs reuse that build, so asking a running engine leaves its
 # files alone.
 if [ "$1" = run ] || { [ "$1" = install ] && [ ! -d "$installed/x64" ]; } || [ ! -f "$PUBLISH/service/aegis-service.exe" ]; then
-  dotnet publish 013_GalvaLiaService -nologo -v q -clp:ErrorsOnly -c Release -r "$RID" --self-contained \
+  dotnet publish GalvaLia.Service -nologo -v q -clp:ErrorsOnly -c Release -r "$RID" --self-contained \
     -o "$PUBLISH/service" || exit 1
 fi
 exe="$PUBLISH/service/aegis-service.exe"
@@ -50,7 +50,7 @@ run)
   start_clamd && clamd=1
   if [ -n "${AEGIS_REPLAY:-}" ]; then
     [ -f "$AEGIS_REPLAY" ] && export AEGIS_REPLAY="$(winepath -w "$AEGIS_REPLAY")"
-  elif dotnet publish 005_GalvaLiaCollector -nologo -v q -clp:ErrorsOnly -c Release -r "$RID" --self-contained \
+  elif dotnet publish GalvaLia.Collector -nologo -v q -clp:ErrorsOnly -c Release -r "$RID" --self-contained \
       -o "$PUBLISH/collector"; then
     wine "$PUBLISH/collector/GalvaLia.Collector.exe" run >"$PUBLISH/collector.log" 2>&1 &
     collector=$!

@@ -1,5 +1,5 @@
 /* Stand-in for YARA-X's C library (yara_x_capi.dll), which no package registry serves.
- * Exports exactly the yrx_* functions that 004's YaraXNative.cs declares, with the same signatures
+ * Exports exactly the yrx_* functions that GalvaLia.Detection.Yara's YaraXNative.cs declares, with the same signatures
  * and the same YRX_METADATA layout (64-bit). It compiles and matches the subset of the YARA language
  * the project's rule file uses:
  *   rule [private|global] NAME [: tags] { meta: k = "s" | n | true/false  strings: $a = "text" [nocase]
