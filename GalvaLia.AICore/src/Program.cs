@@ -15,9 +15,9 @@ using GalvaLia.Reasoning.Windowizing;
 namespace GalvaLia.AICore;
 
 /// <summary>
-/// M3 entry point.  Reads the Collector's public key, opens a verifier, then
+/// Entry point.  Reads the Collector's public key, opens a verifier, then
 /// subscribes to the Collector's named pipe and prints each verified event to
-/// stdout.  Stand-alone (no hive yet) so M3 can be tested in isolation:
+/// stdout.  Stand-alone (no hive yet) so it can be tested in isolation:
 ///
 ///   1. Start GalvaLia.Collector.exe as Administrator (writes tim.pub on launch).
 ///   2. Start GalvaLia.AICore.exe (as you, no elevation needed).
@@ -96,7 +96,7 @@ public static class Program
         var verifier = new Ed25519Verifier(pubKeyRaw);
         var chain    = new ChainTracker(verifier);
 
-        // --- M3 additions: ML scoring pipeline + JSONL sink.
+        // --- ML scoring pipeline + JSONL sink.
         // The OnnxScoringPipeline loads the ONNX scorers from the model
         // directory and routes each SignedEvent through reasoning windows
         // tagged with a live-telemetry provenance.

@@ -23,7 +23,7 @@ namespace GalvaLia.Collector;
 ///
 /// <b>Publish for the local agent.</b>  Until now a signed event went into the
 /// store and nowhere else, so the local agent could never have seen anything.
-/// That is the gap between this task and <c>05_EDGE_AGENT.md #294</c>, and it is
+/// That is the gap, and it is
 /// closed here rather than papered over with a test hook.
 ///
 /// <b>Signing off the ETW thread.</b>  <see cref="TelemetryIntegrityModule.SignEvent"/>
@@ -116,7 +116,7 @@ public sealed class EventSink : IEventSink, IDisposable
     /// <summary>
     /// Conservation, end to end: everything enqueued is signed, failed, still queued, or
     /// in flight on the signer right now.  This is the "no event lost" identity the
-    /// ETW harness runs over (acceptance #299).  It cannot be folded into
+    /// ETW harness runs over.  It cannot be folded into
     /// <c>Failed</c> without hiding a genuine signing failure — that is exactly the
     /// gap the harness exists to see.
     /// </summary>
@@ -158,7 +158,7 @@ public sealed class EventSink : IEventSink, IDisposable
     /// already ran for them — where it reaches at all: the self-test runs ON this
     /// thread and must cross the whole signing path, because proving delivery is the
     /// only reason it exists; the ETW self-audit and the subscription events are
-    /// delivered to the filter the same way, but reach it as provisional (#371).
+    /// delivered to the filter the same way, but reach it as provisional.
     /// Everything else passes through untouched.
     /// </summary>
     public bool SubmitUnfiltered(EventEnvelope envelope)
@@ -170,7 +170,7 @@ public sealed class EventSink : IEventSink, IDisposable
 
     private bool Enqueue(EventEnvelope envelope)
     {
-        // #306: a large event occupies ~2 bytes per char in this queue (up to ~1.5 GB for 8,192
+        // A large event occupies ~2 bytes per char in this queue (up to ~1.5 GB for 8,192
         // slots), and that memory is transfer memory <b>attributed to the signer thread that
         // reads it</b> - charged against its working set and immune to trimming.  So the memory a
         // large event holds is reserved BEFORE it is queued, against an explicit budget, and

@@ -31,7 +31,7 @@ public static class Program
 
     public static async Task<int> Main(string[] args)
     {
-        // Verb dispatch — same shape as M1 so existing muscle memory still works.
+        // Verb dispatch — same shape as before so existing muscle memory still works.
         if (args.Length > 0)
         {
             // Matching is case-insensitive, so "Install" and "INSTALL" take the same path.

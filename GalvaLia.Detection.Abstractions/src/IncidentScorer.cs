@@ -41,15 +41,14 @@ public static class IncidentScorer
     public const DetectionSeverity MinimumCorroborating = DetectionSeverity.Medium;
 
     /// <summary>
-    /// How much the behavioural model's score can add to a case's corroboration
-    /// (P0.4.7, ADR-044).
+    /// How much the behavioural model's score can add to a case's corroboration.
     ///
     /// <para>
     /// Worth <b>half an agreeing rule</b> and no more. Two agreeing rules reach the
     /// <see cref="EscalationThreshold"/> and present one severity higher, so a model at this
     /// weight can lift two rules to three while never raising three rules to four — nor a
     /// single rule at all. Which is the whole point: a model that outvotes independent rules
-    /// would be the <c>&gt;&gt;a</c> -&gt; <c>att</c> reference problem of ADR-043 in another coat.
+    /// would be the <c>&gt;&gt;a</c> -&gt; <c>att</c> reference problem in another coat.
     /// </para>
     /// </summary>
     public const double MaxBehaviourWeight = 0.5;
@@ -63,7 +62,7 @@ public static class IncidentScorer
     /// escalate small clusters by default.
     /// </para>
     /// <para>
-    /// Boundary decision (P0.4.7 Task 1): raised from <c>0.5</c>. Measured over the named
+    /// Boundary decision: raised from <c>0.5</c>. Measured over the named
     /// benign cohort this is the high-precision model's 44th-highest score, which reads ~10
     /// nodes; the functional developer-workload cohort never scores above <c>0.17</c>. The
     /// previous bar put one borderline casino read and two IIS-and-minifier nodes within
@@ -75,7 +74,7 @@ public static class IncidentScorer
 
     /// <summary>
     /// Turns one case's results into a confidence, a severity to present, and the reason for
-    /// both. Rule-only convenience overload retained for all existing call sites; P0.4.7
+    /// both. Rule-only convenience overload retained for all existing call sites;
     /// behavioural consumers should use <see cref="Score(IReadOnlyList{DetectionResult}, double?)"/>.
     /// </summary>
     public static IncidentScore Score(IReadOnlyList<DetectionResult> hits) => Score(hits, behaviourScore: null);
@@ -85,8 +84,8 @@ public static class IncidentScorer
     ///
     /// <para>
     /// The two PowerShell <c>-EncodedCommand</c> spellings are one behaviour reached two
-    /// ways, and counting them as 2 independent rules in the X199 attack block raised the
-    /// case to four and marked it as escalated — while ADR-045's cumulative evidence was
+    /// ways, and counting them as 2 independent rules in one attack block raised the
+    /// case to four and marked it as escalated — while cumulative evidence was
     /// about to test four <i>single</i> rules against that same bar. This is the join by
     /// <i>what was found</i>, not by <i>which technique</i>, which the manifest cannot say.
     /// </para>
@@ -162,8 +161,7 @@ public static class IncidentScorer
                 .Count() * DegradedWeight);
 
         // The behavioural model adds corroboration, never severity: it can move a case across
-        // the escalation threshold and no further, and contributes nothing below the bar
-        // (P0.4.7, ADR-044).
+        // the escalation threshold and no further, and contributes nothing below the bar.
         var behaviourContribution = behaviourScore is { } score && score >= BehaviourContributionThreshold
             ? MaxBehaviourWeight
             : 0.0;

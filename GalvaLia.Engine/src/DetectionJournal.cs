@@ -192,7 +192,7 @@ public sealed class DetectionJournal
     /// anything pushes an upsert.
     /// </summary>
     /// <param name="ids">The ids to remove; unknown ids are ignored.</param>
-    /// <param name="persisted"><see langword="false"/> when the compacted journal could not be written — the forgetting then lasts only until the next restart, and the console should say so (north star #4: no silent half-effect).</param>
+    /// <param name="persisted"><see langword="false"/> when the compacted journal could not be written — the forgetting then lasts only until the next restart, and the console should say so (no silent half-effect).</param>
     /// <returns>The removed records, oldest first.</returns>
     public IReadOnlyList<DetectionRecord> Remove(IReadOnlyCollection<string> ids, out bool persisted)
     {
@@ -239,7 +239,7 @@ public sealed class DetectionJournal
     /// waiter down with it: this engine's explanation push can never succeed afterwards, and a
     /// pending detection that outlives it is a spinner no engine ever settles again. They should
     /// be rare — the controller holds shutdown on the narrative waiter first — and a failed panel
-    /// is the right theater (north star #4). Restart recovery settles orphans independently.
+    /// is the right theater. Restart recovery settles orphans independently.
     /// </summary>
     /// <param name="reason">The state detail recorded on each settled detection.</param>
     /// <returns>Number of detections settled.</returns>

@@ -191,7 +191,7 @@ public sealed record EngineOptions
     /// <see cref="ClamAvDaemon.DefaultRecheckDivisor"/> times <see cref="ClamAvDaemon.AttemptTimeout"/>,
     /// and is <b>derived</b> from the attempt timeout rather than written down twice: the original
     /// pairing of a 10s attempt timeout with a fixed 120s interval left 2 seconds for a hung daemon to
-    /// be noticed in, since §3.3's worst case is <c>3 + 3 + 1</c>. Derived, the identity
+    /// be noticed in, since the worst case is <c>3 + 3 + 1</c>. Derived, the identity
     /// <c>interval == DefaultRecheckDivisor * attemptTimeout</c> holds by construction, and
     /// <see cref="EngineConfig.ParameterViolations"/> still reports it if a deployment sets both.
     /// </summary>
@@ -271,7 +271,7 @@ public sealed record EngineOptions
     public Func<ITriageReasoner>? TriagerFactory { get; init; }
 
     /// <summary>Whether the pre-verdict TRIAGE pass is built at all. Off runs the single-pass design this
-    /// replaced (the baseline every change is measured against, §9.2), so turning it off restores the
+    /// replaced (the baseline every change is measured against), so turning it off restores the
     /// engine exactly rather than merely approximately.</summary>
     public bool EnableTriage { get; init; } = true;
 

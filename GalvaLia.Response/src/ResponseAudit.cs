@@ -55,7 +55,7 @@ public sealed class ResponseAudit
     /// <summary>
     /// Records one action, and raises <see cref="Recorded"/> after the file write — including
     /// when the file write itself failed, because the eyes on the surface should see an action
-    /// that did not reach its own record (rule 06).
+    /// that did not reach its own record.
     ///
     /// Keys are exactly what the record already carries (<see cref="AuditRecord.DetectionId"/>,
     /// <see cref="AuditRecord.EntryId"/>); the audit does not carry an <c>IncidentKey</c>
@@ -110,7 +110,7 @@ public sealed class ResponseAudit
             "{Actor} {Action} {Target}: {Outcome}. {Detail}", actor, action, target, outcome, detail);
 
         // After the write, not before it: a denied read must still reach the eyes on the
-        // surface (rule 06). A subscriber throwing is the agent's fault, not the action's —
+        // surface. A subscriber throwing is the agent's fault, not the action's —
         // the action has already happened and is in the file.
         Recorded?.Invoke(record);
     }

@@ -96,7 +96,7 @@ public sealed class FileLoggerProvider : ILoggerProvider
     /// "Clear logs" asks the engine to do this, because the engine is the writer and only it can
     /// close and reopen the file cleanly. Reading and truncating the live file while the engine
     /// held it open was the v1.0.21 path, and when the two overlapped the holder won the lock
-    /// and the engine lost its handle (BUG-028).
+    /// and the engine lost its handle.
     /// </remarks>
     public LogForgetResult Forget(Func<string, bool> drop)
     {

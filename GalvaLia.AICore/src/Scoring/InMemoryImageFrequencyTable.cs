@@ -6,8 +6,7 @@ namespace GalvaLia.AICore.Scoring;
 /// The production frequency source: how often an image has been seen per host, fed
 /// from the event stream rather than a fixed corpus — these scores depend on THIS
 /// machine. <c>msedge.exe</c> is rare on a headless server and ordinary on a
-/// workstation, which is exactly why the novelty model is retrained on local data
-/// (context.md §13.2.2).
+/// workstation, which is exactly why the novelty model is retrained on local data.
 /// </summary>
 public sealed class InMemoryImageFrequencyTable : IImageFrequencyTable
 {

@@ -15,13 +15,13 @@ public readonly record struct OnnxScores(double Behaviour, double Novelty, doubl
 /// <summary>
 /// Runs the two ONNX models against a <see cref="WindowFeatures"/> vector. Holds
 /// both <see cref="InferenceSession"/>s for the daemon's lifetime — never a fresh
-/// session per window (context.md §13.2.2).
+/// session per window.
 ///
 /// Thread-safety: the behavioural session is immutable after construction and
 /// <c>InferenceSession.Run</c> is thread-safe, so <see cref="Score"/> may be
 /// called concurrently once both models have loaded.
 ///
-/// The anomaly session is the exception (context.md §5.1 rule 4): the daemon BINDS
+/// The anomaly session is the exception: the daemon BINDS
 /// before it loads, so it is published into a volatile field by its background
 /// load and read into a local. Until that lands <see cref="Score"/> reports
 /// <c>NoveltyScored = false</c>, so the Novelty that would otherwise be
@@ -60,7 +60,7 @@ public sealed class OnnxBehaviourScorer : IDisposable
     /// <summary>
     /// Completes once the anomaly model's background load has finished — a watch
     /// point only, so that tests can wait on it. <see cref="Score"/> is not gated on
-    /// completion (context.md §5.1 rule 4).
+    /// completion.
     /// </summary>
     public Task AnomalyLoaded => _anomalyLoad;
 
@@ -77,7 +77,7 @@ public sealed class OnnxBehaviourScorer : IDisposable
     /// <param name="loadAnomalyInBackground">
     /// <c>false</c>: load the anomaly model here too, and <see cref="AnomalyLoaded"/>
     /// is already complete. <c>true</c>: load it on a background thread and return
-    /// without waiting (context.md §5.1 rule 4).
+    /// without waiting.
     /// </param>
     /// <remarks>
     /// A missing model loads as null rather than throwing.
@@ -244,7 +244,7 @@ public sealed class OnnxBehaviourScorer : IDisposable
     ///
     /// Novelty is 0.5 − 2 × score, clamped to [0, 1], so lower model scores read as
     /// more novel. RawAnomalyScore keeps the model's own number, because it is what
-    /// gets persisted (context.md §5.2 Phase 3).
+    /// gets persisted.
     /// </summary>
     private (double Novelty, double Raw) RunAnomaly(InferenceSession anomaly, WindowFeatures features)
     {

@@ -7,7 +7,7 @@ using GalvaLia.Common.Events;
 
 /// <summary>
 /// Caps how many events any one key (see <see cref="ComputeKey"/>) may produce per
-/// rolling window; anything past the cap within that window is discarded (#117).
+/// rolling window; anything past the cap within that window is discarded.
 /// <b>Critical</b> events always pass through.
 /// </summary>
 /// <remarks>

@@ -4,7 +4,7 @@ using System.Threading;
 namespace GalvaLia.Collector.Filtering;
 
 /// <summary>
-/// A PID-feedback controller (Kp=0.15, Ki=0.04, targeting 2% self-CPU, #121) that
+/// A PID-feedback controller (Kp=0.15, Ki=0.04, targeting 2% self-CPU) that
 /// adjusts a sampling rate to hold the collector's own CPU use near a target, so the
 /// monitor keeps observing without consuming the host it observes. Integral windup is
 /// prevented by not accumulating error while the output is already saturated against its
@@ -13,7 +13,7 @@ namespace GalvaLia.Collector.Filtering;
 /// <remarks>
 /// Reports the process's CPU use since the previous tick (processor time consumed
 /// divided by wall-clock time elapsed) — never a reset system counter. Full sequence
-/// order from #121, per tick: measure process CPU → compute error → update integral
+/// order, per tick: measure process CPU → compute error → update integral
 /// accumulator (windup guard) → compute PID correction → clamp output to bounds.
 /// </remarks>
 public sealed class PidSamplingController : IDisposable
@@ -112,7 +112,7 @@ public sealed class PidSamplingController : IDisposable
 
     /// <summary>
     /// Measures the collector's own CPU use since the previous tick and
-    /// recomputes this controller's sampling rate (full sequence order from #121).
+    /// recomputes this controller's sampling rate (full sequence order above).
     /// Idempotent against non-advancing time: if the reading instant has not moved past
     /// the previous tick's (a clock going backwards, or a stalled test clock), the rate
     /// is returned unchanged.

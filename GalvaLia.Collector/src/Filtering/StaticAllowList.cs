@@ -10,7 +10,7 @@ namespace GalvaLia.Collector.Filtering;
 public sealed class StaticAllowList
 {
     /// <summary>
-    /// The default list from issue #116.
+    /// The default list.
     /// </summary>
     public static readonly FrozenSet<string> DefaultEntries = new[]
     {
@@ -62,7 +62,7 @@ public sealed class StaticAllowList
 
     /// <summary>
     /// Case-insensitive membership test. Accepts either a bare image name or a full
-    /// path — only the filename (after the last separator) is compared, per issue #116.
+    /// path — only the filename (after the last separator) is compared.
     /// </summary>
     public bool IsAllowed(string imageName)
     {

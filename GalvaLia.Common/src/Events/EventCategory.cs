@@ -14,7 +14,7 @@ public enum EventCategory
     Network,
     Image,
     PowerShell,
-    Sysmon, // Event ID 1-30 normalized payload (AEGIS-007); distinct from PowerShell/Image
+    Sysmon, // Event ID 1-30 normalized payload; distinct from PowerShell/Image
     Service,
     Pipe,
     Wmi,

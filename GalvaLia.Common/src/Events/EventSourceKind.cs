@@ -13,8 +13,8 @@ public enum EventSourceKind
     EtwKernelRegistry,
     EtwKernelImage,
     EtwPowerShell,
-    Sysmon, // Event ID 1-30 via EvtSubscribe (AEGIS-007)
+    Sysmon, // Event ID 1-30 via EvtSubscribe
     WfpCallout,
     Wmi,
-    Internal = 99, // GalvaLia's own operational events (AEGIS-006b heartbeat, etc.)
+    Internal = 99, // GalvaLia's own operational events (heartbeat, etc.)
 }

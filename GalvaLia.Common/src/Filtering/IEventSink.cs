@@ -3,8 +3,8 @@ using GalvaLia.Common.Events;
 namespace GalvaLia.Common.Filtering;
 
 /// <summary>
-/// Downstream of every producer (the AEGIS-007 kernel ETW loops, the Sysmon subscription,
-/// the AEGIS-010 WFP flow sink). Submit is split out from <see cref="EventFilter"/>'s
+/// Downstream of every producer (the kernel ETW loops, the Sysmon subscription,
+/// the WFP flow sink). Submit is split out from <see cref="EventFilter"/>'s
 /// policy-snapshot generics so the filter stays unit-testable without real ETW, and so all
 /// producers share one thin interface.
 /// </summary>

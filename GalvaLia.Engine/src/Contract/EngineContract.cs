@@ -33,9 +33,9 @@ public sealed record ReasoningRouteEntry
     [JsonPropertyName("reasons")] public IReadOnlyList<string> Reasons { get; init; } = Array.Empty<string>();
     /// "detector_flagged_llm_benign" | "detector_benign_llm_suspicious", when the two disagree.
     [JsonPropertyName("disagreement")] public string Disagreement { get; init; } = "";
-    /// The scripted behaviour (attack-shape) lexicon score, when behaviour escalated #52.
+    /// The scripted behaviour (attack-shape) lexicon score, when behaviour escalated.
     [JsonPropertyName("behaviour")] public double? Behaviour { get; init; }
-    /// The novelty (heuristic unknown-file prior) score, when the novelty branch escalated #53.
+    /// The novelty (heuristic unknown-file prior) score, when the novelty branch escalated.
     [JsonPropertyName("novelty")] public double? Novelty { get; init; }
     [JsonPropertyName("detectors")] public IReadOnlyList<string> Detectors { get; init; } = Array.Empty<string>();
 }

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace GalvaLia.Reasoning.Schema;
 
-/// <summary>Per-kind event views (per-prompt-builder-contract.md §4).</summary>
+/// <summary>Per-kind event views.</summary>
 public sealed record RegistryView(
     [property: JsonPropertyName("op")] string Op,
     [property: JsonPropertyName("key")] string Key,
@@ -43,8 +43,8 @@ public sealed record InternalView(
     [property: JsonPropertyName("op")] string Op,
     [property: JsonPropertyName("msg")] string Msg);
 
-/// <summary>Labels of the adjacent window — authoring context ONLY (no leak by construction,
-/// reviewer §R-10). Never appears in the prompt; the system prompt forbids citing it.</summary>
+/// <summary>Labels of the adjacent window — authoring context ONLY (no leak by construction).
+/// Never appears in the prompt; the system prompt forbids citing it.</summary>
 public sealed record WindowLabel(
     [property: JsonPropertyName("verdict")] string? Verdict,
     [property: JsonPropertyName("mitre_technique")] string? MitreTechnique,
