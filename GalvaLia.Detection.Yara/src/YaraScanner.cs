@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace GalvaLia.Detection.Yara;
 
 /// <summary>
-/// YARA-X detector: scans files with the compiled YARA rule corpus through libyara_x
+/// YARA-X detector: scans files with the compiled YARA rule corpus through yara_x_capi
 /// and turns rule matches into <see cref="DetectionResult"/>s carrying the rule's
 /// metadata (licence, reference URL, score).
 ///

@@ -69,7 +69,7 @@ public sealed record EngineOptions
     public bool EnableFileWatcher { get; init; } = true;
 
     /// <summary>Whether YARA runs at all. A flag rather than a missing compiler, because a machine can have
-    /// <c>Aegis.yara</c> beside it and still be a machine that cannot afford YARAX.</summary>
+    /// <c>Aegis.yara</c> beside it and still be a machine that cannot afford YARA-X.</summary>
     public bool EnableYara { get; init; } = true;
 
     /// <summary>

@@ -305,7 +305,7 @@ public sealed class QuarantineService
     /// Why that matters rather than being a nicety: re-creating the file as this
     /// service left it a file OWNED BY THIS SERVICE, in its original protected folder,
     /// with nothing inherited -- and a file that cannot land back where it was is
-    /// quarantined again by the monitor's own fileswatcher within milliseconds. "Restore
+    /// quarantined again by the monitor's own FileSystemWatcher within milliseconds. "Restore
     /// succeeded" and "the file came back" were not the same statement, and which one
     /// you got depended on nothing the caller could control.
     /// </para>

@@ -7,7 +7,7 @@ namespace GalvaLia.Common.Events;
 /// <summary>
 /// Normalized WFP connection-flow event payload produced by the kernel callout driver.
 /// Port and address values are in host byte order; the driver reads WFP's network-byte-order
-/// classifyValues and converts before writing shared memory.
+/// inFixedValues and converts before writing shared memory.
 /// </summary>
 public sealed record WfpFlowEventPayload(
     [property: JsonPropertyName("pid")] int ProcessId,
