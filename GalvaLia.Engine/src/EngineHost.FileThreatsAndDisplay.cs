@@ -93,7 +93,7 @@ public sealed partial class EngineHost : IDisposable
         // Negative when there are fewer hits than the cap, and then nothing is mentioned. For
         // example, 12 hits with a cap of 8 stores 8 rows and says "4 not listed".
         var hidden = total - MaxHitsPerFileRecord;
-        var @record = new DetectionRecord
+        var record = new DetectionRecord
         {
             Id = "file-" + Guid.NewGuid().ToString("N"),
             Observed = DateTimeOffset.Now,
@@ -111,10 +111,10 @@ public sealed partial class EngineHost : IDisposable
             SubjectPath = path,
         };
         // The record is stored before the response runs, because RespondToFile revises it by Id.
-        Journal.Upsert(@record);
+        Journal.Upsert(record);
         _logger.LogWarning("File threat: {Detector} {Signature} ({Count} rule(s)) in {Path}",
             detectorName, most.RuleName, total, path);
-        RespondToFile(ordered, path, @record);
+        RespondToFile(ordered, path, record);
         Raise();
     }
 
@@ -146,10 +146,10 @@ public sealed partial class EngineHost : IDisposable
         // Only the first MaxHitsPerFileRecord hits are compared, because that is all a stored
         // record keeps; comparing the full list would never match once a file has more rules than
         // that. As sets, order and duplicates make no difference.
-        var rows = ordered.Take(MaxHitsPerFileRecord)
+        var currentHits = ordered.Take(MaxHitsPerFileRecord)
             .Select(h => (h.RuleName, h.DetectorName)).ToHashSet();
-        var same = previous.Hits.Select(h => (h.RuleName, h.Detector)).ToHashSet();
-        if (!rows.SetEquals(same)) return null;
+        var previousHits = previous.Hits.Select(h => (h.RuleName, h.Detector)).ToHashSet();
+        if (!currentHits.SetEquals(previousHits)) return null;
 
         var now = DateTimeOffset.Now;
         return Journal.Revise(previous.Id, r => r with
@@ -159,7 +159,7 @@ public sealed partial class EngineHost : IDisposable
         });
     }
 
-    private void RespondToFile(IReadOnlyList<DetectionResult> hits, string path, DetectionRecord @record)
+    private void RespondToFile(IReadOnlyList<DetectionResult> hits, string path, DetectionRecord record)
     {
         // Without a path there is nothing to quarantine, so the record keeps no response outcome
         // at all.
@@ -172,7 +172,7 @@ public sealed partial class EngineHost : IDisposable
         {
             // A file detection is standing evidence, not an event that happened once: it is decided
             // on the next scan of the same file too, so this is a decision that still holds.
-            _ = Journal.Revise(@record.Id, r => r with
+            _ = Journal.Revise(record.Id, r => r with
             {
                 ResponseOutcome = "declined",
                 ResponseDetail = decision.Reason,
@@ -180,8 +180,8 @@ public sealed partial class EngineHost : IDisposable
             _logger.LogInformation("File threat {Signature} in {Path}: no action. {Reason}", chosen.RuleName, path, decision.Reason);
             return;
         }
-        var result = _response.Quarantine(new QuarantineRequest(path, @record.Id, chosen.RuleName, chosen.Author, @record.Severity, decision.Reason, default, null, chosen.IsDegraded, SubjectPath: path));
-        _ = Journal.Revise(@record.Id, r => r with
+        var result = _response.Quarantine(new QuarantineRequest(path, record.Id, chosen.RuleName, chosen.Author, record.Severity, decision.Reason, default, null, chosen.IsDegraded, SubjectPath: path));
+        _ = Journal.Revise(record.Id, r => r with
         {
             ResponseOutcome = WireName.For(result.Outcome),
             ResponseDetail = result.Detail,
@@ -279,9 +279,9 @@ public sealed partial class EngineHost : IDisposable
         }
     }
 
-    private void KeepWindow(ReasoningCandidate candidate, DetectionRecord @record, DetectionSeverity presented)
+    private void KeepWindow(ReasoningCandidate candidate, DetectionRecord record, DetectionSeverity presented)
     {
-        _windows?.Save(new StoredWindow(@record.Id, presented, candidate.Prompt, candidate.Window));
+        _windows?.Save(new StoredWindow(record.Id, presented, candidate.Prompt, candidate.Window));
     }
 
     private int RecoverPendingExplanations()
@@ -356,13 +356,13 @@ public sealed partial class EngineHost : IDisposable
 
     private EngineCommandResult ExplainNow(string detectionId, string caller)
     {
-        var @record = Find(detectionId);
-        if (@record is null)
+        var record = Find(detectionId);
+        if (record is null)
             return Refuse("not_found", "no detection with id " + detectionId + " is held.");
-        if (@record.State == ExplanationState.NotObserved)
-            return Refuse("not_observed", @record.StateDetail);
+        if (record.State == ExplanationState.NotObserved)
+            return Refuse("not_observed", record.StateDetail);
 
-        var stored = _windows?.TryLoad(@record.Id);
+        var stored = _windows?.TryLoad(record.Id);
         if (stored is null)
             return Refuse("no_window", "the window this detection came from was not kept, so there is nothing to give the model. A file signature detection has no behavioural window at all.");
 
@@ -378,7 +378,7 @@ public sealed partial class EngineHost : IDisposable
             {
                 Hold(candidate);
             }
-            _ = Journal.Revise(@record.Id, r => r with
+            _ = Journal.Revise(record.Id, r => r with
             {
                 State = ExplanationState.Pending,
                 StateDetail = "requested by " + caller + "; waiting for the model to finish loading",
@@ -388,7 +388,7 @@ public sealed partial class EngineHost : IDisposable
 
         // SubmitFirst places this request ahead of the queue rather than at its end.
         core.SubmitFirst(candidate);
-        _ = Journal.Revise(@record.Id, r => r with
+        _ = Journal.Revise(record.Id, r => r with
         {
             State = ExplanationState.Pending,
             StateDetail = "explaining now, at " + caller + "'s request",
@@ -443,9 +443,9 @@ public sealed partial class EngineHost : IDisposable
         init => _factsOverride = value;
     }
 
-    public DetectionRecord ForDisplay(DetectionRecord @record)
+    public DetectionRecord ForDisplay(DetectionRecord record)
     {
-        ArgumentNullException.ThrowIfNull(@record);
+        ArgumentNullException.ThrowIfNull(record);
         IReadOnlyList<OfferedAction> actions;
         string processNote;
         try
@@ -453,27 +453,27 @@ public sealed partial class EngineHost : IDisposable
             var abilities = new EngineAbilities(
                 _response is not null,
                 _containment is not null,
-                (_windows?.Has(@record.Id) ?? false) && (_core is not null || _modelState == "loading"),
+                (_windows?.Has(record.Id) ?? false) && (_core is not null || _modelState == "loading"),
                 _released is not null);
-            var display = IncidentActions.Decide(@record, IncidentFacts, abilities, GoneSeen(@record));
+            var display = IncidentActions.Decide(record, IncidentFacts, abilities, GoneSeen(record));
             actions = display.Actions;
             processNote = display.ProcessNote;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException)
         {
-            _logger.LogWarning(ex, "Detection {Id}: its actions could not be decided; only Dismiss is offered.", @record.Id);
+            _logger.LogWarning(ex, "Detection {Id}: its actions could not be decided; only Dismiss is offered.", record.Id);
             // A record that is already dismissed is offered nothing at all.
-            if (!@record.Dismissed)
+            if (!record.Dismissed)
                 actions = [new OfferedAction("dismiss", "Dismiss", "Take this incident off the active list. Nothing on the machine changes and the record is kept.", true)];
             else
                 actions = [];
-            processNote = @record.SubjectPid is int pid
+            processNote = record.SubjectPid is int pid
                 ? $"What process {pid} is doing now could not be read ({ex.Message}), so no process action is offered."
                 : "";
         }
-        return @record with
+        return record with
         {
-            InvolvedFiles = IncidentActions.InvolvedFiles(@record),
+            InvolvedFiles = IncidentActions.InvolvedFiles(record),
             Actions = actions,
             ProcessNote = processNote,
         };
@@ -483,20 +483,20 @@ public sealed partial class EngineHost : IDisposable
     /// When the record's process was first seen to be gone, or null while it is still running
     /// or the record does not identify one.
     /// </summary>
-    private DateTimeOffset? GoneSeen(DetectionRecord @record)
+    private DateTimeOffset? GoneSeen(DetectionRecord record)
     {
-        if (@record.SubjectPid is not int pid
-            || string.IsNullOrWhiteSpace(@record.SubjectPath)
-            || @record.SubjectStarted is null)
+        if (record.SubjectPid is not int pid
+            || string.IsNullOrWhiteSpace(record.SubjectPath)
+            || record.SubjectStarted is null)
             return null;
         // Once recorded, the first-seen time is returned unchanged, so it never moves forward on
         // later reads.
-        if (_goneSeen.TryGetValue(@record.Id, out var seen)) return seen;
-        if (ProcessIdentity.StillIs(pid, @record.SubjectPath, @record.SubjectStarted, out _)) return null;
+        if (_goneSeen.TryGetValue(record.Id, out var seen)) return seen;
+        if (ProcessIdentity.StillIs(pid, record.SubjectPath, record.SubjectStarted, out _)) return null;
         // At more than 5000 entries the whole cache is cleared, so records still listed will get a
         // new, later gone time.
         if (_goneSeen.Count > 5000) _goneSeen.Clear();
-        return _goneSeen.GetOrAdd(@record.Id, DateTimeOffset.Now);
+        return _goneSeen.GetOrAdd(record.Id, DateTimeOffset.Now);
     }
 
     /// <summary>
@@ -516,21 +516,21 @@ public sealed partial class EngineHost : IDisposable
         var changed = 0;
         var current = new HashSet<string>(StringComparer.Ordinal);
         // Only the last 200 records that are not dismissed are re-derived on each pass.
-        foreach (var @record in Journal.Snapshot().Where(r => !r.Dismissed).TakeLast(200))
+        foreach (var record in Journal.Snapshot().Where(r => !r.Dismissed).TakeLast(200))
         {
-            current.Add(@record.Id);
-            var shown = ForDisplay(@record);
+            current.Add(record.Id);
+            var shown = ForDisplay(record);
             // Each action kind is followed by + or - for enabled or disabled, then # and the
             // process note. For example, "dismiss+|quarantine-#".
             var signature = string.Join("|", shown.Actions.Select(a => a.Kind + (a.Enabled ? "+" : "-"))) + "#" + shown.ProcessNote;
             // A record seen for the first time is only remembered here; no change is raised for
             // it.
-            if (_shownActions.TryGetValue(@record.Id, out var before) && before != signature)
+            if (_shownActions.TryGetValue(record.Id, out var before) && before != signature)
             {
                 changed++;
                 DisplayChanged?.Invoke(shown);
             }
-            _shownActions[@record.Id] = signature;
+            _shownActions[record.Id] = signature;
         }
         // Records that dropped out of the last 200, or were dismissed, are forgotten here.
         foreach (var id in _shownActions.Keys)

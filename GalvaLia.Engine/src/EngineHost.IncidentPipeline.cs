@@ -237,7 +237,7 @@ public sealed partial class EngineHost : IDisposable
             ?? Array.Empty<GalvaLia.Reasoning.Schema.MissingEvidence>();
 
         var formed = DateTimeOffset.UtcNow;
-        var (collect, window) = TakeLatency(candidate.Window, formed);
+        var (collectSeconds, windowSeconds) = TakeLatency(candidate.Window, formed);
 
         // The record's subject is the process of the highest-severity detection.
         var subjectPid = principal?.ProcessId;
@@ -274,8 +274,8 @@ public sealed partial class EngineHost : IDisposable
             WrittenFiles = writtenFiles,
             BehaviourScore = behaviourScore,
             NoveltyScore = noveltyScore,
-            LatencyCollectSeconds = collect,
-            LatencyWindowSeconds = window
+            LatencyCollectSeconds = collectSeconds,
+            LatencyWindowSeconds = windowSeconds
         };
 
         if (candidate.RestoredStarts > 0)
@@ -320,15 +320,15 @@ public sealed partial class EngineHost : IDisposable
         // Retained, not only logged: a number that goes nowhere is no number.
         var response = Math.Max(0d, (DateTimeOffset.UtcNow - formed).TotalSeconds);
         var stored = Journal.Revise(record.Id, r => r with { LatencyResponseSeconds = response });
-        var collect = stored?.LatencyCollectSeconds;
-        var window = stored?.LatencyWindowSeconds;
+        var collectSeconds = stored?.LatencyCollectSeconds;
+        var windowSeconds = stored?.LatencyWindowSeconds;
         _logger.LogInformation(
             "Detection {Id} latency: activity to engine {Collect}, first match to incident {Window}, incident to response {Response:F1}s; total {Total}.",
             record.Id,
-            collect is { } c ? $"{c:F1}s" : "not measured",
-            window is { } w ? $"{w:F1}s" : "not measured",
+            collectSeconds is { } c ? $"{c:F1}s" : "not measured",
+            windowSeconds is { } w ? $"{w:F1}s" : "not measured",
             response,
-            collect is { } c2 && window is { } w2 ? $"{c2 + w2 + response:F1}s" : "not measured");
+            collectSeconds is { } c2 && windowSeconds is { } w2 ? $"{c2 + w2 + response:F1}s" : "not measured");
     }
 
     // Whether this envelope is the creation of the given process, announced by Windows and

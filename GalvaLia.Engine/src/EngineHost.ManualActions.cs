@@ -196,12 +196,12 @@ public sealed partial class EngineHost : IDisposable
             how = $"it is in session {subjectSession} and this engine is not aegis-service.exe, so it has no helper to send there";
             return null;
         }
-        int? could = SessionRunner.Run(subjectSession.Value, self,
+        int? windowsAsked = SessionRunner.Run(subjectSession.Value, self,
             $"close-windows {pid.ToString(CultureInfo.InvariantCulture)}", TimeSpan.FromSeconds(10), out string error);
         // A negative exit code from the helper is a failure. Zero or more is the number of windows
         // it asked.
-        if (could is null or < 0) { how = could is null ? error : $"the helper in session {subjectSession} failed (exit {could})"; return null; }
-        return could;
+        if (windowsAsked is null or < 0) { how = windowsAsked is null ? error : $"the helper in session {subjectSession} failed (exit {windowsAsked})"; return null; }
+        return windowsAsked;
     }
 
     /// <summary>True once the process is no longer the one the record names, which is an exit either way.</summary>
@@ -282,10 +282,10 @@ public sealed partial class EngineHost : IDisposable
     /// child whose parent has exited is no longer below it, so walking down from the freed pid
     /// would not find it.
     /// </summary>
-    private EngineCommandResult ForceKillStartedBy(DetectionRecord @record, DateTimeOffset started, string caller)
+    private EngineCommandResult ForceKillStartedBy(DetectionRecord record, DateTimeOffset started, string caller)
     {
-        int pid = @record.SubjectPid!.Value;
-        string name = Path.GetFileName(@record.SubjectPath);
+        int pid = record.SubjectPid!.Value;
+        string name = Path.GetFileName(record.SubjectPath);
         IReadOnlyList<int> children = ProcessControl.StartedBy(pid, started);
         if (children.Count == 0)
             return Refuse("already_gone", $"{name} ({pid}) has exited and nothing it started is still running. Nothing was ended.");

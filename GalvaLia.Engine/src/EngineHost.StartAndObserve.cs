@@ -749,16 +749,16 @@ private ValueTuple<double?, double?> TakeLatency(ReasoningWindow window, DateTim
         {
             return 0;
         }
-        var subject = Journal.Snapshot()
+        var unreleased = Journal.Snapshot()
             .Where(r => r.SuspensionId is not null && !r.SuspensionReleased)
             .ToList();
-        if (subject.Count == 0)
+        if (unreleased.Count == 0)
         {
             return 0;
         }
         var releases = containment.Releases();
         var reconciled = 0;
-        foreach (var r in subject)
+        foreach (var r in unreleased)
         {
             if (!releases.TryGetValue(r.SuspensionId!, out var release))
             {

@@ -125,17 +125,17 @@ public sealed partial class EngineHost : IDisposable
         var cancelledBy = run.CancelledBy;
         // No one recorded a cancel, so the scan ended because the engine stopped rather than by
         // request.
-        var client = cancelledBy is null;
+        var abandoned = cancelledBy is null;
         var during = !progress.ListingStarted
             ? " before it had begun listing the folder"
             : candidates < 0
                 ? " while still listing the folder"
                 : "";
-        var verdict = client ? $"Scan of {run.Path} ABANDONED because the engine stopped" : $"Scan of {run.Path} CANCELLED by {cancelledBy}";
+        var verdict = abandoned ? $"Scan of {run.Path} ABANDONED because the engine stopped" : $"Scan of {run.Path} CANCELLED by {cancelledBy}";
         return new EngineCommandResult
         {
             Ok = false,
-            Outcome = client ? "abandoned" : "cancelled",
+            Outcome = abandoned ? "abandoned" : "cancelled",
             Detail = candidates < 0
                 ? $"{verdict}{during}, so no file in it was examined ({listed:N0} found so far). " +
                   "Every file in that folder is unknown, not clean."
