@@ -211,13 +211,12 @@ public sealed class EventSink : IEventSink, IDisposable
         // Raise the peak only when this depth is higher, retrying if another producer changed it
         // in between. The count may already include later adds.
         var depth = _queue.Count;
-        int seen, old;
+        int peak;
         do
         {
-            old = depth;
-            seen = Volatile.Read(ref _peakDepth);
+            peak = Volatile.Read(ref _peakDepth);
         }
-        while (old > seen && Interlocked.CompareExchange(ref _peakDepth, depth, seen) != seen);
+        while (depth > peak && Interlocked.CompareExchange(ref _peakDepth, depth, peak) != peak);
 
         return true;
     }

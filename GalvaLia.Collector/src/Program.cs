@@ -174,13 +174,13 @@ public static class Program
         {
             var ipc = sp.GetRequiredService<IOptions<CollectorOptions>>().Value.Ipc;
             var log = sp.GetRequiredService<ILogger<PipeServer>>();
-            // The literal 128 is passed alongside the configured values and the machine's total
-            // memory; the resolved depth and backlog byte budget, not the raw options, are what
+            // The default large-event budget is passed alongside the configured values and the machine's total
+            // memory; the resolved depth and per-client large-event budget, not the raw options, are what
             // the pipe server receives.
-            var (queueDepth, backlogBytes, sizing) = IpcSizing.Resolve(
+            var (queueDepth, clientLargeBudgetBytes, sizing) = IpcSizing.Resolve(
                 ipc.PerClientQueueDepth,
                 ipc.PerClientLargeEventMb,
-                128,
+                LargeEvents.DefaultBudgetMb,
                 IpcSizing.MachineMemoryBytes());
             log.LogInformation("Event pipe: {Sizing}.", sizing);
             return new PipeServer(
@@ -189,7 +189,7 @@ public static class Program
                 queueDepth,
                 log,
                 ipc.NoConsumerBacklog,
-                backlogBytes,
+                clientLargeBudgetBytes,
                 ipc.NoConsumerBacklogLargeEventMb);
         });
 
@@ -235,8 +235,7 @@ public static class Program
             {
                 var sink  = sp.GetRequiredService<IEventSink>();
                 var log   = sp.GetRequiredService<ILogger<WfpBridge>>();
-                var machn = Environment.MachineName;
-                return new WfpBridge(sink, log, machn);
+                return new WfpBridge(sink, log, Environment.MachineName);
             });
         }
 

@@ -223,10 +223,10 @@ public static class IncidentScorer
         // Each point of corroboration removes a third of the remaining uncertainty, so the
         // second agreeing rule is worth more than the fifth — the same substitutability
         // question the severity promotion avoids, answered the same way.
-        const double halving = 0.6666666666666666;
+        const double remainingShare = 0.6666666666666666;
         // Example: corroboration 2.0 gives 1 - (2/3)^2 ≈ 0.56; with a High floor of 0.65 that is
         // 0.65 + 0.35 × 0.56 ≈ 0.84.
-        var weight = 1.0 - System.Math.Pow(halving, corroboration);
+        var weight = 1.0 - System.Math.Pow(remainingShare, corroboration);
 
         var confidence = floor + (1.0 - floor) * weight;
 

@@ -275,10 +275,10 @@ public sealed class SigmaRuleLoader(TelemetryProfile telemetry)
                 // and "quiet". It is not Unloadable, because it can evaluate and will
                 // fire once the events start arriving.
                 if (load == SigmaRuleStatus.Loadable &&
-                    Telemetry.StateFor(category, out var state) == SourceState.Unconfirmed)
+                    Telemetry.StateFor(category, out var unconfirmedReason) == SourceState.Unconfirmed)
                 {
                     load = SigmaRuleStatus.Degraded;
-                    warnings.Add(state);
+                    warnings.Add(unconfirmedReason);
                 }
             }
             catch (SigmaConditionException e)
@@ -333,7 +333,7 @@ public sealed class SigmaRuleLoader(TelemetryProfile telemetry)
             return SigmaRuleStatus.Unloadable;
         }
 
-        var dependsOn = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var deadSelections = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var selection in detection.Selections)
         {
             // A group counts as dead if any one of its conditions hits a gap. Gaps are matched by
@@ -349,7 +349,7 @@ public sealed class SigmaRuleLoader(TelemetryProfile telemetry)
             // scalar or a list with no mappings in it.
             if (selection.Groups.Count > 0 && deadGroups == selection.Groups.Count)
             {
-                dependsOn.Add(selection.Name);   // every alternative is dead: the block is unreachable
+                deadSelections.Add(selection.Name);   // every alternative is dead: the block is unreachable
             }
         }
 
@@ -363,13 +363,13 @@ public sealed class SigmaRuleLoader(TelemetryProfile telemetry)
         // The dead selections are passed in, and the condition decides whether it can still be
         // satisfied without them. A dead selection under a negation or beside a live OR branch
         // leaves the rule live.
-        var live = detection.Condition.CanStillMatch(allNames, dependsOn);
+        var live = detection.Condition.CanStillMatch(allNames, deadSelections);
         for (var i = 0; i < gaps.Count; i++)
         {
             // A gap is fatal only when the whole rule is dead and its own selection is one of the
             // dead ones. A gap in a selection that still has a working group stays non-fatal even
             // then.
-            var fatal = !live && dependsOn.Contains(gaps[i].SelectionName);
+            var fatal = !live && deadSelections.Contains(gaps[i].SelectionName);
             gaps[i] = gaps[i] with { IsFatal = fatal };
         }
         foreach (var gap in gaps)
@@ -384,9 +384,9 @@ public sealed class SigmaRuleLoader(TelemetryProfile telemetry)
         }
 
         warnings.Add(
-            dependsOn.Count == 0
+            deadSelections.Count == 0
                 ? "still matches: the gap is inside a block that has a working alternative"
-                : $"still matches: dead block(s) [{string.Join(", ", dependsOn.OrderBy(d => d, StringComparer.Ordinal))}] sit under a negation or beside a live alternative. A lost exclusion means MORE false positives, not fewer detections");
+                : $"still matches: dead block(s) [{string.Join(", ", deadSelections.OrderBy(d => d, StringComparer.Ordinal))}] sit under a negation or beside a live alternative. A lost exclusion means MORE false positives, not fewer detections");
         return SigmaRuleStatus.Degraded;
     }
 

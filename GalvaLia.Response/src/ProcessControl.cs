@@ -40,7 +40,7 @@ public static class ProcessControl
     /// </summary>
     public static IReadOnlyList<int> StartedBy(int pid, DateTimeOffset started)
     {
-        var reused = ProcessIdentity.StartedAt(pid) is { } now && now - started > TimeSpan.FromSeconds(2) ? now : (DateTimeOffset?)null;
+        var reused = ProcessIdentity.StartedAt(pid) is { } currentStart && currentStart - started > TimeSpan.FromSeconds(2) ? currentStart : (DateTimeOffset?)null;
         return Below(pid, started, reused);
     }
 

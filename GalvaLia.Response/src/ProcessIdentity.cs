@@ -47,10 +47,10 @@ public static class ProcessIdentity
             why = $"process {pid} has exited";
             return false;
         }
-        var now = ImageOf(handle);
-        if (now is null || !SamePath(now, image))
+        var currentImage = ImageOf(handle);
+        if (currentImage is null || !SamePath(currentImage, image))
         {
-            why = $"process {pid} is now {now ?? "a program whose path cannot be read"}, not {image}: the pid was reused";
+            why = $"process {pid} is now {currentImage ?? "a program whose path cannot be read"}, not {image}: the pid was reused";
             return false;
         }
         if (started is { } expected && StartOf(handle) is { } actual && (actual - expected).Duration() > StartSlack)

@@ -15,7 +15,7 @@ public sealed class InMemoryImageFrequencyTable : IImageFrequencyTable
     /// been seen on this host. Without it, first contact with <c>svchost.exe</c> on a
     /// fresh host would score a full 1.0 on rarity.
     /// </summary>
-    private const float AllowListFloor = 0.1f;
+    private const float AllowListCeiling = 0.1f;
 
     private readonly Dictionary<(string Host, string Image), int> _counts = new();
 
@@ -94,7 +94,7 @@ public sealed class InMemoryImageFrequencyTable : IImageFrequencyTable
         var rarity = 1.0f / (1 + seenBefore);
         // The allow-list only lowers a score, capping it at 0.1; an image seen often enough is
         // already below that and is left unchanged.
-        return IsGenuineCommonImage(image) ? Math.Min(rarity, AllowListFloor) : rarity;
+        return IsGenuineCommonImage(image) ? Math.Min(rarity, AllowListCeiling) : rarity;
     }
 
     /// <summary>

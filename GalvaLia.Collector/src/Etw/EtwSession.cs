@@ -146,16 +146,15 @@ public sealed class EtwSession : IDisposable
         // than a negative one. For example, an event stamped 250 ms ago adds a lag of 2,500,000
         // ticks.
         long lag = Math.Max(0, (DateTimeOffset.UtcNow - at).Ticks);
-        long seen, pool;
+        long currentMax;
         // Lock-free running maximum: the loop retries only while this lag is still larger than the
         // stored value and another thread changed that value in between. A smaller lag leaves the
         // stored value untouched.
         do
         {
-            seen = lag;
-            pool = Volatile.Read(ref _maxLagTicks);
-        } while (seen > pool &&
-                 Interlocked.CompareExchange(ref _maxLagTicks, lag, pool) != pool);
+            currentMax = Volatile.Read(ref _maxLagTicks);
+        } while (lag > currentMax &&
+                 Interlocked.CompareExchange(ref _maxLagTicks, lag, currentMax) != currentMax);
         return at;
     }
 

@@ -15,5 +15,5 @@ public enum GuardAction
     Restart = 2,
 
     /// <summary>A paused service is being brought back.</summary>
-    Repause = 3,
+    Resume = 3,
 }

@@ -328,7 +328,7 @@ public sealed class ServiceGuard : IDisposable
                 ? $"{name} was {reading.State.ToString().ToLowerInvariant()} without the user having asked (no hold)"
                 : $"{name} has not run since the guard started {Math.Floor((now - guardStarted).TotalMinutes):F0} min ago, and no hold says it should not";
             return new GuardDecision(
-                reading.State == ServiceRunState.Paused ? GuardAction.Repause : GuardAction.Start,
+                reading.State == ServiceRunState.Paused ? GuardAction.Resume : GuardAction.Start,
                 why,
                 $"{name}: {reading.State.ToString().ToLowerInvariant()}",
                 Healthy: false);

@@ -66,8 +66,8 @@ public sealed class ReasoningWindowizer
         var emitted = 0;
         // True when no envelope has been observed for longer than idleFor; every queued event is
         // then drained and every chunker closed, busy or not.
-        var largest = DateTime.UtcNow - _lastObserveUtc > idleFor;
-        if (largest)
+        var streamIdle = DateTime.UtcNow - _lastObserveUtc > idleFor;
+        if (streamIdle)
         {
             while (_pending.Count > 0)
             {
@@ -79,7 +79,7 @@ public sealed class ReasoningWindowizer
         foreach (var (root, chunker) in _chunkers)
         {
             // Without a global stall, only roots holding events and quiet past idleFor are closed.
-            if (!largest && !chunker.IsIdle(idleFor)) continue;
+            if (!streamIdle && !chunker.IsIdle(idleFor)) continue;
 
             chunker.Finalize(sink);
             // Counts chunkers finalized, which can exceed windows emitted when a chunk is below
