@@ -33,7 +33,7 @@ public sealed class ClamAvOptions
     public int MaxQueueDepth { get; init; } = 4096;
 
     /// <summary>Queue depth past which the agent reports itself as catching up rather than monitoring.</summary>
-    public int CatchingUpAtDepth { get; init; } = 64;
+    public int CatchingUpAtDepth { get; init; } = ScanQueue.DefaultCatchingUpAt;
 
     /// <summary>
     /// Max concurrent clamd scans (slot count).

@@ -98,8 +98,7 @@ public sealed class DetectionReasoningPipeline : IDisposable
         if (!_foldNoise)
         {
             // A single-element list lets both paths share Push.
-            IReadOnlyList<EventEnvelope> single = [envelope];
-            pushed = single;
+            pushed = [envelope];
         }
         else
         {

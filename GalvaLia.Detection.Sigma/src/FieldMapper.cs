@@ -61,7 +61,7 @@ public sealed class FieldMapper
                 3 => ["network_connection"],
                 8 => ["create_remote_thread"],
                 10 => ["process_access"],
-                11 => ["file_event"],
+                SysmonFileCreateEventId => ["file_event"],
                 12 or 13 or 14 => ["registry_set", "registry_add", "registry_event", "registry_delete"],
                 _ => [],
             },

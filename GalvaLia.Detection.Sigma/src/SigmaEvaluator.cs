@@ -117,12 +117,12 @@ public sealed class SigmaEvaluator : IEventDetector
         _lineage.Observe(envelope);
         // Sysmon event 11 is FileCreate. The mark only moves forward, so an event
         // delivered late never pulls it back.
-        if (envelope.Payload is SysmonEventPayload s && s.SysmonEventId == 11
+        if (envelope.Payload is SysmonEventPayload s && s.SysmonEventId == FieldMapper.SysmonFileCreateEventId
             && (_lastSysmonFileCreate is not { } prior || envelope.Timestamp > prior))
             _lastSysmonFileCreate = envelope.Timestamp;
         // Counted for every Sysmon FileCreate, including late ones that did not move the mark.
         if (envelope.Payload is SysmonEventPayload sysmonPayload
-            && sysmonPayload.SysmonEventId == 11)
+            && sysmonPayload.SysmonEventId == FieldMapper.SysmonFileCreateEventId)
         {
             SysmonFileCreatesRouted++;
         }
@@ -274,7 +274,7 @@ public sealed class SigmaEvaluator : IEventDetector
             ImageEventPayload i => i.ProcessId,
             PowerShellEventPayload ps => ps.ProcessId,
             WfpFlowEventPayload w => w.ProcessId,
-            SysmonEventPayload { SysmonEventId: 11 } sysmonPayload => sysmonPayload.ProcessId,
+            SysmonEventPayload { SysmonEventId: FieldMapper.SysmonFileCreateEventId } sysmonPayload => sysmonPayload.ProcessId,
             _ => (int?)null
         };
         if (id is not { } value) return null;

@@ -104,7 +104,7 @@ internal static class YaraXNative
     internal static string Utf8(nint data, nuint length)
     {
         // A null pointer or zero length yields an empty string instead of a marshalling call.
-        if (data == nint.Zero || (nint)length == 0)
+        if (data == nint.Zero || length == 0)
         {
             return "";
         }

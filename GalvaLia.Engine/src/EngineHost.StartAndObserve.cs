@@ -36,8 +36,7 @@ public sealed partial class EngineHost : IDisposable
     _sysmonProbedAt = DateTimeOffset.Now;
     _logger.LogInformation("Telemetry sources: {Detail}", _telemetry.SysmonDetail);
 
-    var loadTask = Task.Run(() => new SigmaRuleLoader(_telemetry).LoadDirectory(rulesDir), cancellationToken);
-    _rules = await loadTask.ConfigureAwait(false);
+    _rules = await Task.Run(() => new SigmaRuleLoader(_telemetry).LoadDirectory(rulesDir), cancellationToken).ConfigureAwait(false);
 
     var (authors, localRules) = Authorship(_rules);
     _ruleAuthors = authors;
@@ -266,7 +265,7 @@ public sealed partial class EngineHost : IDisposable
 
         // Recorded before the pipeline sees the event, so the incident's
         // detection latency can be measured from it.
-        if (hits.Count > 0 && _matchSeen.Count < 10_000)
+        if (hits.Count > 0 && _matchSeen.Count < MatchSeenCapacity)
         {
             // The value pairs the telemetry timestamp with the local moment of the match;
             // TakeLatency reads both.

@@ -253,7 +253,7 @@ public sealed partial class EngineHost : IDisposable
 
         // Strictly more than 7 days. At 7.5 days the state is degraded, and F0 shows it as "8
         // days".
-        if (age is { } known && known.TotalDays > 7)
+        if (age is { } known && known.TotalDays > MaxSignatureAgeDays)
         {
             return new SubsystemState(
                 "Real-time file scanning",
@@ -557,8 +557,8 @@ public sealed partial class EngineHost : IDisposable
         // no note at all.
         string lostNote = lost switch
         {
-            -1 => "",
-            -2 => "; ETW kernel buffers: the loss count could not be read",
+            EtwLossNotReported => "",
+            EtwLossUnknown => "; ETW kernel buffers: the loss count could not be read",
             _ when lost == 0 => "; ETW kernel buffers: none lost",
             _                => $"; ETW kernel buffers: {lost:N0} event(s) lost before the collector could read them"
         };
@@ -641,7 +641,7 @@ public sealed partial class EngineHost : IDisposable
                 System.Globalization.NumberStyles.None,
                 System.Globalization.CultureInfo.InvariantCulture, out long lost)
             ? lost
-            : -2;
+            : EtwLossUnknown;
     }
 
     /// <summary>

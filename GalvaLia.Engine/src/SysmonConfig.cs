@@ -121,8 +121,7 @@ public static class SysmonConfig
         ArgumentNullException.ThrowIfNull(required);
         ArgumentNullException.ThrowIfNull(enabled);
         // Sorted ascending, so required {22, 3, 1} with only 1 enabled gives [3, 22].
-        IReadOnlyList<int> missing = [.. required.Where(id => !enabled.Contains(id)).Order()];
-        return missing;
+        return [.. required.Where(id => !enabled.Contains(id)).Order()];
     }
 
     /// <summary>A sentence for a status surface, naming what the gap means.</summary>

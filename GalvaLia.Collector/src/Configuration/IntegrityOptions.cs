@@ -30,5 +30,5 @@ public sealed class IntegrityOptions
     public int SigningQueueCapacity { get; set; } = 50_000;
 
     /// <summary>Byte bound on the signer's queue, in MiB.</summary>
-    public int SigningQueueLargeEventMb { get; set; } = 128;
+    public int SigningQueueLargeEventMb { get; set; } = LargeEvents.DefaultBudgetMb;
 }

@@ -15,7 +15,7 @@ public static class FrameReader
     /// 4194304 is 4 * 1024 * 1024 (4 MiB). It must equal FrameWriter.MaxFrameBytes, or the writer
     /// will send frames this reader rejects.
     /// </summary>
-    private const uint MaxFrameBytes = 4194304;
+    private const uint MaxFrameBytes = PipeFraming.MaxFrameBytes;
 
     /// <summary>
     /// Reads exactly one frame; returns <c>null</c> on clean EOF (peer closed pipe between
@@ -74,9 +74,8 @@ public static class FrameReader
 
         // Deserialise with the same options FrameWriter serialises with; a literal JSON null
         // payload is treated as invalid data.
-        var signed = JsonSerializer.Deserialize<SignedEvent>(payload, SignedEvent.CanonicalJsonOptions)
+        return JsonSerializer.Deserialize<SignedEvent>(payload, SignedEvent.CanonicalJsonOptions)
             ?? throw new InvalidDataException("Frame payload deserialised to null.");
-        return signed;
     }
 
     /// <summary>
@@ -122,8 +121,7 @@ public static class FrameReader
             read2 += read;
         }
 
-        var signed = JsonSerializer.Deserialize<SignedEvent>(payload, SignedEvent.CanonicalJsonOptions)
+        return JsonSerializer.Deserialize<SignedEvent>(payload, SignedEvent.CanonicalJsonOptions)
             ?? throw new InvalidDataException("Frame payload deserialised to null.");
-        return signed;
     }
 }

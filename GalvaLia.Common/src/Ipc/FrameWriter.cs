@@ -14,7 +14,7 @@ public static class FrameWriter
     /// This limit must match FrameReader.MaxFrameBytes (4 MiB). Oversized events fail here, before
     /// anything is written, so the stream is never left with a partial frame from this check.
     /// </summary>
-    private const int MaxFrameBytes = 4194304;
+    private const int MaxFrameBytes = PipeFraming.MaxFrameBytes;
 
     public static async ValueTask WriteFrameAsync(Stream stream, SignedEvent signedEvent, CancellationToken cancellationToken)
     {

@@ -630,7 +630,7 @@ public sealed class LiveDetectionService : IDisposable, INotifyPropertyChanged
         }
 
         // The rate is of events seen, sampled once a tick.
-        var total = (long)_status.EventsSeen;
+        var total = _status.EventsSeen;
         // A total below the last sample means the engine's counter restarted. Keeping the older
         // samples would give a negative rate.
         if (_counts.Count > 0 && total < _counts[^1])
