@@ -93,7 +93,7 @@ public sealed class ProcessLineage
 
         // ImagePath is only kept when PathSource marks it as a real executable
         // path; fallbacks are admitted for lineage without an image path.
-        var image = new ProcessInfo(
+        var info = new ProcessInfo(
             payload.ImageName,
             payload.CommandLine,
             payload.UserName,
@@ -122,7 +122,7 @@ public sealed class ProcessLineage
 
             // A replaced entry keeps its original queue position, so a recycled pid is evicted as
             // if it had been admitted when the earlier owner was.
-            _processes[payload.ProcessId] = image;
+            _processes[payload.ProcessId] = info;
 
             // Independent of exit observation: bounds the map under fork bursts
             // and short-lived processes that were never seen exiting.

@@ -366,9 +366,9 @@ public sealed partial class EngineHost : IDisposable
         // version all match; any rewrite of the file or change to the declarations forces the
         // bytes to be read again.
         if (_declaredSafeSeen.TryGetValue(image, out var seen)
-            && seen.Item1 == length && seen.Item2 == written && seen.Item3 == version)
+            && seen.Length == length && seen.Written == written && seen.Version == version)
         {
-            return seen.Item4;
+            return seen.Safe;
         }
 
         // A file declared safe by its bytes is still not trusted when FileFloor reports something
@@ -539,7 +539,7 @@ private ValueTuple<double?, double?> TakeLatency(ReasoningWindow window, DateTim
         // Removing each event's entry as it is read means a second window built over the same
         // events finds nothing and reports no latency, rather than counting one match twice. Of
         // several matched events the one seen earliest wins.
-        if (_matchSeen.Remove(evt.Seq, out var seen) && (first is null || seen.Item2 < first.Value.Seen))
+        if (_matchSeen.Remove(evt.Seq, out var seen) && (first is null || seen.Seen < first.Value.Seen))
         {
             first = seen;
         }

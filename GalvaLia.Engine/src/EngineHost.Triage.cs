@@ -263,9 +263,9 @@ public sealed partial class EngineHost : IDisposable
     private void SubmitForReasoning(ReasoningCore core, ReasoningCandidate candidate)
     {
         var record = Find(candidate.Window.WindowId);
-        var interpretation = candidate.Prompt;          // the exact text the triage tier reads, kept in the journal
+        var renderedWindow = candidate.Prompt;          // the exact text the triage tier reads, kept in the journal
         var card = TriageCard.Build(new TriageCardInput(
-            interpretation, CardDetections(candidate, record),
+            renderedWindow, CardDetections(candidate, record),
             candidate.PresentedSeverity ?? Detection.Abstractions.DetectionSeverity.Informational,
             RenamedImage: record?.RenamedImage is { Length: > 0 } image ? image : null,
             RenamedAs: record?.RenamedAs is { Length: > 0 } name ? name : null,

@@ -380,13 +380,13 @@ public sealed class MachineIncidentFacts : IIncidentFacts
         // match, so a rewritten file is checked again.
         if (_floor.TryGetValue(path, out var known) && known.Length == info.Length && known.Ticks == ticks)
         { return known.Floor; }
-        var saved = GalvaLia.Common.Platform.Authenticode.IsValidlySigned(path) ? "it is a signed file" : null;
+        var floor = GalvaLia.Common.Platform.Authenticode.IsValidlySigned(path) ? "it is a signed file" : null;
         // Clearing the whole cache past 10,000 entries bounds memory at the cost of re-verifying
         // afterwards; a concurrent writer may add between Count and Clear, which only costs a
         // recheck.
         if (_floor.Count > 10_000) _floor.Clear();
-        _floor[path] = (info.Length, ticks, saved);
-        return saved;
+        _floor[path] = (info.Length, ticks, floor);
+        return floor;
     }
 
     public ProcessFact Process(int processId, string imagePath, DateTimeOffset? started)

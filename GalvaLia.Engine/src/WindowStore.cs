@@ -200,8 +200,8 @@ public sealed class WindowStore
         // are gone. With capacity 500 and ceiling 600: 510 files with 300 waiting give surplus 10,
         // ten regular deletions and max(0, 510 - 10 - 600) = 0 waiting ones; 700 files all waiting
         // give no regular deletions and 100 waiting ones.
-        var underPressure = Math.Max(0, files.Length - regular.Count - _ceiling);
-        foreach (var file in regular.Concat(byAge.Where(waiting.Contains).Take(underPressure)))
+        var waitingToDelete = Math.Max(0, files.Length - regular.Count - _ceiling);
+        foreach (var file in regular.Concat(byAge.Where(waiting.Contains).Take(waitingToDelete)))
         {
             try
             {

@@ -152,9 +152,9 @@ public static class Program
                 // Any rejection returns -1 rather than a count of windows.
                 return args.Length == 2
                     && int.TryParse(args[1], System.Globalization.NumberStyles.None,
-                        System.Globalization.CultureInfo.InvariantCulture, out var windowsOf)
-                    && windowsOf > 0
-                    ? GalvaLia.Response.ProcessControl.CloseWindowsOf(windowsOf)
+                        System.Globalization.CultureInfo.InvariantCulture, out var pid)
+                    && pid > 0
+                    ? GalvaLia.Response.ProcessControl.CloseWindowsOf(pid)
                     : -1; // not a command code: a pid Setup did not give us
 
             case "guard":

@@ -59,17 +59,17 @@ public static class FrameReader
         }
 
         var payload = new byte[length];
-        int read2 = 0;
-        while (read2 < length)
+        int received = 0;
+        while (received < length)
         {
             // The cast to int is safe because length is at most 4 MiB.
-            int read = await stream.ReadAsync(payload.AsMemory(read2, (int)(length - read2)), cancellationToken)
+            int read = await stream.ReadAsync(payload.AsMemory(received, (int)(length - received)), cancellationToken)
                 .ConfigureAwait(false);
             if (read == 0)
             {
-                throw new EndOfStreamException("Pipe closed mid-frame after " + read2 + " of " + length + " payload bytes.");
+                throw new EndOfStreamException("Pipe closed mid-frame after " + received + " of " + length + " payload bytes.");
             }
-            read2 += read;
+            received += read;
         }
 
         // Deserialise with the same options FrameWriter serialises with; a literal JSON null
@@ -109,16 +109,16 @@ public static class FrameReader
         }
 
         var payload = new byte[length];
-        int read2 = 0;
-        while (read2 < length)
+        int received = 0;
+        while (received < length)
         {
             // Stream.Read can also return short counts, so loop until the payload is complete.
-            int read = stream.Read(payload, read2, (int)(length - read2));
+            int read = stream.Read(payload, received, (int)(length - received));
             if (read == 0)
             {
-                throw new EndOfStreamException("Pipe closed mid-frame after " + read2 + " of " + length + " payload bytes.");
+                throw new EndOfStreamException("Pipe closed mid-frame after " + received + " of " + length + " payload bytes.");
             }
-            read2 += read;
+            received += read;
         }
 
         return JsonSerializer.Deserialize<SignedEvent>(payload, SignedEvent.CanonicalJsonOptions)

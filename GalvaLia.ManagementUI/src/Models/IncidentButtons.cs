@@ -53,12 +53,12 @@ public static class IncidentButtons
     {
         ArgumentNullException.ThrowIfNull(groupMembers);
 
-        EngineCommandKind valid;
+        EngineCommandKind commandKind;
         try
         {
             // The kind string goes through a JSON round trip so it matches the contract's own
             // serialised names, such as "delete_file"; an unknown name throws and is caught below.
-            valid = JsonSerializer.Deserialize<EngineCommandKind>(JsonSerializer.Serialize(kind))!;
+            commandKind = JsonSerializer.Deserialize<EngineCommandKind>(JsonSerializer.Serialize(kind))!;
         }
         catch (JsonException)
         {
@@ -67,23 +67,23 @@ public static class IncidentButtons
 
         // Each kind carries only the ids it needs: restore and delete use the quarantine id,
         // resume uses the suspension id, and safe or dismiss take the whole group.
-        return valid switch
+        return commandKind switch
         {
             EngineCommandKind.Restore or EngineCommandKind.Delete => new()
             {
-                Kind = valid,
+                Kind = commandKind,
                 DetectionId = detectionId,
                 QuarantineId = quarantineId,
             },
             EngineCommandKind.Resume => new()
             {
-                Kind = valid,
+                Kind = commandKind,
                 DetectionId = detectionId,
                 SuspensionId = suspensionId,
             },
             EngineCommandKind.DeclareSafe or EngineCommandKind.Dismiss => new()
             {
-                Kind = valid,
+                Kind = commandKind,
                 DetectionId = detectionId,
                 DetectionIds = groupMembers,
             },
@@ -94,7 +94,7 @@ public static class IncidentButtons
                 or EngineCommandKind.Pause
                 or EngineCommandKind.Stop
                 or EngineCommandKind.ForceKill
-                or EngineCommandKind.ForceKillTree => new() { Kind = valid, DetectionId = detectionId },
+                or EngineCommandKind.ForceKillTree => new() { Kind = commandKind, DetectionId = detectionId },
             _ => null,
         };
     }

@@ -89,10 +89,10 @@ public sealed partial class HomePage : Page
 
         // While the engine is held, the buttons that lead on from here are
         // disabled.
-        bool responses = !_engine.IsHeld;
-        ReviewButton.IsEnabled = responses;
-        LiveButton.IsEnabled = responses;
-        ScanButton.IsEnabled = responses;
+        bool navigationEnabled = !_engine.IsHeld;
+        ReviewButton.IsEnabled = navigationEnabled;
+        LiveButton.IsEnabled = navigationEnabled;
+        ScanButton.IsEnabled = navigationEnabled;
 
         StatusRing.Stroke = Res(tone);
         StatusHalo.Fill = Res(tone);

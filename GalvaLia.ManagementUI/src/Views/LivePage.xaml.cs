@@ -516,7 +516,7 @@ public sealed partial class LivePage : Page
 
             // While the floor applies, each count derived from the buffer gets a "+" suffix.
             // Engine totals such as EventsSeen never do.
-            string n(int value) => floor ? $"{value}+" : value.ToString("N0");
+            string CountText(int value) => floor ? $"{value}+" : value.ToString("N0");
 
             // The stage objects are built once and then updated in place. Throughput is bound
             // OneWay, so replacing ItemsSource on every redraw is not needed.
@@ -536,10 +536,10 @@ public sealed partial class LivePage : Page
 
             _stages[0].Throughput = engine.EventsSeen.ToString("N0");
             _stages[1].Throughput = engine.EventsMatched.ToString("N0");
-            _stages[2].Throughput = n(window.Count);
-            _stages[3].Throughput = n(actions);
-            _stages[4].Throughput = n(triaged);
-            _stages[5].Throughput = n(explained);
+            _stages[2].Throughput = CountText(window.Count);
+            _stages[3].Throughput = CountText(actions);
+            _stages[4].Throughput = CountText(triaged);
+            _stages[5].Throughput = CountText(explained);
 
             // File detection is its own pipeline: files scanned, matches against a ClamAV
             // or YARA signature, and a quarantine when one matches.
@@ -555,8 +555,8 @@ public sealed partial class LivePage : Page
             }
 
             _fileStages[0].Throughput = engine.FilesScanned.ToString("N0");
-            _fileStages[1].Throughput = n(files.Count);
-            _fileStages[2].Throughput = n(files.Count(r => r.ResponseTone == ResponseTone.Positive));
+            _fileStages[1].Throughput = CountText(files.Count);
+            _fileStages[2].Throughput = CountText(files.Count(r => r.ResponseTone == ResponseTone.Positive));
 
             var uptime = TimeSpan.FromSeconds(engine.UptimeSeconds);
             Funnel.Text = engine.EventsSeen == 0

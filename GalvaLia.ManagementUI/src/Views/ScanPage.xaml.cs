@@ -688,9 +688,9 @@ public sealed partial class ScanPage : Page
 
         // Detections take precedence over incompleteness, which takes precedence over success. The
         // brushes must exist in the application's resources, or this lookup throws.
-        var bad = (Brush)Microsoft.UI.Xaml.Application.Current.Resources[
+        var resultBrush = (Brush)Microsoft.UI.Xaml.Application.Current.Resources[
             result.Detections > 0 ? "AegisDangerBrush" : incomplete ? "AegisWarningBrush" : "AegisSuccessBrush"];
-        ResultIcon.Foreground = bad;
+        ResultIcon.Foreground = resultBrush;
         // The same precedence decides the icon: any detection or incompleteness gets the warning
         // glyph.
         ResultIcon.Glyph = result.Detections > 0 || incomplete ? "\uE7BA" : "\uE930";
