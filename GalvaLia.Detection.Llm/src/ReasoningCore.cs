@@ -438,6 +438,10 @@ public sealed class ReasoningCore : IDisposable
 
             Interlocked.Increment(ref _submitted);
 
+            // Rank is clamped to 0..100, so SubmitFirst's 100 is the highest rank an automatic
+            // submission can also hold; requests still sort first by the Requested key.
+            var pending = new Pending(candidate, requested, ++_sequence, DateTimeOffset.UtcNow, Math.Clamp(rank, 0, 100));
+
             // Capacity is a memory bound. What gets evicted is what was never
             // asked for: lowest severity, then oldest, and every removal reports
             // <see cref="ExplanationOutcome.DroppedUnderLoad"/>.
@@ -450,10 +454,9 @@ public sealed class ReasoningCore : IDisposable
                     .OrderBy(p => p.Severity)
                     .ThenBy(p => p.Sequence)
                     .FirstOrDefault();
-                var arrival = new Pending(candidate, requested, 0, DateTimeOffset.UtcNow);
-                if (!requested && evict is not null && arrival.Severity < evict.Severity)
+                if (!requested && evict is not null && pending.Severity < evict.Severity)
                 {
-                    evict = arrival;
+                    evict = pending;
                     shed = true;
                 }
 
@@ -475,9 +478,6 @@ public sealed class ReasoningCore : IDisposable
                 }
             }
 
-            // Rank is clamped to 0..100, so SubmitFirst's 100 is the highest rank an automatic
-            // submission can also hold; requests still sort first by the Requested key.
-            var pending = new Pending(candidate, requested, ++_sequence, DateTimeOffset.UtcNow, Math.Clamp(rank, 0, 100));
             if (!shed)
                 _pending.Add(pending);
 
