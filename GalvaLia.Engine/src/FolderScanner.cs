@@ -482,7 +482,7 @@ public static class FolderScanner
             }
             else if (examined && identity is { } read)
             {
-                setup.Cache!.RememberClean(file, read);
+                setup.Cache!.RememberClean(file, read, setup.CacheStamp);
             }
         }
         finally

@@ -62,19 +62,24 @@ public sealed class ScanVerdictCache(int capacity = ScanVerdictCache.DefaultCapa
         _clean.TryGetValue(path, out var remembered) && remembered == identity;
 
     /// <summary>
-    /// Remembers that this exact file was read and condemned nothing.
-    /// Returns false when the cache is full.
+    /// Remembers that this exact file was read and condemned nothing under the rules of
+    /// <paramref name="stamp"/>.
+    /// Returns false when the cache is full, or when the rules have changed since that scan began.
     /// </summary>
-    public bool RememberClean(string path, FileIdentity identity)
+    public bool RememberClean(string path, FileIdentity identity, string stamp)
     {
-        // Existing paths may still be updated when full; the count test is not atomic, so
-        // concurrent adds can pass capacity a little.
-        if (_clean.Count >= capacity && !_clean.ContainsKey(path))
+        // Under the lock Begin clears in, so a verdict from an older generation cannot land
+        // after the clear. Existing paths may still be updated when full.
+        lock (_gate)
         {
-            return false;
+            if (!string.Equals(stamp, Stamp, StringComparison.Ordinal)
+                || (_clean.Count >= capacity && !_clean.ContainsKey(path)))
+            {
+                return false;
+            }
+            _clean[path] = identity;
+            return true;
         }
-        _clean[path] = identity;
-        return true;
     }
 
     /// <summary>Drops a path whose judgment may no longer hold.</summary>

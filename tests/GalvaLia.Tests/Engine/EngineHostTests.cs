@@ -208,6 +208,26 @@ public sealed class EngineHostTests : IDisposable
     }
 
     [Fact]
+    public async Task AFileFoundCleanWhileTheRulesChangedIsScannedAgainUnderTheNewRules()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "rescan")).FullName;
+        File.WriteAllText(Path.Combine(folder, "notes.txt"), "nothing here");
+        var cache = new ScanVerdictCache();
+        var clean = new GalvaLia.Detection.Yara.YaraFileVerdict(GalvaLia.Detection.Yara.YaraFileOutcome.Clean, []);
+
+        await FolderScanner.RunAsync(folder, false, new FolderScanSetup
+        {
+            Cache = cache, CacheStamp = "old rules", Yara = _ => { cache.Begin("new rules"); return clean; },
+        }, CancellationToken.None);
+        var again = await FolderScanner.RunAsync(folder, false, new FolderScanSetup
+        {
+            Cache = cache, CacheStamp = "new rules", Yara = _ => clean,
+        }, CancellationToken.None);
+
+        Assert.Equal((0, 1), (again.Cached, again.NotCachedFull));
+    }
+
+    [Fact]
     public async Task AFileWrittenToAWatchedFolderIsDetectedByClamAv()
     {
         var watched = Directory.CreateDirectory(Path.Combine(_dir, "watched")).FullName;
