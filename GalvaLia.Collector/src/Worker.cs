@@ -246,12 +246,16 @@ public sealed class Worker : BackgroundService
         try
         {
             await Task.Delay(period, ct).ConfigureAwait(false);
+            _filter.Sampler.Tick();
         }
         catch (OperationCanceledException)
         {
             return;  // service stopping during the first delay
         }
-        _filter.Sampler.Tick();
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "PID controller tick failed.");
+        }
         while (!ct.IsCancellationRequested)
         {
             try
