@@ -34,6 +34,8 @@ public sealed class ContainmentTests : IDisposable
             UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true,
         })!;
         _started.Add(process);
+        // A cold Wine prefix can take more than the second Grows allows to start cmd.exe.
+        for (var waited = 0; !File.Exists(output) && waited < 15_000; waited += 50) Thread.Sleep(50);
         Assert.True(Grows(output), "the counter never started");
         return (process, output);
     }
